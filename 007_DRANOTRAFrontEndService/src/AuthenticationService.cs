@@ -1,0 +1,223 @@
+using System;
+using System.Configuration;
+using System.Net;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
+using DRANOTRA.Common.DataContracts;
+using DRANOTRA.FrontEnd.Service.Helpers;
+using DRANOTRA.Kernel.Common.Chat.Contracts;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses;
+using DRANOTRA.Kernel.Common.Chat.Contracts.ServiceContracts;
+using DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts;
+using System.Diagnostics;
+using log4net;
+using System.Reflection;
+using AdContracts = DRANOTRA.Kernel.Common.AD.Contracts;
+using DRANOTRA.Common.Configuration.DataContracts;
+
+namespace DRANOTRA.FrontEnd.Service
+{
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceContract]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
+    public class AuthenticationService
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        [WebInvoke(UriTemplate = "signin", Method = "POST", RequestFormat = WebMessageFormat.Json,ResponseFormat = WebMessageFormat.Json)]
+        public string SignInAs(string state)
+        {
+            IChatService chat = null;
+            DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
+            DRANOTRA.Kernel.Common.AD.Contracts.IAuthenticationService adAuth = null;
+            var adWatch = Stopwatch.StartNew();
+            try
+            {
+
+                string password;
+                string email;
+                string userName;
+                string returnUri;
+                string deviceId;
+                DeviceType deviceType;
+
+                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName, out deviceType,
+                                            out returnUri,out deviceId);
+
+                var caps = new Capability
+                {
+                    DeviceCapabilities = Capabilities.SupportedDevices,
+                    ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                };
+
+                // Unsupported devices are rejected before any backend call, so no directory or
+                // chat traffic is made for them.
+                if (!caps.DeviceCapabilities.Contains(deviceType))
+                {
+                    throw new WebFaultException<string>(
+                        string.Format("Device {0} is not supported", deviceType.ToString()), HttpStatusCode.BadRequest);
+                }
+
+                try
+                {
+                    // authenticate against AD
+
+                    var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
+                    
+                    var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                                                                           new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
+                    adAuth = cf.CreateChannel();
+
+                    var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+
+                    if (!success)
+                    {
+                        // The watch is nulled so the finally block skips the timing log on a
+                        // failed sign-in. Only successful checks are logged.
+                        adWatch.Stop();
+                        adWatch = null;
+                        throw new WebFaultException<string>(
+                            string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                            HttpStatusCode.Unauthorized);
+                    }
+                }
+                finally
+                {
+                    // A faulted channel throws on Close, which would hide the original exception.
+                    // Such channels are left unclosed.
+                    if (adAuth != null && ((ICommunicationObject) adAuth).State != CommunicationState.Faulted)
+                        ((ICommunicationObject) adAuth).Close();
+                    if (adWatch != null)
+                    {
+                        adWatch.Stop();
+                        log.DebugFormat("Authentication against AD for {0} took {1}", email, adWatch.Elapsed.ToString());
+                    }
+                }
+                var chatWatch = Stopwatch.StartNew();
+                var chatEp = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
+
+                var cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                          new EndpointAddress(new Uri(chatEp), new SpnEndpointIdentity(string.Empty)));
+                chat = cfChat.CreateChannel();
+
+                // The state string from the request body becomes the availability the session
+                // starts with.
+                var availability = state.GetAvailabilityFromState();
+
+                var req = new InitiateSessionAsRequest
+                {
+                    RequestID = Guid.NewGuid().ToString(),
+                    UserName = email,
+                    TicketIdInformation = password + returnUri,
+                    DeviceType = deviceType.ToString(),
+                    Availability =  availability
+                };
+
+                var sessionResponse = chat.InitiateSessionAs(req);
+
+                // A failed session is reported as 400 with the chat service's reason. LiveData is
+                // never told about it.
+                if (sessionResponse.RequestOkay != RequestResult.Success)
+                    throw new WebFaultException<string>(sessionResponse.FailReason, HttpStatusCode.BadRequest);
+
+                chatWatch.Stop();
+                log.DebugFormat("Signin {0} as {1} took {2}", email, state, chatWatch.Elapsed.ToString());
+
+                var watch = Stopwatch.StartNew();
+
+                try
+                {
+                    var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
+
+                    var cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(new NetTcpBinding(),
+                                                                           new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
+                    liveDataAuth = cf2.CreateChannel();
+
+                    // This runs only after the chat session exists. If it throws, the session
+                    // stays open on the chat server and the caller gets no ticket.
+                    liveDataAuth.SignInUser(sessionResponse.SipURI, returnUri, deviceType, sessionResponse.Ticket.ID, null, deviceId);
+                    watch.Stop();
+                    log.DebugFormat("Added {0} to LiveData DB took {1}", sessionResponse.Ticket.ID, watch.Elapsed.ToString());
+                }
+                finally
+                {
+                    if (liveDataAuth != null && ((ICommunicationObject)liveDataAuth).State != CommunicationState.Faulted)
+                        ((ICommunicationObject)liveDataAuth).Close();
+                }
+                return sessionResponse.Ticket.ID;
+            }
+            finally
+            {
+                // The chat channel stays open through the LiveData step and is closed last, on
+                // every path.
+                if (chat != null && ((ICommunicationObject) chat).State != CommunicationState.Faulted)
+                    ((ICommunicationObject) chat).Close();
+            }
+        }
+        [WebInvoke(UriTemplate = "signout", Method = "POST")]
+        public void SignOut()
+        {
+            IChatService chat = null;
+            DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
+            Exception exception = null;
+            var watch = Stopwatch.StartNew();
+            string ticket = string.Empty;
+            try
+            {
+                var ticketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
+                ticket = ticketId;
+
+                var chatEp = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
+
+                var cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                          new EndpointAddress(new Uri(chatEp), new SpnEndpointIdentity(string.Empty)));
+                 chat = cfChat.CreateChannel();
+
+                chat.SignOut(ticketId);
+
+                try
+                {
+                    var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
+
+                    var cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
+                        new NetTcpBinding(),
+                        new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
+                    liveDataAuth = cf2.CreateChannel();
+                    liveDataAuth.SignOutUser(ticketId);
+                }
+                finally
+                {
+                    // Unlike the other cleanups, this Close runs even when the channel is faulted.
+                    if (liveDataAuth != null)
+                        ((ICommunicationObject) liveDataAuth).Close();
+                }
+            }
+            catch (Exception e)
+            {
+                watch.Stop();
+                // Nulling the watch suppresses the timing log for failed sign-outs.
+                watch = null;
+                exception = e;
+            }
+            finally
+            {
+                if (chat != null && ((ICommunicationObject) chat).State != CommunicationState.Faulted)
+                    ((ICommunicationObject) chat).Close();
+
+                if (watch != null)
+                {
+                    watch.Stop();
+                    log.DebugFormat("signout {0} took {1}", ticket, watch.Elapsed.ToString());
+                }
+            }
+
+            // The rethrow happens after the finally block, so cleanup is complete first. Every
+            // failure maps to 400, whatever its cause.
+            if (exception != null)
+                throw new WebFaultException<string>(exception.Message, HttpStatusCode.BadRequest);
+        }
+
+    }
+}

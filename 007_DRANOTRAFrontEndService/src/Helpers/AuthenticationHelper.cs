@@ -1,0 +1,104 @@
+namespace DRANOTRA.FrontEnd.Service.Helpers
+{
+    #region Using Directives
+    using System;
+    using System.Linq;
+    using System.Net;
+    using System.ServiceModel.Web;
+    using System.Diagnostics;
+    using DRANOTRA.Common.Configuration.DataContracts;
+    #endregion
+
+    public static class AuthenticationHelper
+    {
+        public static string[] Decode(string credentials)
+        {
+            byte[] decoded;
+            try
+            {
+                decoded = Convert.FromBase64String(credentials);
+            }
+            catch
+            {
+                throw new ArgumentException("Invalid credentials", "credentials");
+            }
+
+            string encodedCredentials = new string(decoded.Select((b) => (char)b).ToArray());
+            string[] splittedCredentials = encodedCredentials.Split(new[] { ':' });
+
+            return splittedCredentials;
+        }
+
+        public static string[] Decode(this WebOperationContext context)
+        {
+            return Decode(context.IncomingRequest.Headers[HttpRequestHeader.Authorization]);
+        }
+
+        public static void Decode(string credentials, out string domain, out string userName, out string password)
+        {
+            // Get the array of strings
+            var decodedCredentials = Decode(credentials);
+
+            // Assume / Assert
+            Debug.Assert(decodedCredentials.Length == 3);
+
+            if (decodedCredentials.Length != 3) // Must be (domain, userId, password)
+                throw new ArgumentException("Invalid credentials", "credentials");
+
+            domain = decodedCredentials[0];
+            userName = decodedCredentials[1];
+            password = decodedCredentials[2];
+        }
+
+        public static void Decode(this WebOperationContext context, out string domain, out string userName, out string password)
+        {
+            Decode(context.IncomingRequest.Headers[HttpRequestHeader.Authorization], out domain, out userName, out password);
+        }
+        public static void Decode(string credentials, out string domain, out string userName, out string password, out DeviceType deviceType, out string deviceUniqueId, out string deviceVersion)
+        {
+            // Get the array of strings
+            var decodedCredentials = Decode(credentials);
+
+            // Assume / Assert
+            Debug.Assert(decodedCredentials.Length == 5 || decodedCredentials.Length == 6);
+
+            domain = decodedCredentials[0];
+            userName = decodedCredentials[1];
+            password = decodedCredentials[2];
+            deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), decodedCredentials[3]);
+            deviceUniqueId = decodedCredentials[4];
+
+            if (decodedCredentials.Length == 6)
+                deviceVersion = decodedCredentials[5];
+            else
+                deviceVersion = "old version";
+        }
+
+        public static void Decode(this WebOperationContext context, out string domain, out string userName, out string password, out DeviceType deviceType, out string deviceUniqueId, out string deviceVersion)
+        {
+            Decode(context.IncomingRequest.Headers[HttpRequestHeader.Authorization], out domain, out userName, out password, out deviceType, out deviceUniqueId, out deviceVersion);
+        }
+
+        public static void Decode(string credentials, out string domain, out string userName, out string password, out string ticketId)
+        {
+            // Get the array of strings
+            var decodedCredentials = Decode(credentials);
+
+            // Assume / Assert
+            Debug.Assert(decodedCredentials.Length == 4);
+
+            if (decodedCredentials.Length != 4)
+                throw new ArgumentException("Invalid credentials", "credentials");
+
+            domain = decodedCredentials[0];
+            userName = decodedCredentials[1];
+            password = decodedCredentials[2];
+            ticketId = decodedCredentials[3];
+        }
+
+        public static void Decode(this WebOperationContext context, out string domain, out string userName, out string password, out string ticketId)
+        {
+            Decode(context.IncomingRequest.Headers[HttpRequestHeader.Authorization], out domain, out userName, out password, out ticketId);
+        }
+    }
+}

@@ -1,0 +1,150 @@
+using System;
+using System.Configuration;
+using System.ServiceModel;
+using System.ServiceModel.Activation;
+using System.ServiceModel.Web;
+using DRANOTRA.Common.Configuration.DataContracts;
+using log4net;
+using DRANOTRA.FrontEnd.Service.Helpers;
+using System.Reflection;
+using AdContracts = DRANOTRA.Kernel.Common.AD.Contracts;
+using System.Diagnostics;
+using System.Net;
+
+namespace DRANOTRA.FrontEnd.Service
+{
+    [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
+    [ServiceContract]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
+    public class ProfileService
+    {
+        private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        [WebGet(UriTemplate = "serviceprofile", ResponseFormat = WebMessageFormat.Json)]
+        public ServiceProfile GetServiceProfile()
+        {
+            return new ServiceProfile
+                       {
+                           Capability =  new Capability
+                                             {
+                                                 DeviceCapabilities = Capabilities.SupportedDevices,
+                                                 ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                                             },
+                           DevicePolicy =  new DevicePolicy
+                                               {
+                                                   AllowDeviceCredentialsPersistence = Capabilities.AllowDeviceCredentialsPersistence
+                                               }
+                       };
+        }
+
+
+        [WebGet(UriTemplate = "clientcredentials")]
+        public void CheckClientCredentials()
+        {
+            AdContracts.IAuthenticationService adAuth = null;
+            var watch = Stopwatch.StartNew();
+            var email = string.Empty;
+            try
+            {
+                string password;
+                string userName;
+
+                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName);
+
+                // authenticate against AD
+
+                var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
+
+                
+                var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                                                                       new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
+                adAuth = cf.CreateChannel();
+
+                var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+
+                if (!success)
+                {
+                    // The watch is nulled so failed checks skip the timing log.
+                    watch.Stop();
+                    watch = null;
+                    throw new WebFaultException<string>(
+                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                        HttpStatusCode.Unauthorized);
+                }
+            }
+            finally
+            {
+                // A faulted channel is left unclosed, because Close would throw over the real
+                // exception.
+                if (adAuth != null && ((ICommunicationObject)adAuth).State != CommunicationState.Faulted)
+                    ((ICommunicationObject)adAuth).Close();
+                if (watch != null)
+                {
+                    watch.Stop();
+                    log.DebugFormat("Authentication against AD for {0} took {1}", email, watch.Elapsed.ToString());
+                }
+            }
+
+        }
+
+        [WebInvoke(UriTemplate = "", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
+        public ServiceProfile GetProfile()
+        {
+            AdContracts.IAuthenticationService adAuth = null;
+            var watch = Stopwatch.StartNew();
+            string email = string.Empty;
+            try
+            {
+                string password;
+                string userName;
+
+                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName);
+
+                // authenticate against AD
+
+                var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
+
+
+                var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                                                                       new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
+                adAuth = cf.CreateChannel();
+
+                var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+
+                if (!success)
+                {
+                    // Nulling the watch suppresses the timing log on a 401.
+                    watch.Stop();
+                    watch = null;
+                    throw new WebFaultException<string>(
+                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                        HttpStatusCode.Unauthorized);
+                }
+
+                return new ServiceProfile
+                {
+                    Capability = new Capability
+                    {
+                        DeviceCapabilities = Capabilities.SupportedDevices,
+                        ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                    },
+                    DevicePolicy = new DevicePolicy
+                    {
+                        AllowDeviceCredentialsPersistence = Capabilities.AllowDeviceCredentialsPersistence
+                    }
+                };
+            }
+            finally
+            {
+                if (adAuth != null && ((ICommunicationObject)adAuth).State != CommunicationState.Faulted)
+                    ((ICommunicationObject)adAuth).Close();
+                if (watch != null)
+                {
+                    watch.Stop();
+                    log.DebugFormat("Authentication against AD for {0} took {1}", email, watch.Elapsed.ToString());
+                }
+            }
+        }
+
+    }
+}

@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Rtc.Collaboration;
+using Microsoft.Rtc.Collaboration.Presence;
+using Microsoft.Rtc.Collaboration.AudioVideo;
+using System.Diagnostics;
+using Microsoft.Rtc.Sip;
+using Microsoft.Rtc.Signaling;
+using Microsoft.Rtc.Sdk.Categories.Routing;
+using DRANOTRA.Kernel.Chat.Impl.Utilities;
+using DRANOTRA.Kernel.Common.Log;
+using DRANOTRA.Kernel.Chat.Impl.CF;
+using System.Reflection;
+using Microsoft.Rtc.Sdk.Categories;
+using log4net;
+
+namespace DRANOTRA.Kernel.Chat.Impl
+{
+    /// <summary>
+    /// Outgoing IM session that owns its own Conversation and InstantMessagingCall, created
+    /// together in the constructor.
+    /// </summary>
+    public class LIOutgoingInstantMessage : LIInstantMessage
+    {
+        private static readonly ILog log = LogManagerWrapper.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+        
+        /// <summary>
+        /// The message that is sent as soon as the call is established.
+        /// </summary>
+        private String inititialMessage;
+        public String InitialMessage
+        {
+            get { return inititialMessage; }
+            set { this.inititialMessage = value; }
+        }
+
+        /// <summary>
+        /// Instnatiates a new outgoing IM session
+        /// </summary>
+        /// <param name="endpoint"></param>
+        public LIOutgoingInstantMessage(LocalEndpoint endpoint)
+        { 
+            this.endpoint = endpoint;
+            // The call is bound to this conversation, so conference joins made later through
+            // call.Conversation act on the same session.
+            this.conversation = new Conversation(this.endpoint);
+            this.call = new InstantMessagingCall(conversation);
+        }
+
+        /// <summary>
+        /// Initiates a call
+        /// </summary>
+        /// <param name="uri">the remote uri to call</param>
+        /// <param name="initialMesage">the initial message to send</param>
+        /// <param name="callback"></param>
+        /// <param name="state"></param>
+        /// <returns></returns>
+        public IAsyncResult BeginInitiate(string uri, string initialMesage, AsyncCallback callback, object state)
+        {
+            List<String> uris = new List<string>();
+            uris.Add(uri);
+            // A single uri goes down the one-to-one path, because Process only builds a conference
+            // when more than one uri is given.
+            return BeginInitiate(uris, initialMesage, callback, state); 
+        }
+
+        /// <summary>
+        /// Initiates a conference
+        /// </summary>
+        /// <param name="uris"></param>
+        /// <param name="initialMesage"></param>
+        /// <param name="callback"></param>
+        /// <param name="state"></param>
+        /// <returns></returns>
+        public IAsyncResult BeginInitiate(List<String> uris, string initialMesage, AsyncCallback callback, object state)
+        {
+            // Process is started before the result is returned, so the callback can run before the
+            // caller holds the IAsyncResult.
+            InitiateImSessionAsyncResult result = new InitiateImSessionAsyncResult(this,call, uris, initialMesage, callback, state);
+            result.Process();
+            return result;
+        }
+
+        /// <summary>
+        /// Finishes an init request
+        /// </summary>
+        /// <param name="result"></param>
+        /// <returns></returns>
+        public string EndInitiate(IAsyncResult result)
+        {
+            InitiateImSessionAsyncResult asyncResult = result as InitiateImSessionAsyncResult;
+            // EndInvoke comes first, so message and termination handlers are only attached after
+            // the whole chain has finished; a failure in the chain surfaces here and skips the
+            // subscriptions.
+            String uri = asyncResult.EndInvoke();
+            this.SubscribeToIncomingMessages();
+            this.SubScribeToCallTerminated();
+            return uri;
+        }
+
+
+        private class InitiateImSessionAsyncResult : AsyncResult<String>
+        {
+            private Call call;
+            private List<String> uris;
+            private String initialMessage;
+            private LIOutgoingInstantMessage outgoing;
+
+            public InitiateImSessionAsyncResult(LIOutgoingInstantMessage outGoingMessage,Call call, List<String> uris, String initialMsg, AsyncCallback callback, object state)
+                : base(callback, state)
+            {
+                this.call = call;
+                this.uris = uris;
+                this.initialMessage = initialMsg; ;
+                this.outgoing = outGoingMessage;
+            }
+
+            public void Process()
+            {
+                // A call that is Established or None is marked complete here, but execution does
+                // not return, so the establish path below still runs afterwards.
+                if(call.State == CallState.Established || call.State == CallState.None)
+                    SetAsCompleted(null,true);
+
+                // Two or more uris make a conference; exactly one makes a direct call. An empty
+                // list reaches uris[0] and fails inside the try, ending the result with that
+                // exception.
+                if (uris.Count > 1)
+                {
+                    EstablishConferenceCall();
+                }
+                else
+                    this.EstablishCall();
+            }
+
+            void EstablishCall()
+            {
+                try
+                {
+                    IAsyncResult callResult = call.BeginEstablish(uris[0], null, this.EstablishCallCompleted, null);
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+     
+            }
+
+            private void EstablishCallCompleted(IAsyncResult result)
+            {
+                try
+                {
+                    this.call.EndEstablish(result);
+                    // The opening message goes out only after EndEstablish succeeds; a send
+                    // failure completes the result with the exception.
+                    this.outgoing.BeginSendMessage(this.initialMessage, SendMessageCompleted, null);
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+
+            }
+            void EstablishConferenceCall()
+            {
+                try
+                {
+                    Conversation conversation = call.Conversation;
+                    ConferenceJoinOptions confoptions = new ConferenceJoinOptions();
+                    // The conference is escalated from the existing text session, so it reuses the
+                    // conversation the call already belongs to.
+                    confoptions.JoinMode = JoinMode.FromExistingTextSession;
+                    conversation.ConferenceSession.BeginJoin(confoptions, JoinCompleted, null);
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+            }
+            void JoinCompleted(IAsyncResult result)
+            {
+                try
+                {
+                    this.call.Conversation.ConferenceSession.EndJoin(result);
+                    // The IM call is established only after the join finishes, so the call opens
+                    // against the conference rather than a single peer.
+                    IAsyncResult callResult = this.call.BeginEstablish(EstablishCompleted, null);
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+            }
+            void EstablishCompleted(IAsyncResult result)
+            {
+                try
+                {
+                    this.call.EndEstablish(result);
+                    ConferenceInvitationDeliverOptions inviteOptions = new ConferenceInvitationDeliverOptions();
+                    inviteOptions.ToastMessage = new ToastMessage("Join LP Conference");
+                    // One invitation object carries the deliveries to every uri, and it is passed
+                    // as the async state so EndDeliver can retrieve it.
+                    ConferenceInvitation deliverInvite = new ConferenceInvitation(this.call.Conversation);
+                    foreach (String uri in this.uris)
+                    {
+                        // Each delivery completes on its own, so EndDeliver runs once per uri and
+                        // each run sends the initial message again.
+                        deliverInvite.BeginDeliver(uri, inviteOptions, EndDeliver, deliverInvite);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+            }
+            /// <summary>
+            /// Each delivery completion either sends the message or completes the result with an
+            /// error; with several uris, more than one completion can reach SetAsCompleted.
+            /// </summary>
+            void EndDeliver(IAsyncResult result)
+            {
+                try
+                {
+                    ConferenceInvitation invite = result.AsyncState as ConferenceInvitation;
+                    invite.EndDeliver(result);
+                    this.outgoing.BeginSendMessage(this.initialMessage, SendMessageCompleted, null);
+
+                }
+                catch (Exception ex)
+                {
+                    log.Error("Failed to send conference invites", ex);
+                    base.SetAsCompleted(ex, true);
+                }
+            }
+            private void SendMessageCompleted(IAsyncResult result)
+            {
+                try
+                {
+                    this.outgoing.EndSendMessage(result);
+                    // A null exception marks success; EndInvoke then hands back the String result.
+                    base.SetAsCompleted(null, true); 
+                }
+                catch (Exception ex)
+                {
+                    base.SetAsCompleted(ex, true);
+                }
+            }
+        }
+
+    }
+}

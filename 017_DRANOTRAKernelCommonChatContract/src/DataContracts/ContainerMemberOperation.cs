@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts
+{
+    [DataContract]
+    public enum ContainerMemberOperation
+    {
+        /// <summary>
+        /// Named members serialize by name, while the explicit 0 pins Add as the default for a
+        /// missing value.
+        /// </summary>
+        [EnumMember]
+        Add = 0,
+        [EnumMember]
+        Delete,
+    }
+}

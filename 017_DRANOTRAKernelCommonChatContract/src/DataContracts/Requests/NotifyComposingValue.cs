@@ -1,0 +1,16 @@
+using System.Runtime.Serialization;
+
+namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
+{
+    [DataContract]
+    public enum NotifyComposingValue
+    {
+        /// <summary>
+        /// Idle is 0, so an unset value reads as not composing.
+        /// </summary>
+        [EnumMember]
+        Idle = 0,
+        [EnumMember]
+        Composing
+    }
+}
