@@ -1,0 +1,28 @@
+#!/bin/bash
+# Starts the whole back end on this machine, in dependency order (run as root after a build).
+# Each block below is also the program's own start line (see README).
+cd "$(dirname "$0")/.."
+ROOT=$(pwd); RUN=$ROOT/run; mkdir -p $RUN/eventlog
+export MONO_EVENTLOG_TYPE=local:$RUN/eventlog MONO_IOMAP=all
+bin() { echo "$ROOT/$1/bin/Debug/net48"; }
+service() { mono-service -l:$RUN/$1.lock -d:$(bin $2) $(bin $2)/$3; }
+
+# MariaDB (LiveData's database)
+
+# LiveData (020): /livedataauth 8105, /livedatapicture 8106, /stats 8107
+
+# AD authentication (004): /authentication 8101
+
+# AD search (001): /search 8102
+
+# Calendar (011): /calendar 8103
+
+# Chat (014): /chat 8104
+
+# MPN host (006): /mpn/Service.svc 8108
+
+# Push receiver (stubs/): prints what it is sent
+
+# Photo copier (009)
+
+# Front end (007): http://localhost:8080/
