@@ -1,5 +1,6 @@
 using System;
 using System.Configuration;
+using System.Linq;
 using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Activation;
@@ -26,6 +27,7 @@ namespace DRANOTRA.FrontEnd.Service
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "signin", Method = "POST", RequestFormat = WebMessageFormat.Json,ResponseFormat = WebMessageFormat.Json)]
         public string SignInAs(string state)
         {
@@ -156,6 +158,7 @@ namespace DRANOTRA.FrontEnd.Service
                     ((ICommunicationObject) chat).Close();
             }
         }
+        [OperationContract]
         [WebInvoke(UriTemplate = "signout", Method = "POST")]
         public void SignOut()
         {

@@ -30,6 +30,7 @@ namespace DRANOTRA.FrontEnd.Service
         
         #region CalendarService JsonStackService
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "getcalendar", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public IEnumerable<Appointment> GetCalendar(CalendarQuery query)
         {
@@ -116,12 +117,13 @@ namespace DRANOTRA.FrontEnd.Service
                 DevicePolicy = new DevicePolicy() { AllowDeviceCredentialsPersistence = Capabilities.AllowDeviceCredentialsPersistence }
             };
 
-            if (serviceProfile.Capability.ServerCapabilities.Contains(ServiceCapability.ExchangeCalendar))
+            if (serviceProfile.Capability.ServerCapabilities.Contains(ServiceCapability.Calendar))
                 return true;
             else
                 return false;
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "getmeetingtimeswithindays", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public IEnumerable<DateTime> GetMeetingTimesWithinDays(CalendarQuery query)
         {

@@ -27,6 +27,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// Each operation passes the caller's Authorization header to the chat backend as the
         /// ticket and only copies the fields that operation needs.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,
@@ -75,6 +76,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// <summary>
         /// Same flow as SetCFDisable; only IsWorkHours is sent.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,
@@ -113,6 +115,7 @@ namespace DRANOTRA.FrontEnd.Service
                 /// Current carries the target number or contact; it is forwarded without any check
                 /// here.
                 /// </summary>
+                [OperationContract]
                 [WebInvoke(Method = "POST",
                             RequestFormat = WebMessageFormat.Json,
                             ResponseFormat = WebMessageFormat.Json,
@@ -152,6 +155,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// Delegates must not be null, or ToList throws ArgumentNullException before the request is
         /// sent.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,
@@ -193,6 +197,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// <summary>
         /// Simultaneous ring to a number; like forward-to-number it sends Current and IsWorkHours.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,
@@ -230,6 +235,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// <summary>
         /// Delegates must not be null; the list is copied into the backend contract.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,
@@ -272,6 +278,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// The route is "setcfteamring" although the method name differs. Team must not be null, or
         /// ToList throws.
         /// </summary>
+        [OperationContract]
         [WebInvoke(Method = "POST",
                     RequestFormat = WebMessageFormat.Json,
                     ResponseFormat = WebMessageFormat.Json,

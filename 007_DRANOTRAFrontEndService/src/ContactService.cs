@@ -62,6 +62,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// The back end's groups are reduced to just an id and a name for the client. ToArray runs
         /// the mapping before finally closes the channel.
         /// </summary>
+        [OperationContract]
         [WebInvoke(UriTemplate = "groups", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         public IEnumerable<ContactGroup> GetContactGroups()
         {
@@ -110,6 +111,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "contactsingroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public IEnumerable<Contact> GetContactsInGroup(string groupId)
         {
@@ -176,6 +178,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "addgroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void AddGroup(string groupName)
         {
@@ -216,6 +219,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "deletegroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void DeleteGroup(string groupId)
         {
@@ -254,6 +258,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "updategroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void UpdateGroup(ContactGroup group)
         {
@@ -291,6 +296,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "addcontacttogroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void AddContactToGroup(ContactQuery query)
         {
@@ -332,6 +338,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "removecontactfromgroup", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void RemoveContactFromGroup(ContactQuery query)
         {
@@ -373,6 +380,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "UpdateContact", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void UpdateContact(ContactQuery query)
         {
@@ -412,6 +420,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "deletecontact", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void DeleteContact(string contactSip)
         {
@@ -452,6 +461,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// <summary>
         /// Unlike the group and contact calls above, tagging is neither timed nor logged.
         /// </summary>
+        [OperationContract]
         [WebInvoke(UriTemplate = "tagcontact", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void TagContact(string contactSip)
         {
@@ -488,6 +498,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "untagcontact", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void UntagContact(string contactSip)
         {
@@ -525,6 +536,7 @@ namespace DRANOTRA.FrontEnd.Service
 
         
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "getuserpresences", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public Dictionary<string, Presence?> GetUserPresences(IEnumerable<string> sipUris)
         {

@@ -33,6 +33,7 @@ namespace DRANOTRA.FrontEnd.Service
     [AspNetCompatibilityRequirements(RequirementsMode = AspNetCompatibilityRequirementsMode.Allowed)]
     public class ConversationService
     {
+        [OperationContract]
         [WebInvoke(UriTemplate = "setcomposingstate", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void SetComposingState(string callId)
         {
@@ -88,6 +89,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "Update", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         public IMUpdate GetIMUpdates()
         {
@@ -213,6 +215,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "invite", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void Invite(Message message)
         {
@@ -265,6 +268,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "acceptincomingcall", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void AcceptIncomingCall(string callId)
         {
@@ -298,6 +302,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "acceptincomingconferencecall", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void AcceptIncomingConferenceCall(string callId)
         {
@@ -331,6 +336,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "declineincomingcall", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void DeclineIncomingCall(string callId)
         {
@@ -364,6 +370,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "terminatecall", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void TerminateCall(string callId)
         {
@@ -402,6 +409,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "sendmessage", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void SendMessage(Message message)
         {
@@ -444,6 +452,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "inviteparticipant", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void InviteParticipant(ConversationParticipant participant)
         {
@@ -483,6 +492,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "ejectparticipant", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void EjectParticipant(ConversationParticipant participant)
         {
@@ -517,6 +527,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "promoteparticipant", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void PromoteParticipant(ConversationParticipant participant)
         {
@@ -551,6 +562,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "lockconference", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void LockConference(string callId)
         {
@@ -584,6 +596,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "unlockconference", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void UnLockConference(string callId)
         {
@@ -621,6 +634,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// This is the only operation without a Stopwatch or a log entry, so click-to-call timing
         /// does not appear in the debug log.
         /// </summary>
+        [OperationContract]
         [WebInvoke(UriTemplate = "callviawork", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void CallViaWork(ClickToCall c2c)
         {

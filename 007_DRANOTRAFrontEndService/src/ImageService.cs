@@ -28,6 +28,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// imageName is Base64 so a SIP URI can travel in one path segment. Undecodable input
         /// becomes an empty string and is still sent to the backend.
         /// </summary>
+        [OperationContract]
         [WebGet(ResponseFormat = WebMessageFormat.Json, UriTemplate = "getimage/{imageName}")]
         public Stream GetImage(string imageName)
         {
@@ -70,6 +71,7 @@ namespace DRANOTRA.FrontEnd.Service
         /// Same as GetImage, but uses the large-photo backend calls for both the user and the
         /// placeholder.
         /// </summary>
+        [OperationContract]
         [WebGet(ResponseFormat = WebMessageFormat.Json, UriTemplate = "getlargeimage/{imageName}")]
         public Stream GetLargeImage(string imageName)
         {

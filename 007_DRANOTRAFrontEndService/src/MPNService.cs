@@ -21,6 +21,7 @@ namespace DRANOTRA.FrontEnd.Service
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "channeluri", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void ChannelUri(string channeluri)
         {

@@ -20,6 +20,7 @@ namespace DRANOTRA.FrontEnd.Service
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        [OperationContract]
         [WebGet(UriTemplate = "serviceprofile", ResponseFormat = WebMessageFormat.Json)]
         public ServiceProfile GetServiceProfile()
         {
@@ -38,6 +39,7 @@ namespace DRANOTRA.FrontEnd.Service
         }
 
 
+        [OperationContract]
         [WebGet(UriTemplate = "clientcredentials")]
         public void CheckClientCredentials()
         {
@@ -87,6 +89,7 @@ namespace DRANOTRA.FrontEnd.Service
 
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         public ServiceProfile GetProfile()
         {

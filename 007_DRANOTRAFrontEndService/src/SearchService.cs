@@ -26,6 +26,7 @@ namespace DRANOTRA.FrontEnd.Service
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "searchcontacts", Method = "POST", RequestFormat = WebMessageFormat.Json,ResponseFormat = WebMessageFormat.Json)]
         public IEnumerable<Contact> SearchContacts(string query)
         {

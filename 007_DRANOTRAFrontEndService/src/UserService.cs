@@ -17,7 +17,6 @@ namespace DRANOTRA.FrontEnd.Service
     using System.Net.Sockets;
     using DRANOTRA.Kernel.Common.Calendar.Contracts;
     using DRANOTRA.Kernel.Common.Chat.Contracts.ServiceContracts;
-    using DRANOTRA.Kernel.Common.LiveData.Contracts.DataContracts.Responses;
     using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses;
     using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests;
     using log4net;
@@ -32,6 +31,7 @@ namespace DRANOTRA.FrontEnd.Service
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         #region UserService JSON
+        [OperationContract]
         [WebInvoke(UriTemplate = "getselfpresence", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         public Contact GetSelfPresence()
         {
@@ -75,6 +75,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "publishpresence", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void PublishPresence(string state)
         {
@@ -113,6 +114,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "PublishNote", Method = "POST", RequestFormat = WebMessageFormat.Json, ResponseFormat = WebMessageFormat.Json)]
         public void PublishNote(string note)
         {
@@ -150,6 +152,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
         }
 
+        [OperationContract]
         [WebInvoke(UriTemplate = "getcallforwarding", Method = "POST", ResponseFormat = WebMessageFormat.Json)]
         public CallForwardingSettings GetCallForwardingSettings()
         {

@@ -4,10 +4,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
     using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts;
     using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests;
     using DRANOTRA.Kernel.Common.Chat.Contracts.Interfaces;
-    using Microsoft.Rtc.Collaboration.Contacts;
     using Microsoft.Rtc.Collaboration.ContactsGroups;
     using Microsoft.Rtc.Collaboration.Presence;
-    using Microsoft.Rtc.Signaling.Details;
     using System.Xml;
     using System.Linq;
 

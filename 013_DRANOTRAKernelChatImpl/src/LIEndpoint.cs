@@ -12,6 +12,9 @@ using Microsoft.Rtc.Collaboration.Sip;
 using Microsoft.Rtc.Signaling;
 using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses;
 using DRANOTRA.Common.DataContracts;
+using RoleBoard = DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.RoleBoard;
+using CallForwardingSettings = DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.CallForwardingSettings;
+using PhoneNumber = Microsoft.Rtc.Collaboration.Presence.PhoneNumber;
 
 namespace DRANOTRA.Kernel.Chat.Impl
 {

@@ -54,7 +54,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
 			get
 			{
 				if (call != null)
-					return call.State;
+					return (InstantMessageState)call.State;
 				return InstantMessageState.Terminated;
 			}
 		}

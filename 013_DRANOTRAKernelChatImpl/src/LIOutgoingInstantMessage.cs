@@ -117,10 +117,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
             public void Process()
             {
-                // A call that is Established or None is marked complete here, but execution does
-                // not return, so the establish path below still runs afterwards.
-                if(call.State == CallState.Established || call.State == CallState.None)
-                    SetAsCompleted(null,true);
+                // A call that is already Established is marked complete and not set up again.
+                if(call.State == CallState.Established)
+                    { SetAsCompleted(null,true); return; }
 
                 // Two or more uris make a conference; exactly one makes a direct call. An empty
                 // list reaches uris[0] and fails inside the try, ending the result with that

@@ -13,5 +13,11 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts
         Add = 0,
         [EnumMember]
         Delete,
+
+        /// <summary>
+        /// Names the endpoint uses for these values.
+        /// </summary>
+        ADD = Add,
+        DELETE = Delete
     }
 }

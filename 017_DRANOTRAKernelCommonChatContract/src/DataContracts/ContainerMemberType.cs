@@ -20,6 +20,17 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts
         [EnumMember]
         PublicCloud,
         [EnumMember]
-        Federated
+        Federated,
+
+        /// <summary>
+        /// Names the endpoint uses for these values: USERS is a single uri, OUTLOOK, INTERNAL,
+        /// REMOTEFEDERATED and FEDERATED are the source networks.
+        /// </summary>
+        USERS = Uri,
+        DOMAIN = Domain,
+        OUTLOOK = Everyone,
+        INTERNAL = SameEnterprise,
+        REMOTEFEDERATED = PublicCloud,
+        FEDERATED = Federated
     }
 }

@@ -14,6 +14,14 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts
         [EnumMember]
         Conf,
         [EnumMember]
-        Tagged
+        Tagged,
+
+        /// <summary>
+        /// Names the endpoint and the chat service use for these values.
+        /// </summary>
+        IMSessionInvite = IM,
+        CONF = Conf,
+        IMConferenceInvite = Conf,
+        TAG = Tagged
     }
 }

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.ServiceModel;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts;
 using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests;
 using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses;
 
@@ -21,8 +23,9 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.Interfaces
         #endregion
 
         /// <summary>
-        /// All operations return void, so results and failures reach the client only through
-        /// exceptions or separate notifications.
+        /// Most operations return void, so results and failures reach the client only through
+        /// exceptions or separate notifications; the Get methods, QueryPresenceExplicit and
+        /// BeginInitiateImSession return their data.
         /// </summary>
         [OperationContract]
         void InviteParticipants(InviteParticipantsRequest request);
@@ -37,7 +40,7 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.Interfaces
         void SubscribeToPresence(SubscribeToPresenceRequest request);
 
         [OperationContract]
-        void QueryPresenceExplicit(QueryPresenceExplicitRequest request);
+        List<LIContact> QueryPresenceExplicit(QueryPresenceExplicitRequest request);
 
         [OperationContract]
         void UpdateContact(UpdateContactRequest request);
@@ -62,5 +65,60 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.Interfaces
         /// </summary>
         [OperationContract]
         void TerminateImSession(TerminateSessionRequest request);
+
+        event System.EventHandler<ContactPresenceChangedEventArgs> ContactPresenceChangedEvent;
+        event System.EventHandler<StatusUpdatedEventArgs> StatusUpdatedEvent;
+        /// <summary>
+        /// Shared lock object, so callers can serialize their own use of the endpoint across
+        /// several calls.
+        /// </summary>
+        object SyncRoot { get; }
+
+        /// <summary>
+        /// Get methods fetch data that has built up on the endpoint. GetConversationUpdates returns
+        /// one Conversationupdate whose members may each be null.
+        /// </summary>
+        NotificationInvites GetInvites();
+        void PublishSelfPresence(PublishPresenceRequest publishPresenceRequest);
+        void AcknowledgeSubscriber(AcknowledgeSubscriberRequest acknowledgeSubscriberRequest);
+        List<LIContactGroup> GetGroups();
+        List<LIContact> GetContactsInGroup(int groupId);
+        Conversationupdate GetConversationUpdates();
+        CallForwardingSettings GetCallFowardingSettings();
+        void QueryPresence(QueryPresenceRequest queryPresenceRequest);
+        void UnsubscribeFromPresence(UnsubscribeFromPresenceRequest unsubscribeFromPresenceRequest);
+        void AddContact(AddContactRequest addContactRequest);
+        void DeleteContact(DeleteContactRequest deleteContactRequest);
+        void AddContactGroup(AddContactGroupRequest addContactGroupRequest);
+        void DeleteContactGroup(DeleteContactGroupRequest deleteContactGroupRequest);
+        void TagContact(TaggingRequest taggingRequest);
+        void UntagContact(TaggingRequest taggingRequest);
+        /// <summary>
+        /// The only session starter that returns a response, from which the caller learns the new
+        /// session.
+        /// </summary>
+        InitiateImSessionResponse BeginInitiateImSession(InitiateImSessionRequest initiateImSessionRequest);
+        void AcceptIncomingImCall(AcceptImSessionRequest acceptImSessionRequest);
+        void AcceptIncomingConferenceImCall(AcceptImConferenceSessionRequest acceptImSessionRequest);
+        void EjectParticipant(EjectParticipantRequest ejectParticipantRequest);
+        void LockConference(LockConferenceRequest lockConferenceRequest);
+        void UpdateContainer(UpdateContainerRequest updateContainerRequest);
+        /// <summary>
+        /// Moves a contact into the groups named by GroupIds.
+        /// </summary>
+        void SetContactToGroup(SetContactToGroupRequest addContactToGroupRequest);
+        LIContact GetSelfPresence();
+        /// <summary>
+        /// Each CF method applies one forwarding mode from the same request type. Which request
+        /// fields matter depends on the mode.
+        /// </summary>
+        void CFDisable(CallForwardingSettingsRequest cfs);
+        void CFForwardToVoiceMail(CallForwardingSettingsRequest cfs);
+        void CFForwardToNumberOrContact(CallForwardingSettingsRequest cfs);
+        void CFForwardToDelegate(CallForwardingSettingsRequest cfs);
+        void CFSimRingNumber(CallForwardingSettingsRequest cfs);
+        void CFSimRingDelegates(CallForwardingSettingsRequest cfs);
+        void CFSimRingTeam(CallForwardingSettingsRequest cfs);
+        void EstablishClickToCall(EstablishClickToCallRequest request);
     }
 }

@@ -153,10 +153,9 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
             int timeout = 5000;
             // TTL 64 with don't-fragment set, so the 32-byte payload must cross the path whole.
             PingOptions options = new PingOptions(64, true);
-            pinger.SendAsync(hostName, timeout, buffer, options);
-            // Stamped after SendAsync returns, so the reply handler can read this value as the
-            // send time.
+            // Stamped before SendAsync, so the reply handler can read this value as the send time.
             PingSent = DateTime.Now;
+            pinger.SendAsync(hostName, timeout, buffer, options, null);
         }
 
         /// <summary>

@@ -69,9 +69,13 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
         #region methods
 
         /// <summary>
-        /// Execute the given request.
+        /// Execute the given request. Data-only requests (InitiateSession, InitiateSessionAs,
+        /// AddChannelUri, EstablishClickToCall) keep this default and are handled by the caller.
         /// </summary>
-        public abstract LyncResponse Execute(ILiEndpoint endpointWrapper);
+        public virtual LyncResponse Execute(ILiEndpoint endpointWrapper)
+        {
+            throw new System.NotSupportedException();
+        }
 
         /// <summary>
         /// Gets an OK lync response

@@ -11,6 +11,11 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
         [EnumMember]
         Idle = 0,
         [EnumMember]
-        Composing
+        Composing,
+
+        /// <summary>
+        /// The name the front end uses for Composing.
+        /// </summary>
+        True = Composing
     }
 }

@@ -27,5 +27,18 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
         /// </summary>
         [EnumMember]
         NoChange,
+        /// <summary>
+        /// The front end's on-the-phone state; nothing on the server side maps to it.
+        /// </summary>
+        [EnumMember]
+        On_The_Phone,
+
+        /// <summary>
+        /// Names the endpoint, the chat service and the front end use for these values.
+        /// </summary>
+        Available = Online,
+        OffWork = Offwork,
+        OutOfOffice = Offwork,
+        NotDefined = Unknown
     }
 }

@@ -13,6 +13,16 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
         [EnumMember]
         OnlyNote,
         [EnumMember]
-        Both
+        Both,
+
+        /// <summary>
+        /// Names the endpoint, the chat service and the front end use for these values.
+        /// </summary>
+        AVAILABILITY = OnlyPresence,
+        Availability = OnlyPresence,
+        NOTE = OnlyNote,
+        Note = OnlyNote,
+        NOTE_AND_AVAILABILITY = Both,
+        AllInfo = Both
     }
 }

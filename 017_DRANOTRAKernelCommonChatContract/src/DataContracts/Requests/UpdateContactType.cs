@@ -11,6 +11,13 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
         [EnumMember]
         Add = 0,
         [EnumMember]
-        Remove
+        Remove,
+
+        /// <summary>
+        /// Names the endpoint and the front end use for these values.
+        /// </summary>
+        ADD_GROUP = Add,
+        REMOVE_GROUP = Remove,
+        RemoveContactFromgroup = Remove
     }
 }

@@ -13,6 +13,21 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses
         [EnumMember]
         Failed,
         [EnumMember]
-        SessionExpired
+        SessionExpired,
+
+        /// <summary>
+        /// The names the front end, the chat service and the endpoint use for the same values.
+        /// INITIATING (an IM session that is being set up) counts as success.
+        /// </summary>
+        Success = Succeeded,
+        Ok = Succeeded,
+        OK = Succeeded,
+        Okay = Succeeded,
+        OkaySuccess = Succeeded,
+        INITIATING = Succeeded,
+        FAILED = Failed,
+        OkayFail = Failed,
+        EXPIRED = SessionExpired,
+        SuccessWithData = SessionExpired
     }
 }

@@ -1,0 +1,1 @@
+<%@ Application Inherits="DRANOTRA.FrontEnd.Service.Global" %>
