@@ -8,8 +8,16 @@ bin() { echo "$ROOT/$1/bin/Debug/net48"; }
 service() { mono-service -l:$RUN/$1.lock -d:$(bin $2) $(bin $2)/$3; }
 
 # MariaDB (LiveData's database)
+install -d -o mysql -g mysql /run/mysqld
+if ! mariadb-admin ping >/dev/null 2>&1; then
+  mariadbd --user=mysql --bind-address=127.0.0.1 > $RUN/mariadb.log 2>&1 &
+  echo $! > $RUN/mariadb.pid
+fi
+for i in $(seq 30); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
+mariadb < 019_DRANOTRAKernelLiveDataDAL/LiveData.sql
 
 # LiveData (020): /livedataauth 8105, /livedatapicture 8106, /stats 8107
+service livedata 020_DRANOTRAKernelLiveDataLiveDataSe DRANOTRA.Kernel.LiveData.LiveDataService.exe
 
 # AD authentication (004): /authentication 8101
 service adauth 004_DRANOTRAKernelADAuthenticationAD DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.exe
@@ -31,5 +39,14 @@ mono $(bin stubs/PushReceiver)/PushReceiver.exe http://localhost:8109/ > $RUN/pu
 echo $! > $RUN/pushreceiver.pid
 
 # Photo copier (009)
+service photocopier 009_DRANOTRAKernelADPhotosPhotoServi DRANOTRA.Kernel.AD.Photos.PhotoService.exe
 
 # Front end (007): http://localhost:8080/
+# The site (Global.asax, Web.config, log4net.config, bin/) is assembled from the build output;
+# fastcgi-mono-server4 serves it on 127.0.0.1:8090 and nginx (own pid/log/temp paths in run/) passes
+# 8080 to it. The first request compiles Global.asax (some seconds).
+F=$(bin 007_DRANOTRAFrontEndService); rm -rf $RUN/frontend; mkdir -p $RUN/frontend/bin
+cp $F/*.dll $RUN/frontend/bin/; cp $F/Global.asax $F/Web.config $F/log4net.config $RUN/frontend/
+nohup fastcgi-mono-server4 /applications=/:$RUN/frontend /socket=tcp:127.0.0.1:8090 > $RUN/fastcgi.log 2>&1 &
+echo $! > $RUN/frontend.pid
+nginx -p $RUN/ -c $F/nginx.conf -e $RUN/nginx-error.log

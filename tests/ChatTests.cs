@@ -18,12 +18,14 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    // 014 (chat, hosting 015 over 013 and the Lync stand-in) opened as mono-service does, on 9204,
-    // with 004 (AD authentication, 9211) and 020 (LiveData, 9215-9217) in process; called over net.tcp.
+    // 014 (chat, hosting 015 over 013 and the Lync stand-in) opened as mono-service does, on 9204, with
+    // 004 (AD authentication, 9211) and LiveData's auth and stats services (021, as 020 hosts them, 9215
+    // and 9217) in process; called over net.tcp.
     public class ChatFixture : IDisposable
     {
         readonly ServiceBase ad = new DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.ADAuthService();
-        readonly ServiceBase liveData = new DRANOTRA.Kernel.LiveData.LiveDataService.LiveDataService();
+        readonly ServiceHost liveAuth = new ServiceHost(typeof(DRANOTRA.Kernel.LiveData.Service.AuthenticationService));
+        readonly ServiceHost stats = new ServiceHost(typeof(DRANOTRA.Kernel.LiveData.Service.StatsService));
         readonly ServiceBase chat = new DRANOTRA.Kernel.Chat.LPChatService.ChatService();
         readonly Dictionary<string, List<Conversationupdate>> seen = new Dictionary<string, List<Conversationupdate>>();
         public readonly IChatService Chat;
@@ -34,8 +36,10 @@ namespace Backend.Tests
         {
             Set("Port", "9211");
             Run(ad, "OnStart", new object[] { null });
-            Set("AuthPort", "9215"); Set("PicturePort", "9216"); Set("StatsPort", "9217");
-            Run(liveData, "OnStart", new object[] { new string[0] });
+            liveAuth.AddServiceEndpoint(typeof(DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService), new NetTcpBinding(), "net.tcp://localhost:9215/livedataauth");
+            stats.AddServiceEndpoint(typeof(DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IStatsService), new NetTcpBinding(), "net.tcp://localhost:9217/stats");
+            liveAuth.Open();
+            stats.Open();
             foreach (var s in ("ChatPort=9204 FriendlyName=LPChatService GRUU=sip:lpchat@localhost;gruu PORT=5061 HomeServer=localhost " +
                 "AuthenticationServerName=localhost AuthenticationPort=9211 AuthTimeoutInMinutes=20 LiveDataAuthServer=localhost " +
                 "LiveDataAuthPort=9215 LiveDataStatsServer=localhost LiveDataStatsPort=9217").Split(' '))
@@ -64,7 +68,9 @@ namespace Backend.Tests
         public void Dispose()
         {
             ((ICommunicationObject)Chat).Abort();
-            foreach (var service in new[] { chat, liveData, ad }) Run(service, "OnStop", new object[0]);
+            foreach (var service in new[] { chat, ad }) Run(service, "OnStop", new object[0]);
+            liveAuth.Close();
+            stats.Close();
         }
 
         public static T Until<T>(Func<T> get, Func<T, bool> done, int seconds = 15)
@@ -88,7 +94,7 @@ namespace Backend.Tests
         }
 
         /// <summary>Polls a session's updates (kept, since each poll drains them) until pick finds something.</summary>
-        public T Await<T>(InitiateSessionResponse session, Func<IEnumerable<Conversationupdate>, T> pick) where T : class
+        public T Await<T>(InitiateSessionResponse session, Func<IEnumerable<Conversationupdate>, T> pick, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0) where T : class
         {
             List<Conversationupdate> list;
             if (!seen.TryGetValue(session.Ticket.ID, out list)) seen[session.Ticket.ID] = list = new List<Conversationupdate>();
@@ -98,7 +104,7 @@ namespace Backend.Tests
                 if (updates != null) list.Add(updates);
                 return pick(list);
             }, v => v != null);
-            Assert.NotNull(found);
+            Assert.True(found != null, "Nothing seen by line " + line);
             return found;
         }
 

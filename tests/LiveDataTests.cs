@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
-using System.Transactions;
 using DRANOTRA.Common.Configuration.DataContracts;
 using DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts;
 using DRANOTRA.Kernel.LiveData.DAL;
@@ -30,7 +29,7 @@ namespace Backend.Tests
         {
             var factory = new ChannelFactory<TService>(new NetTcpBinding(), "net.tcp://localhost:" + port + "/" + path);
             try { return call(factory.CreateChannel()); }
-            finally { factory.Abort(); Transaction.Current = null; }
+            finally { factory.Abort(); }
         }
 
         public void Dispose()
@@ -42,9 +41,7 @@ namespace Backend.Tests
     public class LiveDataTests : IClassFixture<LiveDataFixture>
     {
         readonly LiveDataFixture f;
-        // Mono's net.tcp client leaves an open transaction as Transaction.Current on the calling
-        // thread; LINQ to SQL would enlist the direct calls below in it and never commit.
-        public LiveDataTests(LiveDataFixture fixture) { f = fixture; Transaction.Current = null; }
+        public LiveDataTests(LiveDataFixture fixture) { f = fixture; }
 
         static string NewSip() { return "sip:" + Guid.NewGuid().ToString("N") + "@test.local"; }
 

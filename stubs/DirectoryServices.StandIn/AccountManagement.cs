@@ -11,8 +11,7 @@ namespace System.DirectoryServices.AccountManagement
 
     public class PrincipalContext
     {
-        public PrincipalContext(ContextType contextType) { ContextType = contextType; }
-        public ContextType ContextType { get; private set; }
+        public PrincipalContext(ContextType contextType) { }
     }
 
     public abstract class Principal : IDisposable

@@ -6,8 +6,7 @@ namespace System.DirectoryServices.ActiveDirectory
 
     public class DirectoryContext
     {
-        public DirectoryContext(DirectoryContextType contextType, string name) { ContextType = contextType; Name = name; }
-        public DirectoryContextType ContextType { get; private set; }
+        public DirectoryContext(DirectoryContextType contextType, string name) { Name = name; }
         public string Name { get; private set; }
     }
 

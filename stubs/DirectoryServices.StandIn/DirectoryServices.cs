@@ -33,7 +33,7 @@ namespace System.DirectoryServices
     }
 
     /// <summary>A bind to the domain (LDAP://domain, optionally with credentials) or one user's entry.</summary>
-    public class DirectoryEntry : IDisposable
+    public class DirectoryEntry
     {
         private readonly string path, username, password;
         internal readonly DirectoryUser User;
@@ -58,8 +58,6 @@ namespace System.DirectoryServices
             if (!DirectoryData.Users.Any(u => u.Enabled && u.Password == password && string.Equals(u.Get("sAMAccountName"), account, StringComparison.OrdinalIgnoreCase)))
                 throw new DirectoryServicesCOMException("The user name or password is incorrect.");
         }
-
-        public void Dispose() { }
     }
 
     public class SearchResult

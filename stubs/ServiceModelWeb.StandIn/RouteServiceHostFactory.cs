@@ -1,6 +1,6 @@
 // Stands in for the parts of WCF's web hosting that Mono 6.8 gets wrong or lacks when a service is
-// reached through ServiceRoute: builds the WebServiceHost, turns WebFaultException<T> into its
-// status and detail, and absorbs Mono's faults (void replies, POSTs without Content-Type).
+// reached through ServiceRoute: builds the WebServiceHost (on the tolerant encoder), turns
+// WebFaultException<T> into its status and detail, and absorbs Mono's void-reply crash.
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
@@ -99,7 +99,7 @@ namespace System.ServiceModel.Activation
         // Mono crashes writing a void operation's empty reply body.
         public void BeforeSendReply(ref Message reply, object correlationState)
         {
-            var kind = OperationContext.Current.Extensions.Find<ReplyKind>();
+            var kind = OperationContext.Current != null ? OperationContext.Current.Extensions.Find<ReplyKind>() : null;
             if (reply == null || kind == null || !kind.Void)
                 return;
             object property;

@@ -8,6 +8,7 @@ namespace System.ServiceModel.Activation
 {
     public class ServiceRoute : Route
     {
+        // The routes here all pass WebServiceHostFactory; the host is always built as a WebServiceHost.
         public ServiceRoute(string routePrefix, ServiceHostFactoryBase serviceHostFactory, Type serviceType)
             : base(routePrefix + "/{*pathInfo}", new SvcRouteHandler(routePrefix, serviceType))
         {
