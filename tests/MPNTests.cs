@@ -1,11 +1,17 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Reflection;
 using System.ServiceModel;
+using DRANOTRA.Common.Configuration.DataContracts;
 using DRANOTRA.FrontEnd.MPN.Service;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests;
+using DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Responses;
 using DRANOTRA.Kernel.MPN.Utility;
 using Xunit;
+using LiveDataAuth = DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService;
 
 namespace Backend.Tests
 {
@@ -83,6 +89,34 @@ namespace Backend.Tests
             Assert.Equal("3", request.Headers["X-NotificationClass"]);
             Assert.Null(request.Headers["X-WindowsPhone-Target"]);
             Assert.Equal("selfpresence", body);
+        }
+    }
+
+    // The chat side: Anna's phone registers its channel (LiveData sign-in and channel URI, then the
+    // chat service's AddChannelUri, as the front end's mpn/channeluri does); John's IM invite
+    // reaches it as a toast through the chat service's notification timer and 006.
+    public class MPNChatTests : MPNHostAndReceiver, IClassFixture<ChatFixture>
+    {
+        readonly ChatFixture f;
+        public MPNChatTests(ChatFixture fixture) { f = fixture; }
+
+        [Fact]
+        public void ImInviteReachesRegisteredChannelAsToast()
+        {
+            // One channel a call, as the front end makes them (Mono's listener serves a channel's first call).
+            Func<LiveDataAuth> liveData = () => new ChannelFactory<LiveDataAuth>(new NetTcpBinding(), "net.tcp://localhost:9215/livedataauth").CreateChannel();
+            liveData().SignInUser(f.Anna.SipURI, Guid.NewGuid().ToString("N"), DeviceType.Phone7, f.Anna.Ticket.ID, null, "7.1");
+            liveData().UpdateSignInInfo(f.Anna.Ticket.ID, "http://127.0.0.1:9308/anna");
+            Assert.Equal(RequestResult.OkaySuccess, f.Chat.AddChannelUri(f.Req(f.Anna, new AddChannelUriRequest { ChannelUri = new Uri("http://127.0.0.1:9308/anna") })).RequestOkay);
+
+            f.Chat.InitiateImSession(f.Req(f.John, new InitiateImSessionRequest { Uris = new List<string> { f.Anna.SipURI }, Message = new IMMessage { Content = "Ping" } }));
+
+            string body;
+            HttpListenerRequest request;
+            // Raw updates (Anna's own presence after sign-in) may arrive first.
+            do request = Receive(out body); while (request.Headers["X-WindowsPhone-Target"] != "toast");
+            Assert.Equal("/anna", request.Url.AbsolutePath);
+            Assert.Contains("<wp:Text1>IM Invite from</wp:Text1><wp:Text2>" + f.John.SipURI + "</wp:Text2>", body);
         }
     }
 }
