@@ -250,14 +250,29 @@ namespace Backend.Tests
             var pictures = factory.CreateChannel();
             pictures.SetUserPhoto(sip, new byte[] { 1, 2, 3 });
             pictures.SetLargeUserPhoto(sip, new byte[] { 4, 5, 6, 7 });
+            // The placeholder row is the started back end's too (same database): put it back afterwards.
+            var placeholder = pictures.GetUserPhoto("sip:nopic@domain.com");
             pictures.SetUserPhoto("sip:nopic@domain.com", new byte[] { 9 });
             factory.Abort();
-            using (var web = new WebClient())
+            try
             {
-                Assert.Equal(new byte[] { 1, 2, 3 }, web.DownloadData("http://127.0.0.1:9280/image/getimage/" + Base64(sip)));
-                Assert.Equal("image/jpeg", web.ResponseHeaders[HttpResponseHeader.ContentType]);
-                Assert.Equal(new byte[] { 4, 5, 6, 7 }, web.DownloadData("http://127.0.0.1:9280/image/getlargeimage/" + Base64(sip)));
-                Assert.Equal(new byte[] { 9 }, web.DownloadData("http://127.0.0.1:9280/image/getimage/" + Base64("sip:nobody@test.local")));
+                using (var web = new WebClient())
+                {
+                    Assert.Equal(new byte[] { 1, 2, 3 }, web.DownloadData("http://127.0.0.1:9280/image/getimage/" + Base64(sip)));
+                    Assert.Equal("image/jpeg", web.ResponseHeaders[HttpResponseHeader.ContentType]);
+                    Assert.Equal(new byte[] { 4, 5, 6, 7 }, web.DownloadData("http://127.0.0.1:9280/image/getlargeimage/" + Base64(sip)));
+                    Assert.Equal(new byte[] { 9 }, web.DownloadData("http://127.0.0.1:9280/image/getimage/" + Base64("sip:nobody@test.local")));
+                }
+            }
+            finally
+            {
+                using (var ctx = new DRANOTRA.Kernel.LiveData.DAL.DBDataContext())
+                {
+                    var row = ctx.UserPhotos.Single(p => p.SipUri == "sip:nopic@domain.com");
+                    if (placeholder == null) ctx.UserPhotos.DeleteOnSubmit(row);
+                    else row.Picture = placeholder;
+                    ctx.SubmitChanges();
+                }
             }
         }
 
