@@ -3,25 +3,11 @@ namespace DRANOTRA.Common.DataContracts
     using System.Runtime.Serialization;
 
     /// <summary>
-    /// Tells the front end that a tagged contact's presence changed.
+    /// Tells the front end that a tagged contact's presence changed: a TagNotification under the
+    /// name the front end's IMUpdate carries.
     /// </summary>
     [DataContract]
-    public class TagInformation
+    public class TagInformation : TagNotification
     {
-        #region datamembers
-
-        /// <summary>
-        /// Whose presence changed.
-        /// </summary>
-        [DataMember]
-        public string Sender { get; set; }
-
-        /// <summary>
-        /// The new status.
-        /// </summary>
-        [DataMember]
-        public string PresenceStatus { get; set; }
-
-        #endregion
     }
 }
