@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
@@ -29,12 +28,7 @@ namespace Backend.Tests
 
         static void Start(ServiceBase service, string port)
         {
-            // Mono builds a new read-only AppSettings collection on each read: set Port in the
-            // configuration it reads it from.
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
-            settings.Remove("Port");
-            settings.Add("Port", port);
+            AppSettings.Set("Port", port);
             service.GetType().GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, new object[] { null });
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -30,16 +29,9 @@ namespace Backend.Tests
                 Now.AddDays(3).AddMinutes(-30).ToString("s") + " | 15 | Inside | | false | 0",
                 Now.AddDays(3).AddMinutes(2).ToString("s") + " | 15 | Past | | false | 0");
 
-            // Mono builds a new read-only AppSettings collection on each read: set the values in the
-            // configuration it reads them from.
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
             var values = new Dictionary<string, string> { { "Port", "9203" }, { "ExchangeVersion", "2010sp1" }, { "UseAutoDiscover", "false" }, { "EWSUrl", new Uri(Store).AbsoluteUri } };
             foreach (var v in values)
-            {
-                settings.Remove(v.Key);
-                settings.Add(v.Key, v.Value);
-            }
+                AppSettings.Set(v.Key, v.Value);
             Invoke("OnStart", new object[] { new string[0] });
         }
 

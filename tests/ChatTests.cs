@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
 using System.Reflection;
 using System.ServiceModel;
@@ -34,7 +33,7 @@ namespace Backend.Tests
 
         public ChatFixture()
         {
-            Set("Port", "9211");
+            AppSettings.Set("Port", "9211");
             Run(ad, "OnStart", new object[] { null });
             liveAuth.AddServiceEndpoint(typeof(DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService), new NetTcpBinding(), "net.tcp://localhost:9215/livedataauth");
             stats.AddServiceEndpoint(typeof(DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IStatsService), new NetTcpBinding(), "net.tcp://localhost:9217/stats");
@@ -43,21 +42,12 @@ namespace Backend.Tests
             foreach (var s in ("ChatPort=9204 FriendlyName=LPChatService GRUU=sip:lpchat@localhost;gruu PORT=5061 HomeServer=localhost " +
                 "AuthenticationServerName=localhost AuthenticationPort=9211 AuthTimeoutInMinutes=20 LiveDataAuthServer=localhost " +
                 "LiveDataAuthPort=9215 LiveDataStatsServer=localhost LiveDataStatsPort=9217").Split(' '))
-                Set(s.Split('=')[0], s.Split('=')[1]);
+                AppSettings.Set(s.Split('=')[0], s.Split('=')[1]);
             Run(chat, "OnStart", new object[] { null });
             Chat = new ChannelFactory<IChatService>(new NetTcpBinding(), "net.tcp://localhost:9204/chat").CreateChannel();
             // 014 starts the communication platform ten seconds after OnStart.
             John = Until(() => SignIn("jdoe", "j"), r => r.RequestOkay == RequestResult.OkaySuccess, 40);
             Anna = SignIn("asmith", "a");
-        }
-
-        // Mono builds a new read-only AppSettings collection on each read: set the configuration it reads.
-        public static void Set(string key, string value)
-        {
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
-            settings.Remove(key);
-            settings.Add(key, value);
         }
 
         static void Run(ServiceBase service, string method, object[] args)
@@ -167,9 +157,9 @@ namespace Backend.Tests
             Assert.Equal(RequestResult.FAILED, chat.GetGroups(anne.Ticket.ID).RequestOkay);
 
             // A session idle for longer than AuthTimeoutInMinutes (read at sign-in) is signed out by the 10 s sweep.
-            ChatFixture.Set("AuthTimeoutInMinutes", "0");
+            AppSettings.Set("AuthTimeoutInMinutes", "0");
             var idle = f.SignIn("ajones", "idle");
-            ChatFixture.Set("AuthTimeoutInMinutes", "20");
+            AppSettings.Set("AuthTimeoutInMinutes", "20");
             Ok(idle);
             Thread.Sleep(1000);
             Assert.Equal(RequestResult.FAILED, ChatFixture.Until(() => chat.GetGroups(idle.Ticket.ID), r => r.RequestOkay == RequestResult.FAILED, 25).RequestOkay);

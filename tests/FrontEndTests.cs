@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -107,17 +106,11 @@ namespace Backend.Tests
 
         void Start(ServiceBase service, params string[] settings)
         {
-            // Mono builds a new read-only AppSettings collection on each read: set the values in
-            // the configuration it reads them from.
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            var appSettings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
             for (var i = 0; i < settings.Length; i += 2)
             {
                 if (!changed.ContainsKey(settings[i]))
-                    changed[settings[i]] = appSettings[settings[i]] == null ? null : appSettings[settings[i]].Value;
-                appSettings.Remove(settings[i]);
-                if (settings[i + 1] != null)
-                    appSettings.Add(settings[i], settings[i + 1]);
+                    changed[settings[i]] = AppSettings.Get(settings[i]);
+                AppSettings.Set(settings[i], settings[i + 1]);
             }
             if (service == null)
                 return;

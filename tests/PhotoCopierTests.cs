@@ -1,5 +1,4 @@
 using System;
-using System.Configuration;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -19,18 +18,14 @@ namespace Backend.Tests
     {
         const string NoPic = "sip:nopic@domain.com", John = "sip:john.doe@contoso.local", Anna = "sip:anna.smith@contoso.local", Anne = "sip:anne.jones@contoso.local";
         readonly ServiceHost host = new ServiceHost(typeof(PictureService));
-        readonly KeyValueConfigurationCollection settings;
         readonly string picturePort, workingDirectory = Directory.GetCurrentDirectory();
 
         public PhotoCopierTests()
         {
-            // Mono builds a new read-only AppSettings collection on each read: set the values in the
-            // configuration it reads them from (PicturePort is LiveData's too: put back afterwards).
-            var system = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            settings = ((Configuration)system.GetType().GetProperty("Configuration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(system)).AppSettings.Settings;
-            picturePort = settings["PicturePort"]?.Value;
-            Set("PicturePort", "9216");
-            Set("PictureServer", "localhost");
+            // PicturePort is LiveData's too: put back afterwards.
+            picturePort = AppSettings.Get("PicturePort");
+            AppSettings.Set("PicturePort", "9216");
+            AppSettings.Set("PictureServer", "localhost");
             host.AddServiceEndpoint(typeof(IPictureService), new NetTcpBinding(), "net.tcp://localhost:9216/livedatapicture");
             host.Open();
             using (var ctx = new DBDataContext())
@@ -40,16 +35,10 @@ namespace Backend.Tests
             }
         }
 
-        void Set(string key, string value)
-        {
-            settings.Remove(key);
-            if (value != null) settings.Add(key, value);
-        }
-
         public void Dispose()
         {
             host.Close();
-            Set("PicturePort", picturePort);
+            AppSettings.Set("PicturePort", picturePort);
             Directory.SetCurrentDirectory(workingDirectory); // CreatePic moves to the program's folder
         }
 
