@@ -1312,10 +1312,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 {
                     try
                     {
-                        im.BeginAccept(CreateCompletedRequestHandler(acceptImSessionRequest, im.EndAccept), null);
                         im.IncomingInstantMessage += new IncomingInstantMessageHandler(IncomingInstantMessageReceived);
                         im.RemoteComposingstateChanged += new RemoteComposingstateHandler(RemoteComposingStateChanged);
                         im.InstantMessageCallTerminated += InstantMessageCallTerminated;
+                        im.BeginAccept(CreateCompletedRequestHandler(acceptImSessionRequest, im.EndAccept), null);
                     }
                     catch (System.InvalidOperationException x)
                     {
