@@ -28,6 +28,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         public List<TagNotification> TagNotifications { get; set; }
 
         private object @lock = new object();
+        public object SyncRoot { get { return @lock; } }
         
         public ConversationHandler()
         {

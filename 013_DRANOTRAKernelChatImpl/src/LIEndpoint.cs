@@ -718,17 +718,22 @@ namespace DRANOTRA.Kernel.Chat.Impl
         {
             try
             {
-                Conversationupdate updates = new Conversationupdate()
+                Conversationupdate updates;
+                // The snapshot and the clear share the handler's lock, so nothing queued in between is lost.
+                lock (handler.SyncRoot)
                 {
-                    AcceptedCalls = handler.AcceptedCalls.ToArray(),
-                    IncomingCalls = handler.IncomingCalls.ToList(),
-                    IncomingConferenceCalls = handler.IncomingConferenceCalls.ToList(),
-                    TerminatedCalls = handler.TerminatedCalls.ToArray(),
-                    Messages = handler.Messages.ToArray(),
-                    RemoteComposingStates = handler.RemoteComposingStates.ToArray(),
-                    TagNotifications = handler.TagNotifications.ToArray()
-                };
-                handler.Clear();
+                    updates = new Conversationupdate()
+                    {
+                        AcceptedCalls = handler.AcceptedCalls.ToArray(),
+                        IncomingCalls = handler.IncomingCalls.ToList(),
+                        IncomingConferenceCalls = handler.IncomingConferenceCalls.ToList(),
+                        TerminatedCalls = handler.TerminatedCalls.ToArray(),
+                        Messages = handler.Messages.ToArray(),
+                        RemoteComposingStates = handler.RemoteComposingStates.ToArray(),
+                        TagNotifications = handler.TagNotifications.ToArray()
+                    };
+                    handler.Clear();
+                }
                 updates.CallParticipantsList = GetParticipantList();
                 updates.RoleBoards = GetRoleBoards();
                 return updates;
