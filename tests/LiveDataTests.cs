@@ -103,18 +103,17 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void SignInAgainOnTheSameDeviceUpdatesCallbackAndVersionButKeepsTheFirstTicket()
+        public void SignInAgainOnTheSameDeviceTakesTheNewTicketSoItsChannelIsFound()
         {
             var sip = NewSip();
             DataAccess.SignInUser(sip, "dev1", DeviceType.Android, "first-" + sip, "http://localhost/a", "1");
             DataAccess.SignInUser(sip, "dev1", DeviceType.Android, "second-" + sip, "http://localhost/b", "2");
-            using (var ctx = new DBDataContext())
-            {
-                var row = DataAccess.GetUserSignInInfo(ctx, sip).Single();
-                Assert.Equal(new[] { "first-" + sip, "http://localhost/b", "2" }, new[] { row.Ticket, row.CallbackUri, row.DeviceVersion });
-            }
-            Assert.Null(DataAccess.GetChannelUri("no-such-ticket-" + sip));
-            DataAccess.SignOutUser("first-" + sip);
+            DataAccess.UpdateSignInInfo("second-" + sip, "http://localhost/channel");
+            Assert.Equal("http://localhost/channel", DataAccess.GetChannelUri("second-" + sip));
+            Assert.Null(DataAccess.GetChannelUri("first-" + sip));
+            Assert.Equal("2", DataAccess.GetUserSignInInfo(sip).Single().DeviceVersion);
+            DataAccess.SignOutUser("second-" + sip);
+            Assert.Empty(DataAccess.GetUserSignInInfo(sip));
         }
 
         [Fact]

@@ -16,7 +16,7 @@ namespace DRANOTRA.Kernel.LiveData.DAL
 
         /// <summary>
         /// Upserts the sign-in row keyed by SIP URI, device id and device type. On an existing row
-        /// only the callback URI and device version change; the ticket stays as first stored.
+        /// the ticket, callback URI and device version change to the new sign-in's.
         /// </summary>
         public static void SignInUser(DBDataContext ctx, string sipUri, string deviceId, DeviceType deviceType, 
                                       string ticket, string callbackUri,string deviceVersion)
@@ -28,7 +28,8 @@ namespace DRANOTRA.Kernel.LiveData.DAL
             if (items.Any())
             {
                 // Each Single() call runs the query again; the context's identity map hands back
-                // the same tracked entity both times, so both assignments land on one row.
+                // the same tracked entity each time, so all assignments land on one row.
+                items.Single().Ticket = ticket;
                 items.Single().CallbackUri = callbackUri;
                 items.Single().DeviceVersion = deviceVersion;
             }
