@@ -1,6 +1,6 @@
 // Stands in for the parts of WCF's web hosting that Mono 6.8 gets wrong or lacks when a service is
 // reached through ServiceRoute: builds the WebServiceHost (on the tolerant encoder), turns
-// WebFaultException<T> into its status and detail, and absorbs Mono's void-reply crash.
+// WebFaultException<T> into its status and detail, and absorbs Mono's void-reply and late-reply crashes.
 using System.Linq;
 using System.Net;
 using System.Runtime.Serialization;
@@ -64,9 +64,11 @@ namespace System.ServiceModel.Activation
             }
         }
 
+        // A reply that comes after its web request has ended throws HttpException; the error is
+        // handled here, since Mono would answer it with a fault that throws again and ends the process.
         public bool HandleError(Exception error)
         {
-            return false;
+            return error is System.Web.HttpException;
         }
 
         // Mono's web encoder cannot write a SOAP fault (the host dies), so every error becomes a
