@@ -241,6 +241,25 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void InviteRingsEverySessionOfTheCalleeAndTheFirstToAcceptTakesIt()
+        {
+            var phone = f.SignIn("asmith", "second device");
+            Ok(phone);
+            Ok(chat.InitiateImSession(f.Req(f.John, new InitiateImSessionRequest { Uris = new List<string> { f.Anna.SipURI }, Message = new IMMessage { Content = "Which one?" } })));
+            var call = Incoming(phone);
+            f.Await(f.Anna, us => ChatFixture.Of(us, u => u.IncomingCalls).Select(k => k.Key).FirstOrDefault(k => k == call));
+            Ok(chat.AcceptImSession(f.Req(phone, new AcceptImSessionRequest { CallId = call })));
+            Message(phone, call, "Which one?");
+            Ok(Send(f.John, call, "This one"));
+            Message(phone, call, "This one");
+            // The offer has ended on the first session: accepting it there reports the call terminated.
+            chat.AcceptImSession(f.Req(f.Anna, new AcceptImSessionRequest { CallId = call }));
+            f.Await(f.Anna, us => ChatFixture.Of(us, u => u.TerminatedCalls).FirstOrDefault(c => c == call));
+            Ok(chat.TerminateSession(f.Req(f.John, new TerminateSessionRequest { CallId = call })));
+            chat.SignOut(phone.Ticket.ID);
+        }
+
+        [Fact]
         public void ConferenceInvitesPromotesLocksAndEjects()
         {
             var anne = f.SignIn("ajones", "conf");
@@ -294,6 +313,15 @@ namespace Backend.Tests
             Forward(chat.CFForwardToDelegate, new CallForwardingSettings { Delegates = team }, "Forward/My Delegates");
             Forward(chat.CFSimRingDelegates, new CallForwardingSettings { Delegates = team }, "Simultaneously/My Delegates");
             Forward(chat.CFDisable, new CallForwardingSettings { IsWorkHours = true }, "Disable/");
+        }
+
+        [Fact]
+        public void ContactCardsComeFromTheDirectory()
+        {
+            var john = chat.QueryPresenceExplicit(f.Req(f.Anna, new QueryPresenceExplicitRequest { Uris = new List<string> { f.John.SipURI } })).SearchContactsResult.Single();
+            Assert.Equal("John Doe john.doe@contoso.local", john.DisplayName + " " + john.EmailAddress);
+            Forward(chat.CFForwardToNumberOrContact, new CallForwardingSettings { Current = "sip:anne.jones@contoso.local" }, "Forward/Anne Jones");
+            Forward(chat.CFDisable, new CallForwardingSettings(), "Disable/");
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for the conversation, IM, conference and audio/video call classes of Microsoft's UCMA API
 // (Microsoft.Rtc.Collaboration, .AudioVideo) that the chat service (013) calls, served by the
-// in-process Lync stand-in: an IM call to a signed-in user rings that user's endpoint, messages and
+// in-process Lync stand-in: an IM call or conference invitation to a signed-in user rings every
+// endpoint of that user (the first to accept takes it, the others' offer ends), messages and
 // composing state flow between the parties, and a session escalated to a conference keeps its
 // participants, roles and lock. An audio/video call reaches any number (telephony is not rebuilt)
 // and its transfer is recorded on the platform.
@@ -27,7 +28,7 @@ namespace Microsoft.Rtc.Collaboration
 
     public enum JoinMode { Default, FromExistingTextSession }
 
-    public enum ConferenceInvitationState { ExternalPending, Accepted }
+    public enum ConferenceInvitationState { ExternalPending, Accepted, Terminated }
 
     /// <summary>Numbered like the chat code's own InstantMessageState, which it casts from this.</summary>
     public enum CallState { Idle = 0, Incoming = 1, Establishing = 2, Established = 3, Transferring = 5, Terminating = 7, Terminated = 8 }
@@ -441,9 +442,12 @@ namespace Microsoft.Rtc.Collaboration
         public ConferenceInvitationState State { get; private set; }
         public string ConferenceUri { get { return Conversation.ConferenceSession.ConferenceUri; } }
 
+        /// <summary>For a received invitation: the invitations the same delivery rang, one per endpoint of the invitee.</summary>
+        private List<ConferenceInvitation> offers;
+
         /// <summary>
-        /// Rings the invitee's endpoint with an invitation to this conversation's conference; done once
-        /// the invitee's IM call is in the conference.
+        /// Rings every endpoint of the invitee with an invitation to this conversation's conference;
+        /// done once the invitee's IM call is in the conference.
         /// </summary>
         public IAsyncResult BeginDeliver(string destinationUri, ConferenceInvitationDeliverOptions options, AsyncCallback callback, object state)
         {
@@ -452,19 +456,22 @@ namespace Microsoft.Rtc.Collaboration
             {
                 try
                 {
-                    LocalEndpoint invitee;
-                    ConferenceInvitation received;
+                    var received = new List<ConferenceInvitation>();
                     ConversationParticipant from;
                     lock (Conversation.Sync)
                     {
                         var meeting = Conversation.Meeting;
                         if (meeting == null || !meeting.Joined.ContainsKey(Conversation)) throw new InvalidOperationException("Join the conference before inviting.");
-                        invitee = Conversation.Endpoint.Platform.EndpointsOf(destinationUri).FirstOrDefault();
-                        if (invitee == null) throw new FailureResponseException(480, destinationUri + " is not signed in.");
-                        received = new ConferenceInvitation(new Conversation(invitee, meeting.Id, meeting) { PendingDelivery = op });
+                        foreach (var invitee in Conversation.Endpoint.Platform.EndpointsOf(destinationUri))
+                            received.Add(new ConferenceInvitation(new Conversation(invitee, meeting.Id, meeting) { PendingDelivery = op }) { offers = received });
+                        if (received.Count == 0) throw new FailureResponseException(480, destinationUri + " is not signed in.");
                         from = Conversation.Participant(Conversation);
                     }
-                    invitee.RaiseInvitation(new ConferenceInvitationReceivedEventArgs(received, options == null ? null : options.ToastMessage, from));
+                    foreach (var invitation in received)
+                    {
+                        var args = new ConferenceInvitationReceivedEventArgs(invitation, options == null ? null : options.ToastMessage, from);
+                        Server.Guard(() => invitation.Conversation.Endpoint.RaiseInvitation(args));
+                    }
                 }
                 catch (Exception e) { op.Complete(null, e); }
             });
@@ -482,6 +489,11 @@ namespace Microsoft.Rtc.Collaboration
                     if (State != ConferenceInvitationState.ExternalPending || Conversation.PendingDelivery == null)
                         throw new InvalidOperationException("The invitation is " + State + ".");
                     State = ConferenceInvitationState.Accepted;
+                    foreach (var other in offers.Where(i => i != this))
+                    {
+                        other.State = ConferenceInvitationState.Terminated;
+                        other.Conversation.PendingDelivery = null;
+                    }
                 }
             });
         }
@@ -590,6 +602,8 @@ namespace Microsoft.Rtc.Collaboration
     {
         /// <summary>For an incoming call: the caller's establish, answered by Accept or Decline.</summary>
         private Op caller;
+        /// <summary>For an incoming call: the calls the same establish rang, one per endpoint of the callee.</summary>
+        private List<InstantMessagingCall> offers;
 
         public InstantMessagingCall(Conversation conversation) : base(conversation) { }
 
@@ -597,30 +611,52 @@ namespace Microsoft.Rtc.Collaboration
 
         internal override void Ended() { if (Flow != null) Flow.State = MediaFlowState.Terminated; }
 
-        /// <summary>Rings the callee's endpoint (its registered IM handler); 480 if the callee is not signed in.</summary>
+        /// <summary>
+        /// Rings every endpoint of the callee that registered an IM handler; 480 if the callee is not
+        /// signed in. The first to accept takes the call.
+        /// </summary>
         internal override void Dial(string destinationUri, CallEstablishOptions options, Op op)
         {
-            LocalEndpoint callee;
-            InstantMessagingCall incoming;
+            var ringing = new List<InstantMessagingCall>();
             Action raise;
             lock (Sync)
             {
                 Conversation.Endpoint.RequireEstablished();
                 if (State != CallState.Idle || Conversation.Meeting != null) throw new InvalidOperationException("The call is " + State + ".");
-                callee = Conversation.Endpoint.Platform.EndpointsOf(destinationUri).FirstOrDefault(e => e.Handler<InstantMessagingCall>() != null);
-                if (callee == null) throw new FailureResponseException(480, destinationUri + " is not signed in.");
+                var callees = Conversation.Endpoint.Platform.EndpointsOf(destinationUri).Where(e => e.Handler<InstantMessagingCall>() != null).ToList();
+                if (callees.Count == 0) throw new FailureResponseException(480, destinationUri + " is not signed in.");
                 var meeting = new Meeting(Conversation.Id);
                 meeting.Members.Add(Conversation);
                 Conversation.Meeting = meeting;
                 Conversation.ImCall = this;
                 raise = Move(CallState.Establishing);
-                var other = new Conversation(callee, meeting.Id, meeting);
-                incoming = new InstantMessagingCall(other) { caller = op };
-                incoming.Move(CallState.Incoming);
-                other.ImCall = incoming;
+                foreach (var callee in callees)
+                {
+                    var other = new Conversation(callee, meeting.Id, meeting);
+                    var incoming = new InstantMessagingCall(other) { caller = op, offers = ringing };
+                    incoming.Move(CallState.Incoming);
+                    other.ImCall = incoming;
+                    ringing.Add(incoming);
+                }
             }
             raise();
-            callee.Handler<InstantMessagingCall>()(callee, new CallReceivedEventArgs<InstantMessagingCall>(incoming, null, new ConversationParticipant(Conversation.Endpoint.OwnerUri, ConferencingRole.None)));
+            var from = new ConversationParticipant(Conversation.Endpoint.OwnerUri, ConferencingRole.None);
+            foreach (var incoming in ringing)
+            {
+                var callee = incoming.Conversation.Endpoint;
+                Server.Guard(() => callee.Handler<InstantMessagingCall>()(callee, new CallReceivedEventArgs<InstantMessagingCall>(incoming, null, from)));
+            }
+        }
+
+        /// <summary>Ends this incoming call's offer on the callee's other endpoints (under Sync); returns the raisings.</summary>
+        private IEnumerable<Action> EndOtherOffers()
+        {
+            return offers.Where(c => c != this && c.State == CallState.Incoming).Select(c =>
+            {
+                c.caller = null;
+                c.Conversation.State = ConversationState.Terminated;
+                return c.Move(CallState.Terminated);
+            }).ToList();
         }
 
         internal override Op Answer()
@@ -639,6 +675,7 @@ namespace Microsoft.Rtc.Collaboration
                     member.ImCall.Flow = new InstantMessagingFlow(member.ImCall) { State = MediaFlowState.Active };
                     raise.Add(member.ImCall.Move(CallState.Established));
                 }
+                raise.AddRange(EndOtherOffers());
                 answered = caller;
                 caller = null;
             }
@@ -646,6 +683,7 @@ namespace Microsoft.Rtc.Collaboration
             return answered;
         }
 
+        /// <summary>Ends the offer on every endpoint of the callee, as a global (6xx) decline does; the caller's establish fails.</summary>
         public void Decline(CallDeclineOptions options)
         {
             var raise = new List<Action>();
@@ -659,6 +697,7 @@ namespace Microsoft.Rtc.Collaboration
                     raise.Add(member.ImCall.Move(CallState.Terminated));
                 }
                 Conversation.Meeting.Members.Clear();
+                raise.AddRange(EndOtherOffers());
                 raise.Add(Move(CallState.Terminated));
                 answered = caller;
                 caller = null;

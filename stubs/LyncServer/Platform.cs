@@ -216,7 +216,8 @@ namespace Microsoft.Rtc.Collaboration
             {
                 PresentityUri = uri,
                 AggregatedPresenceState = wanted(PresenceCategories.State) ? Aggregate(uri) : null,
-                PersonalNote = wanted(PresenceCategories.Note) ? note as Note : null
+                PersonalNote = wanted(PresenceCategories.Note) ? note as Note : null,
+                ContactCard = wanted(PresenceCategories.ContactCard) ? ContactCard.Of(uri) : null
             };
         }
 
@@ -231,9 +232,10 @@ namespace Microsoft.Rtc.Collaboration
                 if (user.State != null) all.Add(user.State);
                 PresenceCategory note;
                 user.Categories.TryGetValue(PresenceCategories.Note, out note);
+                var card = ContactCard.Of(uri);
                 foreach (var endpoint in EndpointsOf(uri))
                 {
-                    var args = new LocalPresentityNotificationEventArgs(all.Select(c => new PresenceCategoryWithMetaData(c)).ToList(), Aggregate(uri), note as Note);
+                    var args = new LocalPresentityNotificationEventArgs(all.Select(c => new PresenceCategoryWithMetaData(c)).ToList(), Aggregate(uri), note as Note, card);
                     var owner = endpoint.LocalOwnerPresence;
                     raise.Add(() => owner.Raise(args));
                 }

@@ -1,10 +1,13 @@
 // Stand-in for the presence part of Microsoft's UCMA API (Microsoft.Rtc.Collaboration.Presence)
 // that the chat service (013) calls, served by the in-process Lync stand-in: what a user publishes
 // (state, note, custom categories such as call-forwarding routing) is what that user's own endpoints
-// are notified of and what other endpoints' queries and subscriptions see.
+// are notified of and what other endpoints' queries and subscriptions see. Each user's contact card
+// comes from the directory file the AD stand-in reads (the "ADDirectoryFile" appSetting).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Configuration;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -110,7 +113,7 @@ namespace Microsoft.Rtc.Collaboration.Presence
         public string Uri { get; internal set; }
     }
 
-    /// <summary>Nothing on this server publishes a contact card, so notifications carry none.</summary>
+    /// <summary>What the directory publishes for a user: display name and e-mail address.</summary>
     public class ContactCard
     {
         public string DisplayName { get; internal set; }
@@ -121,6 +124,19 @@ namespace Microsoft.Rtc.Collaboration.Presence
         public Collection<PhoneNumber> PhoneNumbers { get; internal set; }
         public string JobTitle { get; internal set; }
         public string IconUri { get; internal set; }
+
+        /// <summary>
+        /// The card of the directory user whose msRTCSIP-PrimaryUserAddress is the URI, read from the
+        /// file the ADDirectoryFile setting names (relative to the program's folder); null for others.
+        /// </summary>
+        internal static ContactCard Of(string uri)
+        {
+            string file = ConfigurationManager.AppSettings["ADDirectoryFile"];
+            if (string.IsNullOrEmpty(file)) return null;
+            var user = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file)).Root.Elements("user")
+                .FirstOrDefault(u => Server.Same((string)u.Attribute("msRTCSIP-PrimaryUserAddress"), uri));
+            return user == null ? null : new ContactCard { DisplayName = (string)user.Attribute("displayName"), EmailAddress = (string)user.Attribute("mail") };
+        }
     }
 
     public class RemotePresentityNotification
@@ -142,11 +158,12 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
     public class LocalPresentityNotificationEventArgs : EventArgs
     {
-        internal LocalPresentityNotificationEventArgs(List<PresenceCategoryWithMetaData> all, PresenceState aggregated, Note note)
+        internal LocalPresentityNotificationEventArgs(List<PresenceCategoryWithMetaData> all, PresenceState aggregated, Note note, ContactCard card)
         {
             AllCategories = all;
             AggregatedPresenceState = aggregated;
             PersonalNote = note;
+            ContactCard = card;
         }
 
         public IEnumerable<PresenceCategoryWithMetaData> AllCategories { get; private set; }
