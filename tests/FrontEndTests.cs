@@ -233,6 +233,7 @@ namespace Backend.Tests
             Assert.Contains("\"Subject\":\"Planning\"", reply);
             Assert.Contains("\"Location\":\"Room 2\"", reply);
             Call("POST", "calendar/getcalendar", Base64("contoso:jdoe:wrong"), query, HttpStatusCode.Unauthorized);
+            Call("POST", "calendar/getmeetingtimeswithindays", Base64("contoso:jdoe:wrong"), query, HttpStatusCode.Unauthorized);
         }
 
         [Fact]
@@ -325,6 +326,13 @@ namespace Backend.Tests
             AuthenticationHelper.Decode(Base64("contoso:jdoe:pw:IPhone:dev-9:2.1"), out domain, out user, out password, out device, out deviceId, out version);
             Assert.Equal(DeviceType.IPhone, device);
             Assert.Equal("2.1", version);
+            // A password keeps its colons.
+            AuthenticationHelper.Decode(Base64("contoso:jdoe:p:w"), out domain, out user, out password);
+            Assert.Equal("p:w", password);
+            AuthenticationHelper.Decode(Base64("contoso:jdoe:p:w:T-1"), out domain, out user, out password, out ticket);
+            Assert.Equal(new[] { "p:w", "T-1" }, new[] { password, ticket });
+            AuthenticationHelper.Decode(Base64("contoso:jdoe:p:w:Android:dev-9"), out domain, out user, out password, out device, out deviceId, out version);
+            Assert.Equal(new[] { "p:w", "dev-9", "old version" }, new[] { password, deviceId, version });
         }
 
         [Fact]
@@ -332,10 +340,9 @@ namespace Backend.Tests
         {
             string domain, user, password, ticket, deviceId, version;
             DeviceType device;
-            Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe:pw:T-1"), out domain, out user, out password));
             Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe"), out domain, out user, out password));
             Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe:pw"), out domain, out user, out password, out ticket));
-            Assert.Throws<IndexOutOfRangeException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe:pw:Android"), out domain, out user, out password, out device, out deviceId, out version));
+            Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe:pw:Android"), out domain, out user, out password, out device, out deviceId, out version));
             Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode(Base64("contoso:jdoe:pw:Nokia:dev-9"), out domain, out user, out password, out device, out deviceId, out version));
             Assert.Throws<ArgumentException>(() => AuthenticationHelper.Decode("not*base64", out domain, out user, out password));
         }

@@ -32,8 +32,11 @@ namespace DRANOTRA.FrontEnd.Service
         public string SignInAs(string state)
         {
             IChatService chat = null;
+            ChannelFactory<IChatService> cfChat = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
             DRANOTRA.Kernel.Common.AD.Contracts.IAuthenticationService adAuth = null;
+            ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var adWatch = Stopwatch.StartNew();
             try
             {
@@ -68,7 +71,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                     var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
                     
-                    var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                    cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
                                                                            new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                     adAuth = cf.CreateChannel();
 
@@ -88,9 +91,11 @@ namespace DRANOTRA.FrontEnd.Service
                 finally
                 {
                     // A faulted channel throws on Close, which would hide the original exception.
-                    // Such channels are left unclosed.
+                    // Such channels are aborted with their factory instead.
                     if (adAuth != null && ((ICommunicationObject) adAuth).State != CommunicationState.Faulted)
-                        ((ICommunicationObject) adAuth).Close();
+                        cf.Close();
+                    else if (cf != null)
+                        cf.Abort();
                     if (adWatch != null)
                     {
                         adWatch.Stop();
@@ -100,7 +105,7 @@ namespace DRANOTRA.FrontEnd.Service
                 var chatWatch = Stopwatch.StartNew();
                 var chatEp = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
 
-                var cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
                           new EndpointAddress(new Uri(chatEp), new SpnEndpointIdentity(string.Empty)));
                 chat = cfChat.CreateChannel();
 
@@ -133,7 +138,7 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    var cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(new NetTcpBinding(),
+                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(new NetTcpBinding(),
                                                                            new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
                     liveDataAuth = cf2.CreateChannel();
 
@@ -146,7 +151,9 @@ namespace DRANOTRA.FrontEnd.Service
                 finally
                 {
                     if (liveDataAuth != null && ((ICommunicationObject)liveDataAuth).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)liveDataAuth).Close();
+                        cf2.Close();
+                    else if (cf2 != null)
+                        cf2.Abort();
                 }
                 return sessionResponse.Ticket.ID;
             }
@@ -155,7 +162,9 @@ namespace DRANOTRA.FrontEnd.Service
                 // The chat channel stays open through the LiveData step and is closed last, on
                 // every path.
                 if (chat != null && ((ICommunicationObject) chat).State != CommunicationState.Faulted)
-                    ((ICommunicationObject) chat).Close();
+                    cfChat.Close();
+                else if (cfChat != null)
+                    cfChat.Abort();
             }
         }
         [OperationContract]
@@ -163,7 +172,9 @@ namespace DRANOTRA.FrontEnd.Service
         public void SignOut()
         {
             IChatService chat = null;
+            ChannelFactory<IChatService> cfChat = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
             Exception exception = null;
             var watch = Stopwatch.StartNew();
             string ticket = string.Empty;
@@ -174,7 +185,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 var chatEp = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
 
-                var cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                cfChat = new ChannelFactory<IChatService>(new NetTcpBinding(),
                           new EndpointAddress(new Uri(chatEp), new SpnEndpointIdentity(string.Empty)));
                  chat = cfChat.CreateChannel();
 
@@ -184,7 +195,7 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    var cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
+                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
                         new NetTcpBinding(),
                         new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
                     liveDataAuth = cf2.CreateChannel();
@@ -192,9 +203,10 @@ namespace DRANOTRA.FrontEnd.Service
                 }
                 finally
                 {
-                    // Unlike the other cleanups, this Close runs even when the channel is faulted.
-                    if (liveDataAuth != null)
-                        ((ICommunicationObject) liveDataAuth).Close();
+                    if (liveDataAuth != null && ((ICommunicationObject) liveDataAuth).State != CommunicationState.Faulted)
+                        cf2.Close();
+                    else if (cf2 != null)
+                        cf2.Abort();
                 }
             }
             catch (Exception e)
@@ -207,7 +219,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chat != null && ((ICommunicationObject) chat).State != CommunicationState.Faulted)
-                    ((ICommunicationObject) chat).Close();
+                    cfChat.Close();
+                else if (cfChat != null)
+                    cfChat.Abort();
 
                 if (watch != null)
                 {

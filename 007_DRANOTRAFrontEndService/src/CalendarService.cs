@@ -38,7 +38,9 @@ namespace DRANOTRA.FrontEnd.Service
                 return new List<Appointment>();
 
             IAuthenticationService authProxy = null;
+            ChannelFactory<IAuthenticationService> authChannelFactory = null;
             ICalendarService calendarServiceProxy = null;
+            ChannelFactory<ICalendarService> channelFactory = null;
 
             {
                 string domain = string.Empty, userName = string.Empty, password = string.Empty;
@@ -48,7 +50,7 @@ namespace DRANOTRA.FrontEnd.Service
                     AuthenticationHelper.Decode(WebOperationContext.Current, out domain, out userName, out password);
 
                     var authServerEndpoint = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
-                    var authChannelFactory = new ChannelFactory<IAuthenticationService>(new NetTcpBinding(), new EndpointAddress(new Uri(authServerEndpoint), new SpnEndpointIdentity(string.Empty)));
+                    authChannelFactory = new ChannelFactory<IAuthenticationService>(new NetTcpBinding(), new EndpointAddress(new Uri(authServerEndpoint), new SpnEndpointIdentity(string.Empty)));
                     authProxy = authChannelFactory.CreateChannel();
                     var valid = authProxy.AuthenticateAgainstAD(userName, domain, password);
 
@@ -63,7 +65,11 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     if (authProxy != null && ((ICommunicationObject)authProxy).State != CommunicationState.Faulted)
                     {
-                        ((ICommunicationObject)authProxy).Close();
+                        authChannelFactory.Close();
+                    }
+                    else if (authChannelFactory != null)
+                    {
+                        authChannelFactory.Abort();
                     }
                     if (sw != null)
                     {
@@ -78,7 +84,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sw2 = Stopwatch.StartNew();
                 // Calendar server
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["CalendarServer"] + "/calendar";
-                var channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 calendarServiceProxy = channelFactory.CreateChannel();
                 IEnumerable<LiAppointment> appointments = calendarServiceProxy.GetCalendar(query.UserEmail, query.DaysAhead);
                 var apps = appointments.Select((app) => { 
@@ -98,7 +104,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (calendarServiceProxy != null && ((ICommunicationObject)calendarServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)calendarServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
                 sw2.Stop();
                 log.DebugFormat("Calendar query for {0} took {1}", query.UserEmail, sw2.Elapsed.ToString());
@@ -128,7 +138,9 @@ namespace DRANOTRA.FrontEnd.Service
         public IEnumerable<DateTime> GetMeetingTimesWithinDays(CalendarQuery query)
         {
             IAuthenticationService authProxy = null;
+            ChannelFactory<IAuthenticationService> authChannelFactory = null;
             ICalendarService calendarServiceProxy = null;
+            ChannelFactory<ICalendarService> channelFactory = null;
             Exception exception = null;
 
             // Get authenticated
@@ -140,7 +152,7 @@ namespace DRANOTRA.FrontEnd.Service
                     AuthenticationHelper.Decode(WebOperationContext.Current, out domain, out userName, out password);
 
                     var authServerEndpoint = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
-                    var authChannelFactory = new ChannelFactory<IAuthenticationService>(new NetTcpBinding(), new EndpointAddress(new Uri(authServerEndpoint), new SpnEndpointIdentity(string.Empty)));
+                    authChannelFactory = new ChannelFactory<IAuthenticationService>(new NetTcpBinding(), new EndpointAddress(new Uri(authServerEndpoint), new SpnEndpointIdentity(string.Empty)));
                     authProxy = authChannelFactory.CreateChannel();
                     var valid = authProxy.AuthenticateAgainstAD(userName, domain, password);
 
@@ -156,7 +168,11 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     if (authProxy != null && ((ICommunicationObject)authProxy).State != CommunicationState.Faulted)
                     {
-                        ((ICommunicationObject)authProxy).Close();
+                        authChannelFactory.Close();
+                    }
+                    else if (authChannelFactory != null)
+                    {
+                        authChannelFactory.Abort();
                     }
                     if (sw != null)
                     {
@@ -167,7 +183,7 @@ namespace DRANOTRA.FrontEnd.Service
             }
             if (exception != null)
             {
-                throw new WebFaultException<string>(exception.Message, HttpStatusCode.BadRequest);
+                throw exception as WebFaultException<string> ?? new WebFaultException<string>(exception.Message, HttpStatusCode.BadRequest);
             }
             Stopwatch sw2 = null;
             try
@@ -175,7 +191,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sw2 = Stopwatch.StartNew();
                 // Calendar server
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["CalendarServer"] + "/calendar";
-                var channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 calendarServiceProxy = channelFactory.CreateChannel();
                 IEnumerable<DateTime> suggestedTimes = calendarServiceProxy.GetSuggestedMeetingTimesWithinDays(query.DaysAhead, query.OwnEmail, query.UserEmail);
                 return suggestedTimes;
@@ -184,7 +200,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (calendarServiceProxy != null && ((ICommunicationObject)calendarServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)calendarServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
 
                 sw2.Stop();

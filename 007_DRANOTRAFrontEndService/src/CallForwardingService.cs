@@ -35,6 +35,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFDisable(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
@@ -44,9 +45,8 @@ namespace DRANOTRA.FrontEnd.Service
                 // The ChatServer setting must hold host[:port] only; the scheme and "/chat" path
                 // are added here.
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                // A new factory is built on every call. Only the channel is closed in finally, and
-                // the factory itself is never closed.
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                // A new factory is built on every call; finally closes it, and the channel with it.
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -65,10 +65,12 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                // Closing a faulted channel throws, so a faulted channel is skipped. That stops a
-                // close error from hiding the original exception.
+                // Closing a faulted channel throws, so a faulted channel is aborted with its factory.
+                // That stops a close error from hiding the original exception.
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
@@ -84,12 +86,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFForwardToVoiceMail(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
                 string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -107,7 +110,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
@@ -123,12 +128,13 @@ namespace DRANOTRA.FrontEnd.Service
                 public void SetCFForwardToNumber(CallForwardingSettings settings)
                 {
                     IChatService chatClient = null;
+                    ChannelFactory<IChatService> factory = null;
 
                     try
                     {
                         string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                         var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                        var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                        factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                         chatClient = factory.CreateChannel();
                         var request = new CallForwardingSettingsRequest()
@@ -146,7 +152,9 @@ namespace DRANOTRA.FrontEnd.Service
                     finally
                     {
                         if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                            (chatClient as ICommunicationObject).Close();
+                            factory.Close();
+                        else if (factory != null)
+                            factory.Abort();
                     }
                 }
 
@@ -163,12 +171,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFForwardToDelegates(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
                 string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -190,7 +199,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
@@ -205,12 +216,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFSimRingNumber(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
                 string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -228,7 +240,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
@@ -243,12 +257,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFSimRingDelegates(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
                 string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -270,7 +285,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
@@ -286,12 +303,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void SetCFSimRingTeam(CallForwardingSettings settings)
         {
             IChatService chatClient = null;
+            ChannelFactory<IChatService> factory = null;
 
             try
             {
                 string ticket = System.ServiceModel.Web.WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 chatClient = factory.CreateChannel();
                 var request = new CallForwardingSettingsRequest()
@@ -313,7 +331,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chatClient != null && (chatClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (chatClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
     }

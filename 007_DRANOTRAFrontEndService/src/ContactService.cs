@@ -67,6 +67,7 @@ namespace DRANOTRA.FrontEnd.Service
         public IEnumerable<ContactGroup> GetContactGroups()
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
             // This starts empty so the log line in finally still works if the call fails before
@@ -83,7 +84,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 // A fresh factory and channel are built on every call, using default NetTcpBinding
                 // settings and an SPN identity built from an empty string.
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 var liResponse = proxy.GetGroups(TicketId);
@@ -101,10 +102,12 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 // Calling Close on a faulted channel throws. That exception would replace the one
-                // already leaving the try block, so faulted channels are skipped and the original
-                // fault reaches the caller.
+                // already leaving the try block, so a faulted channel is aborted with its factory
+                // and the original fault reaches the caller.
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Get Groups for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
@@ -116,6 +119,7 @@ namespace DRANOTRA.FrontEnd.Service
         public IEnumerable<Contact> GetContactsInGroup(string groupId)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
             string sipUri = string.Empty;
@@ -126,7 +130,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // int.Parse throws on a null, non-numeric or out-of-range groupId. That happens
@@ -171,7 +175,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Get Contacts in group {0} for {1} took {2}", groupId, sipUri, stopwatch.Elapsed.ToString());
@@ -183,6 +189,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void AddGroup(string groupName)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
             string sipUri = string.Empty;
@@ -193,7 +200,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // Every request carries a new GUID as its RequestID, so two identical calls are
@@ -212,7 +219,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Add group {0} for {1} took {2}", groupName, sipUri, stopwatch.Elapsed.ToString());
@@ -224,6 +233,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void DeleteGroup(string groupId)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
             string sipUri = string.Empty;
@@ -234,7 +244,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 var liRequest = new DeleteContactGroupRequest
@@ -251,7 +261,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Delete group {0} for {1} took {2}", groupId, sipUri, stopwatch.Elapsed.ToString());
@@ -263,6 +275,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void UpdateGroup(ContactGroup group)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
             string sipUri = string.Empty;
 
@@ -272,7 +285,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
                 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 var liRequest = new UpdateContactGroupRequest
@@ -289,7 +302,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Update group {0} for {1} took {2}", group.Id, sipUri, stopwatch.Elapsed.ToString());
@@ -301,6 +316,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void AddContactToGroup(ContactQuery query)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
             string sipUri= string.Empty;
 
@@ -311,7 +327,7 @@ namespace DRANOTRA.FrontEnd.Service
                 
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // The group id goes both into the contact's group list and onto the request
@@ -331,7 +347,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Add Contact to group for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
@@ -343,6 +361,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void RemoveContactFromGroup(ContactQuery query)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
             string sipUri= string.Empty;
 
@@ -352,7 +371,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // The same UpdateContact call serves other purposes too. The
@@ -373,7 +392,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Remove Contact from group for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
@@ -385,6 +406,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void UpdateContact(ContactQuery query)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
             string sipUri= string.Empty;
 
@@ -394,7 +416,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // No UpdateAction is set here, so the request carries that property's default
@@ -413,7 +435,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Update Contact for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
@@ -425,6 +449,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void DeleteContact(string contactSip)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
             string sipUri = string.Empty;
 
@@ -434,7 +459,7 @@ namespace DRANOTRA.FrontEnd.Service
                 sipUri = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 var liRequest = new DeleteContactRequest
@@ -451,7 +476,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 stopwatch.Stop();
                 log.DebugFormat("Delete Contact for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
@@ -466,6 +493,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void TagContact(string contactSip)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             try
             {
@@ -473,7 +501,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 // Tag = true marks the contact as tagged. Untagging uses the same back-end call
@@ -494,7 +522,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
             }
         }
 
@@ -503,6 +533,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void UntagContact(string contactSip)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
 
             try
             {
@@ -510,7 +541,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
 
                 var liRequest = new TaggingRequest
@@ -530,7 +561,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
             }   
         }
 
@@ -541,6 +574,7 @@ namespace DRANOTRA.FrontEnd.Service
         public Dictionary<string, Presence?> GetUserPresences(IEnumerable<string> sipUris)
         {
             IChatService proxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             var presenceDictionary = new Dictionary<string, Presence?>();
 
             // The ticket and request are prepared before the try block. A null sipUris therefore
@@ -553,7 +587,7 @@ namespace DRANOTRA.FrontEnd.Service
             try
             {
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
                 proxy = channelFactory.CreateChannel();
                 
                 var response = proxy.QueryPresenceExplicit(request);
@@ -571,7 +605,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (proxy != null && (proxy as ICommunicationObject).State != CommunicationState.Faulted)
-                    (proxy as ICommunicationObject).Close();
+                    channelFactory.Close();
+                else if (channelFactory != null)
+                    channelFactory.Abort();
 
                 // This logs the masked ticket and the number of URIs requested, not the URIs
                 // themselves. Count enumerates sipUris a second time.

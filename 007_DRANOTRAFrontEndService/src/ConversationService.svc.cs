@@ -40,6 +40,7 @@ namespace DRANOTRA.FrontEnd.Service
             var timer = Stopwatch.StartNew();
 
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
 
             try
             {
@@ -52,10 +53,10 @@ namespace DRANOTRA.FrontEnd.Service
                 // requiring a registered service principal name. Changing it affects how the
                 // channel authenticates to the chat server.
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                // A new ChannelFactory and binding are built on every request and are never closed
-                // here; only the channel is. Each call therefore pays the full setup cost, and
-                // that cost is included in the logged timing.
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                // A new ChannelFactory and binding are built on every request and closed, with the
+                // channel, in finally. Each call therefore pays the full setup cost, and that cost
+                // is included in the logged timing.
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 // This always sends State True; the endpoint has no way to clear the composing
@@ -77,10 +78,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 // Close is skipped on a faulted channel because Close on a faulted channel throws.
                 // That exception would replace the original fault from the try block. A faulted
-                // channel is left for the runtime to clean up, not aborted.
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                // channel is aborted with its factory instead.
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 // The timer covers channel creation plus the backend round trip, not request
                 // deserialization. Elapsed.ToString() uses TimeSpan format, for example
@@ -94,6 +96,7 @@ namespace DRANOTRA.FrontEnd.Service
         public IMUpdate GetIMUpdates()
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
 
             try
@@ -102,7 +105,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 // This backend operation takes the raw ticket string instead of a request object,
@@ -207,9 +210,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("GetIMUpdate took {0}", timer.Elapsed.ToString());
             }
@@ -220,6 +224,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void Invite(Message message)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             // Unlike the other operations, the Authorization header is read before the try block.
             // If there is no current WebOperationContext, the exception occurs before any channel
             // exists and no timing is logged.
@@ -233,7 +238,7 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 sipUri = message.SipURI;
@@ -260,9 +265,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Invite to {0} took {1}", sipUri, timer.Elapsed.ToString());
             }
@@ -273,13 +279,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void AcceptIncomingCall(string callId)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.AcceptImSession(new AcceptImSessionRequest
@@ -294,9 +301,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Accept IM call {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -307,13 +315,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void AcceptIncomingConferenceCall(string callId)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.AcceptIncomingConferenceImCall(new AcceptImConferenceSessionRequest
@@ -328,9 +337,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Accept incoming Conf call {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -341,13 +351,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void DeclineIncomingCall(string callId)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.DeclineIMInvite(new DeclineIMRequest
@@ -362,9 +373,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Decline call {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -380,13 +392,14 @@ namespace DRANOTRA.FrontEnd.Service
                 return;
 
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.TerminateSession(new TerminateSessionRequest
@@ -401,9 +414,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Terminate call {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -414,13 +428,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void SendMessage(Message message)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 // Only Content is forwarded. Any SipURI, DisplayName or Received value the client
@@ -442,9 +457,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 // message is dereferenced here in finally. If message is null, the
                 // NullReferenceException thrown here replaces whatever the try block threw.
@@ -457,13 +473,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void InviteParticipant(ConversationParticipant participant)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 // A single participant is wrapped in a list because the backend operation accepts
@@ -482,9 +499,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 // participant is dereferenced in finally as well, so a null body causes a
                 // NullReferenceException from the logging line.
@@ -497,13 +515,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void EjectParticipant(ConversationParticipant participant)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.EjectParticipant(new EjectParticipantRequest
@@ -519,9 +538,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Eject participant {0} in call {1} took {2}", participant.SIPUri, participant.CallId, timer.Elapsed.ToString());
             }
@@ -532,13 +552,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void PromoteParticipant(ConversationParticipant participant)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.PromoteParticipant(new PromoteParticipantRequest
@@ -554,9 +575,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Promote participant {0} in call {1} took {2}", participant.SIPUri, participant.CallId, timer.Elapsed.ToString());
             }
@@ -567,13 +589,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void LockConference(string callId)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.LockConference(new LockConferenceRequest
@@ -588,9 +611,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Lock conference {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -601,13 +625,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void UnLockConference(string callId)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             var timer = Stopwatch.StartNew();
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.UnLockConference(new UnLockConferenceRequest
@@ -622,9 +647,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 timer.Stop();
                 log.DebugFormat("Unlock conference {0} took {1}", callId, timer.Elapsed.ToString());
             }
@@ -639,12 +665,13 @@ namespace DRANOTRA.FrontEnd.Service
         public void CallViaWork(ClickToCall c2c)
         {
             IChatService client = null;
+            ChannelFactory<IChatService> cf = null;
             try
             {
                 var authorization = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 var serviceUri = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
                 var endpointAddress = new EndpointAddress(new Uri(serviceUri), new SpnEndpointIdentity(string.Empty));
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(), endpointAddress);
                 client = cf.CreateChannel();
 
                 var serviceResponses = client.EstablishClickToCall(new EstablishClickToCallRequest
@@ -660,9 +687,10 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                if (client != null)
-                    if (((ICommunicationObject)client).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)client).Close();
+                if (client != null && ((ICommunicationObject)client).State != CommunicationState.Faulted)
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
             }
         }
 

@@ -33,11 +33,12 @@ namespace DRANOTRA.FrontEnd.Service
         public Stream GetImage(string imageName)
         {
             IPictureService pictureClient = null;
+            ChannelFactory<IPictureService> factory = null;
             var stopWatch = Stopwatch.StartNew();
             try
             {
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataPictureServer"] + "/livedatapicture";
-                var factory = new ChannelFactory<IPictureService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IPictureService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 pictureClient = factory.CreateChannel();
                 // Set before the backend call, so the content type is already set even when the
@@ -59,7 +60,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (pictureClient != null && (pictureClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (pictureClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
 
                 stopWatch.Stop();
                 // Timing is logged on both success and failure.
@@ -76,11 +79,12 @@ namespace DRANOTRA.FrontEnd.Service
         public Stream GetLargeImage(string imageName)
         {
             IPictureService pictureClient = null;
+            ChannelFactory<IPictureService> factory = null;
             var stopWatch = Stopwatch.StartNew();
             try
             {
                 var svcUrl = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataPictureServer"] + "/livedatapicture";
-                var factory = new ChannelFactory<IPictureService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
+                factory = new ChannelFactory<IPictureService>(new NetTcpBinding(), new EndpointAddress(new Uri(svcUrl), new SpnEndpointIdentity(string.Empty)));
 
                 pictureClient = factory.CreateChannel();
                 WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
@@ -96,7 +100,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (pictureClient != null && (pictureClient as ICommunicationObject).State != CommunicationState.Faulted)
-                    (pictureClient as ICommunicationObject).Close();
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
 
                 stopWatch.Stop();
                 log.DebugFormat("Get large image took {0}", stopWatch.Elapsed.ToString());

@@ -26,7 +26,9 @@ namespace DRANOTRA.FrontEnd.Service
         public void ChannelUri(string channeluri)
         {
             IChatService access = null;
+            ChannelFactory<IChatService> cf = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
             var watch = Stopwatch.StartNew();
             try
             {
@@ -34,7 +36,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 var ep = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
 
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(),
                                                           new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                 access = cf.CreateChannel();
 
@@ -54,7 +56,7 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    var cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
+                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
                         new NetTcpBinding(),
                         new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
                     liveDataAuth = cf2.CreateChannel();
@@ -66,7 +68,9 @@ namespace DRANOTRA.FrontEnd.Service
                 finally
                 {
                     if (liveDataAuth != null && ((ICommunicationObject)liveDataAuth).State != CommunicationState.Faulted)
-                        ((ICommunicationObject)liveDataAuth).Close();
+                        cf2.Close();
+                    else if (cf2 != null)
+                        cf2.Abort();
                     // The timing is logged only once the LiveData step has run or failed. A
                     // chat-side failure leaves no log entry.
                     watch.Stop();
@@ -76,7 +80,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (access != null && ((ICommunicationObject) access).State != CommunicationState.Faulted)
-                    ((ICommunicationObject) access).Close();
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
             }
         }
     }

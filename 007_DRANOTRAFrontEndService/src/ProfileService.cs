@@ -44,6 +44,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void CheckClientCredentials()
         {
             AdContracts.IAuthenticationService adAuth = null;
+            ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var watch = Stopwatch.StartNew();
             var email = string.Empty;
             try
@@ -58,7 +59,7 @@ namespace DRANOTRA.FrontEnd.Service
                 var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
 
                 
-                var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
                                                                        new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                 adAuth = cf.CreateChannel();
 
@@ -76,10 +77,12 @@ namespace DRANOTRA.FrontEnd.Service
             }
             finally
             {
-                // A faulted channel is left unclosed, because Close would throw over the real
-                // exception.
+                // A faulted channel is aborted with its factory, because Close would throw over
+                // the real exception.
                 if (adAuth != null && ((ICommunicationObject)adAuth).State != CommunicationState.Faulted)
-                    ((ICommunicationObject)adAuth).Close();
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 if (watch != null)
                 {
                     watch.Stop();
@@ -94,6 +97,7 @@ namespace DRANOTRA.FrontEnd.Service
         public ServiceProfile GetProfile()
         {
             AdContracts.IAuthenticationService adAuth = null;
+            ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var watch = Stopwatch.StartNew();
             string email = string.Empty;
             try
@@ -108,7 +112,7 @@ namespace DRANOTRA.FrontEnd.Service
                 var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADAuthenticationServer"] + "/authentication";
 
 
-                var cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
+                cf = new ChannelFactory<AdContracts.IAuthenticationService>(new NetTcpBinding(),
                                                                        new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                 adAuth = cf.CreateChannel();
 
@@ -140,7 +144,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (adAuth != null && ((ICommunicationObject)adAuth).State != CommunicationState.Faulted)
-                    ((ICommunicationObject)adAuth).Close();
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 if (watch != null)
                 {
                     watch.Stop();

@@ -31,6 +31,7 @@ namespace DRANOTRA.FrontEnd.Service
         public IEnumerable<Contact> SearchContacts(string query)
         {
             DRANOTRA.Kernel.Common.AD.Contracts.ISearchService access = null;
+            ChannelFactory<AdContracts.ISearchService> adCf = null;
             DRANOTRA.Kernel.Common.AD.Contracts.SearchResponse response = null;
             Exception exception = null;
             var ticketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
@@ -40,7 +41,7 @@ namespace DRANOTRA.FrontEnd.Service
                 var ep = "net.tcp://" + ConfigurationManager.AppSettings["ADSearchServer"] + "/search";
 
 
-                var adCf = new
+                adCf = new
                                ChannelFactory<AdContracts.ISearchService>(new NetTcpBinding(),
                                                                          new EndpointAddress(new Uri(ep),
                                                                                              new SpnEndpointIdentity(string.Empty)));
@@ -55,7 +56,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (access != null && ((ICommunicationObject) access).State != CommunicationState.Faulted)
-                    ((ICommunicationObject) access).Close();
+                    adCf.Close();
+                else if (adCf != null)
+                    adCf.Abort();
 
                 watch.Stop();
                 log.DebugFormat("Searching AD on behalf of {0} for {1} took {2}", ticketId, query, watch.Elapsed.ToString());
@@ -82,6 +85,7 @@ namespace DRANOTRA.FrontEnd.Service
         private static IEnumerable<Contact> GetPresenceOnContactFromQuery(string ticketId, List<string> uris)
         {
             IChatService chat = null;
+            ChannelFactory<IChatService> cf = null;
             var result = new List<Contact>();
             var watch = Stopwatch.StartNew();
             var req = new QueryPresenceExplicitRequest
@@ -94,7 +98,7 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 var chatEp = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
 
-                var cf = new ChannelFactory<IChatService>(new NetTcpBinding(),
+                cf = new ChannelFactory<IChatService>(new NetTcpBinding(),
                           new EndpointAddress(new Uri(chatEp), new SpnEndpointIdentity(string.Empty)));
                 chat = cf.CreateChannel();
 
@@ -130,7 +134,9 @@ namespace DRANOTRA.FrontEnd.Service
             finally
             {
                 if (chat != null && ((ICommunicationObject) chat).State != CommunicationState.Faulted)
-                    ((ICommunicationObject) chat).Close();
+                    cf.Close();
+                else if (cf != null)
+                    cf.Abort();
                 // The timing log runs in finally, so failed lookups are logged too.
                 watch.Stop();
                 log.DebugFormat("Get Presence explicit on behalf of {0} for {1} users took {2}", ticketId, uris.Count, watch.Elapsed.ToString());

@@ -36,6 +36,7 @@ namespace DRANOTRA.FrontEnd.Service
         public Contact GetSelfPresence()
         {
             IChatService chatServiceProxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
@@ -43,7 +44,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 // presenceStack
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 chatServiceProxy = channelFactory.CreateChannel();
                 SelfPresenceResponse response = chatServiceProxy.GetSelfPresence(credentials);
                 if (response.RequestOkay != Kernel.Common.Chat.Contracts.DataContracts.Responses.RequestResult.OK)
@@ -68,7 +69,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (chatServiceProxy != null && ((ICommunicationObject)chatServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)chatServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
                 sw.Stop();
                 log.DebugFormat("Get self presence took {0}", sw.Elapsed.ToString());
@@ -80,6 +85,7 @@ namespace DRANOTRA.FrontEnd.Service
         public void PublishPresence(string state)
         {
             IChatService chatServiceProxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
@@ -87,7 +93,7 @@ namespace DRANOTRA.FrontEnd.Service
 
                 // presenceStack
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 chatServiceProxy = channelFactory.CreateChannel();
 
                 var request = new PublishPresenceRequest()
@@ -107,7 +113,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (chatServiceProxy != null && ((ICommunicationObject)chatServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)chatServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
                 sw.Stop();
                 log.DebugFormat("Publish presence {0} took {1}", state, sw.Elapsed.ToString());
@@ -119,13 +129,14 @@ namespace DRANOTRA.FrontEnd.Service
         public void PublishNote(string note)
         {
             IChatService chatServiceProxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             Stopwatch sw = Stopwatch.StartNew();
             try
             {
                 var credentials = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 // presenceStack
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 chatServiceProxy = channelFactory.CreateChannel();
 
                 var request = new PublishPresenceRequest()
@@ -145,7 +156,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (chatServiceProxy != null && ((ICommunicationObject)chatServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)chatServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
                 sw.Stop();
                 log.DebugFormat("Publish Note {0} took {1}", note, sw.Elapsed.ToString());
@@ -157,12 +172,13 @@ namespace DRANOTRA.FrontEnd.Service
         public CallForwardingSettings GetCallForwardingSettings()
         {
             IChatService chatServiceProxy = null;
+            ChannelFactory<IChatService> channelFactory = null;
             try
             {
                 var credentials = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
                 // presenceStack
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + "/chat";
-                var channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
+                channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 chatServiceProxy = channelFactory.CreateChannel();
                 CallForwardingSettingsResponse response = chatServiceProxy.GetCallFowardingSettings(credentials);
                 if (response.RequestOkay != Kernel.Common.Chat.Contracts.DataContracts.Responses.RequestResult.OK)
@@ -190,7 +206,11 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 if (chatServiceProxy != null && ((ICommunicationObject)chatServiceProxy).State != CommunicationState.Faulted)
                 {
-                    ((ICommunicationObject)chatServiceProxy).Close();
+                    channelFactory.Close();
+                }
+                else if (channelFactory != null)
+                {
+                    channelFactory.Abort();
                 }
             }
         }

@@ -40,14 +40,14 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
             var decodedCredentials = Decode(credentials);
 
             // Assume / Assert
-            Debug.Assert(decodedCredentials.Length == 3);
+            Debug.Assert(decodedCredentials.Length >= 3);
 
-            if (decodedCredentials.Length != 3) // Must be (domain, userId, password)
+            if (decodedCredentials.Length < 3) // Must be (domain, userId, password); the password may hold colons
                 throw new ArgumentException("Invalid credentials", "credentials");
 
             domain = decodedCredentials[0];
             userName = decodedCredentials[1];
-            password = decodedCredentials[2];
+            password = string.Join(":", decodedCredentials, 2, decodedCredentials.Length - 2);
         }
 
         public static void Decode(this WebOperationContext context, out string domain, out string userName, out string password)
@@ -60,16 +60,22 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
             var decodedCredentials = Decode(credentials);
 
             // Assume / Assert
-            Debug.Assert(decodedCredentials.Length == 5 || decodedCredentials.Length == 6);
+            Debug.Assert(decodedCredentials.Length >= 5);
+
+            if (decodedCredentials.Length < 5) // Must be (domain, userId, password, deviceType, deviceId[, version])
+                throw new ArgumentException("Invalid credentials", "credentials");
+
+            // The password may hold colons: it ends before the last device type name ahead of the device id.
+            var type = Math.Max(3, Array.FindLastIndex(decodedCredentials, decodedCredentials.Length - 2, p => Enum.IsDefined(typeof(DeviceType), p)));
 
             domain = decodedCredentials[0];
             userName = decodedCredentials[1];
-            password = decodedCredentials[2];
-            deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), decodedCredentials[3]);
-            deviceUniqueId = decodedCredentials[4];
+            password = string.Join(":", decodedCredentials, 2, type - 2);
+            deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), decodedCredentials[type]);
+            deviceUniqueId = decodedCredentials[type + 1];
 
-            if (decodedCredentials.Length == 6)
-                deviceVersion = decodedCredentials[5];
+            if (decodedCredentials.Length == type + 3)
+                deviceVersion = decodedCredentials[type + 2];
             else
                 deviceVersion = "old version";
         }
@@ -85,15 +91,15 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
             var decodedCredentials = Decode(credentials);
 
             // Assume / Assert
-            Debug.Assert(decodedCredentials.Length == 4);
+            Debug.Assert(decodedCredentials.Length >= 4);
 
-            if (decodedCredentials.Length != 4)
+            if (decodedCredentials.Length < 4) // the password may hold colons; the ticket is the last part
                 throw new ArgumentException("Invalid credentials", "credentials");
 
             domain = decodedCredentials[0];
             userName = decodedCredentials[1];
-            password = decodedCredentials[2];
-            ticketId = decodedCredentials[3];
+            password = string.Join(":", decodedCredentials, 2, decodedCredentials.Length - 3);
+            ticketId = decodedCredentials[decodedCredentials.Length - 1];
         }
 
         public static void Decode(this WebOperationContext context, out string domain, out string userName, out string password, out string ticketId)
