@@ -52,6 +52,7 @@ namespace Backend.Tests
             Assert.True(authProxy.AuthenticateAgainstAD("jdoe", "contoso", "Doe-pass1"));
             Assert.False(authProxy.AuthenticateAgainstAD("jdoe", "contoso", "Smith-pass1"));
             Assert.False(authProxy.AuthenticateAgainstAD("nobody", "contoso", "Doe-pass1"));
+            Assert.False(authProxy.AuthenticateAgainstAD("jdoe", "fabrikam", "Doe-pass1"));
         }
 
         [Fact]

@@ -122,5 +122,14 @@ namespace Backend.Tests
             Assert.Contains("Subject: Lunch?", mail);
             Assert.EndsWith("At noon", mail);
         }
+
+        [Fact]
+        public void StartFailsWhenThePortIsTaken()
+        {
+            // The fixture's host holds 9203: a second start cannot listen there and must fail.
+            var second = new DRANOTRA.Kernel.Calendar.CalService.CalendarService();
+            var start = typeof(DRANOTRA.Kernel.Calendar.CalService.CalendarService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Throws<TargetInvocationException>(() => start.Invoke(second, new object[] { new string[0] }));
+        }
     }
 }

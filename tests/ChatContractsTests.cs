@@ -63,6 +63,8 @@ namespace Backend.Tests
             Assert.Equal("r1", requestCopy.RequestID);
             Assert.Equal("t1", requestCopy.TicketID);
             Assert.Equal(request.Uris, requestCopy.Uris);
+            var ack = (AcknowledgeSubscriberRequest)RoundTrip(behavior, typeof(LyncRequest), new AcknowledgeSubscriberRequest { SIPUri = "sip:bob@example.org" }, operation, out xml);
+            Assert.Equal("sip:bob@example.org", ack.SIPUri);
 
             var response = new QueryPresenceExplicitResponse
             {

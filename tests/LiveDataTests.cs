@@ -87,6 +87,22 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void StartFailsAndReleasesOpenedHostsWhenALaterPortIsTaken()
+        {
+            // The fixture holds 9205-9207: a second start opens the auth host on a free port, fails on
+            // the picture port, and must fail as a whole with nothing left listening.
+            AppSettings.Set("AuthPort", "9295");
+            try
+            {
+                var second = new DRANOTRA.Kernel.LiveData.LiveDataService.LiveDataService();
+                var start = second.GetType().GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+                Assert.Throws<TargetInvocationException>(() => start.Invoke(second, new object[] { new string[0] }));
+                Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("localhost", 9295));
+            }
+            finally { AppSettings.Set("AuthPort", "9205"); }
+        }
+
+        [Fact]
         public void StatsAreAppendedAsRows()
         {
             var start = DateTime.UtcNow.AddMinutes(-1);

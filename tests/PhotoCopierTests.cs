@@ -81,6 +81,25 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TheFirstTickRestartsTheTimerEvenWithoutAnIntervalSetting()
+        {
+            var service = new DRANOTRA.Kernel.AD.Photos.PhotoService.PhotoToSQLService();
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            var interval = AppSettings.Get("TimerIntervalInMinutes");
+            AppSettings.Set("TimerIntervalInMinutes", null);
+            try
+            {
+                service.GetType().GetMethod("OnTimerElapsed", flags).Invoke(service, new object[] { null, null });
+                Assert.True(((System.Timers.Timer)service.GetType().GetField("timer", flags).GetValue(service)).Enabled);
+            }
+            finally
+            {
+                AppSettings.Set("TimerIntervalInMinutes", interval);
+                service.GetType().GetMethod("OnStop", flags).Invoke(service, null);
+            }
+        }
+
+        [Fact]
         public void PlaceholderIsCreatedOnlyWhenMissing()
         {
             var own = new byte[] { 1, 2, 3 };

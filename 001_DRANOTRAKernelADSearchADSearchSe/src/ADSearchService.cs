@@ -48,6 +48,7 @@ namespace DRANOTRA.Kernel.AD.Search.ADSearchService
             // ADSearchService
             // 
             ServiceName = "LP ADSearchService";
+            CanShutdown = true;
             ((System.ComponentModel.ISupportInitialize)(evtLog)).EndInit();
         }
 
@@ -61,8 +62,8 @@ namespace DRANOTRA.Kernel.AD.Search.ADSearchService
                 serviceHost.Close();
             }
 
-            // A failure to start is only logged, so the service still reports as running even
-            // though it has no open endpoint.
+            // A failure to start is logged, the host aborted and the error rethrown, so the
+            // service manager sees the start fail.
             try {
                 var port = ConfigurationManager.AppSettings["Port"];
                 serviceHost = new ServiceHost(typeof(SearchService));
@@ -72,6 +73,10 @@ namespace DRANOTRA.Kernel.AD.Search.ADSearchService
                 serviceHost.Open();
             } catch (Exception exception) {
                 evtLog.WriteEntry(string.Format("Failed to start {0}", exception), EventLogEntryType.Error, 4);
+                if (serviceHost != null) {
+                    serviceHost.Abort();
+                }
+                throw;
             }
         }
 

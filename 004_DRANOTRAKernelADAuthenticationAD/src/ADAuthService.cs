@@ -44,6 +44,12 @@ namespace DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService
             catch (Exception exc)
             {
                 evtLog.WriteEntry("Failed to start " + exc, EventLogEntryType.Error, 4);
+                // The host is aborted and the error rethrown, so the service manager sees the start fail.
+                if (serviceHost != null)
+                {
+                    serviceHost.Abort();
+                }
+                throw;
             }
         }
 
@@ -88,6 +94,7 @@ namespace DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService
             this.evtLog.Log = "Application";
             this.evtLog.Source = "EVBERO ADAuthService";
             this.ServiceName = "EVBERO ADAuthService";
+            this.CanShutdown = true;
             ((System.ComponentModel.ISupportInitialize)(this.evtLog)).EndInit();
 
         }

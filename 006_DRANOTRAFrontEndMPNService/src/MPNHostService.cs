@@ -34,6 +34,11 @@ namespace DRANOTRA.FrontEnd.MPN.Service
             catch (Exception exc)
             {
                 evtLog.WriteEntry("Failed to start " + exc, EventLogEntryType.Error, 4);
+                if (serviceHost != null)
+                {
+                    serviceHost.Abort();
+                }
+                throw;
             }
         }
 

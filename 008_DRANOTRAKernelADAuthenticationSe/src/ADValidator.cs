@@ -24,11 +24,11 @@ namespace DRANOTRA.Kernel.AD.Authentication.Service
         internal static bool IsLoginValid(string username, string domain, string password)
         {
             log.DebugFormat("Validating Login for {0}", username);
-            // The bind uses the caller's own credentials. A wrong password shows up only when the
-            // directory is first used, at FindOne below.
-            DirectoryEntry de = new DirectoryEntry("LDAP://" + FriendlyDomainToLdapDomain(domain), username, password);
             try
             {
+                // The bind uses the caller's own credentials. A wrong password shows up only when the
+                // directory is first used, at FindOne below; a domain that cannot be found, at the lookup.
+                DirectoryEntry de = new DirectoryEntry("LDAP://" + FriendlyDomainToLdapDomain(domain), username, password);
                 //Normally this check would involve querying any object distibuted in the AD
                 DirectorySearcher dsearch = new DirectorySearcher(de);
                 // The user name is escaped so that characters such as '*' or ')' cannot widen or
@@ -88,9 +88,10 @@ namespace DRANOTRA.Kernel.AD.Authentication.Service
                 Domain domain = Domain.GetDomain(dc);
                 ldapDomainName = domain.Name;
             }
-            catch (DirectoryServicesCOMException e)
+            catch (DirectoryServicesCOMException)
             {
-                ldapDomainName = e.Message.ToString();
+                // The failure reaches the caller, which reads it as an invalid login.
+                throw;
             }
             return ldapDomainName;
         }

@@ -120,6 +120,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                                             dEntry.Properties["msRTCSIP-PrimaryUserAddress"][0].ToString(),
                                             temp);
                                     }
+                                    temp.Dispose();
                                 }
 
                                 // Photos already within 100x100 are uploaded unscaled, so a small
@@ -146,7 +147,11 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
 
                                     if (dEntry.Properties["msRTCSIP-PrimaryUserAddress"].Count > 0)
                                         ADPhotoSearcher.InsertLargeImageIntoDatabase(dEntry.Properties["msRTCSIP-PrimaryUserAddress"][0].ToString(), temp);
+                                    temp.Dispose();
                                 }
+                                actual.Dispose();
+                                aboveThis.Dispose();
+                                aboveThis100.Dispose();
                                 #endregion
                             }
                         }
@@ -169,6 +174,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
          private static void CheckNoPic()
         {
             IPictureService channelFactory = null;
+            ChannelFactory<IPictureService> channel = null;
             bool create = false;
             try
             {
@@ -178,7 +184,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
 
                 // The empty SPN identity lets the net.tcp Windows authentication negotiate without
                 // a specific service principal name.
-                ChannelFactory<IPictureService> channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
                                                                                               new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))
                     );
                 channelFactory = channel.CreateChannel();
@@ -197,10 +203,12 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             }
             finally
             {
-                // A faulted channel is not closed, because Close throws on a faulted communication
-                // object.
+                // The factory is closed with its channel; when the channel faulted (Close would
+                // throw) or was never made, the factory is aborted instead.
                 if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                                ((ICommunicationObject)channelFactory).Close();
+                                channel.Close();
+                else if (channel != null)
+                                channel.Abort();
             }
 
             // CreatePic is called after the lookup channel is closed, so two channels are never
@@ -255,6 +263,9 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
              InsertLargeImageIntoDatabase(
                  "sip:nopic@domain.com",
                  NoPic100);
+             NoPic.Dispose();
+             NoPic50.Dispose();
+             NoPic100.Dispose();
          }
 
 
@@ -266,6 +277,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         private static void InsertIntoDatabase(string userSip, Image img)
         {
             IPictureService channelFactory = null;
+            ChannelFactory<IPictureService> channel = null;
 
             try
             {
@@ -278,7 +290,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                         ConfigurationManager.AppSettings["PicturePort"] + "/livedatapicture";
 
 
-                ChannelFactory<IPictureService> channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
                                                                                               new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))  
                     );
                 channelFactory = channel.CreateChannel();
@@ -295,7 +307,9 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             finally
             {
                  if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                                ((ICommunicationObject)channelFactory).Close();
+                                channel.Close();
+                 else if (channel != null)
+                                channel.Abort();
             }
 
         }
@@ -305,6 +319,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         private static void InsertLargeImageIntoDatabase(string userSip, Image img)
         {
             IPictureService channelFactory = null;
+            ChannelFactory<IPictureService> channel = null;
 
             try
             {
@@ -318,7 +333,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                         ConfigurationManager.AppSettings["PicturePort"] + "/livedatapicture";
 
 
-                ChannelFactory<IPictureService> channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
                                                                                               new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))
                     );
                 channelFactory = channel.CreateChannel();
@@ -333,7 +348,9 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             finally
             {
                 if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                    ((ICommunicationObject)channelFactory).Close();
+                    channel.Close();
+                else if (channel != null)
+                    channel.Abort();
             }
         }
 

@@ -13,6 +13,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         private System.Diagnostics.EventLog evtLogLPPhoto;
         Timer timer = null;
         private bool firstRun = true;
+        private volatile bool stopped;
         private System.ComponentModel.IContainer components = null;
 
         public PhotoToSQLService()
@@ -44,12 +45,18 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             if (this.firstRun) 
             {
                 // The config value is in minutes, so 15 becomes 15 * 60 * 1000 = 900000 ms. A
-                // missing or non-numeric setting makes Double.Parse throw here, and the timer is
-                // then never restarted.
-                this.timer.Interval = Double.Parse(ConfigurationManager.AppSettings["TimerIntervalInMinutes"]) * 60 * 1000; //run every X mins
+                // missing or non-numeric setting is logged and the interval stays as it is, so the
+                // timer is still restarted.
+                double minutes;
+                if (Double.TryParse(ConfigurationManager.AppSettings["TimerIntervalInMinutes"], out minutes))
+                    this.timer.Interval = minutes * 60 * 1000; //run every X mins
+                else
+                    evtLogLPPhoto.WriteEntry("TimerIntervalInMinutes is missing or not a number", EventLogEntryType.Error, 5);
                 this.firstRun = false;
             }
-            this.timer.Start();
+            // A pass still running when the service stops does not restart the timer.
+            if (!this.stopped)
+                this.timer.Start();
         }
 
        
@@ -74,6 +81,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         protected override void OnStart(string[] args)
         {
             evtLogLPPhoto.WriteEntry("Starting Service", EventLogEntryType.Information, 1);
+            stopped = false;
             timer.Start(); //get photos
         }
 
@@ -82,6 +90,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         /// </summary>
         protected override void OnShutdown()
         {
+            stopped = true;
             timer.Stop();
             evtLogLPPhoto.WriteEntry("Stopping Service", EventLogEntryType.Information, 3);
             base.OnShutdown();
@@ -89,6 +98,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
 
         protected override void OnStop()
 		{
+			stopped = true;
 			timer.Stop();
             evtLogLPPhoto.WriteEntry("Stopping Service", EventLogEntryType.Information, 2);
 		}
@@ -111,6 +121,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             evtLogLPPhoto.Source = "LP PhotoToSQLService";
             ((System.ComponentModel.ISupportInitialize)(this.evtLogLPPhoto)).EndInit();
             this.ServiceName = "LP PhotoToSQLService";
+            this.CanShutdown = true;
         }
     }
 }

@@ -22,26 +22,28 @@ namespace DRANOTRA.Kernel.AD.Search.Service
             log.DebugFormat("Searching AD for {0}", query);
             List<LIContact> contacts = new List<LIContact>();
 
-            PrincipalContext ctx = new PrincipalContext(ContextType.Domain);
-
-            UserPrincipal search = null;
-            // An empty query skips the account-name lookup, and SearchWildCard then returns an
-            // empty list without querying.
-            if (String.IsNullOrEmpty(query))
-                contacts = SearchWildCard(query, ctx);
-            else
-                search = UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, query);
-
-            // Reached with search null both for an empty query and for an account name with no
-            // match, so SearchWildCard may run twice for an empty query.
-            if(search == null)
+            using (PrincipalContext ctx = new PrincipalContext(ContextType.Domain))
             {
-                contacts = SearchWildCard(query, ctx);
-            }
-            else
-                contacts.Add(CreateLiContact(search));
+                UserPrincipal search = null;
+                // An empty query skips the account-name lookup, and SearchWildCard then returns an
+                // empty list without querying.
+                if (String.IsNullOrEmpty(query))
+                    contacts = SearchWildCard(query, ctx);
+                else
+                    search = UserPrincipal.FindByIdentity(ctx, IdentityType.SamAccountName, query);
 
-            return contacts.AsEnumerable();
+                // Reached with search null both for an empty query and for an account name with no
+                // match, so SearchWildCard may run twice for an empty query.
+                if(search == null)
+                {
+                    contacts = SearchWildCard(query, ctx);
+                }
+                else
+                    using (search)
+                        contacts.Add(CreateLiContact(search));
+
+                return contacts.AsEnumerable();
+            }
         }
 
         private static List<LIContact> SearchWildCard(string query, PrincipalContext ctx)
@@ -74,20 +76,25 @@ namespace DRANOTRA.Kernel.AD.Search.Service
                 
                 // Paging at 50 lets the search return more than a single server page of results;
                 // results are not cached because they are read once.
-                PrincipalSearcher searcher = new PrincipalSearcher();
-                searcher.QueryFilter = search;
-                (searcher.GetUnderlyingSearcher() as DirectorySearcher).PageSize = 50;
-                (searcher.GetUnderlyingSearcher() as DirectorySearcher).CacheResults = false;
-                var results = searcher.FindAll();
-                PrincipalSearchResult<Principal> principalSearchResult = results;
-                IEnumerable<LIContact> user = principalSearchResult.Select(user1 => new LIContact()
-                                                                            {
-                                                                                DisplayName = user1.DisplayName, 
-                                                                                Uri = user1.GetSipUri()
-                                                                            });
-                // Users without a chat address are excluded, so the result holds only contacts
-                // that can be reached.
-                contacts = user.Where(con => !string.IsNullOrEmpty(con.Uri)).ToList();
+                using (PrincipalSearcher searcher = new PrincipalSearcher())
+                {
+                    searcher.QueryFilter = search;
+                    (searcher.GetUnderlyingSearcher() as DirectorySearcher).PageSize = 50;
+                    (searcher.GetUnderlyingSearcher() as DirectorySearcher).CacheResults = false;
+                    using (var results = searcher.FindAll())
+                    {
+                        PrincipalSearchResult<Principal> principalSearchResult = results;
+                        // Each principal is disposed once its contact is made.
+                        IEnumerable<LIContact> user = principalSearchResult.Select(user1 => { using (user1) return new LIContact()
+                                                                                    {
+                                                                                        DisplayName = user1.DisplayName, 
+                                                                                        Uri = user1.GetSipUri()
+                                                                                    }; });
+                        // Users without a chat address are excluded, so the result holds only contacts
+                        // that can be reached.
+                        contacts = user.Where(con => !string.IsNullOrEmpty(con.Uri)).ToList();
+                    }
+                }
             }
 
             return contacts;

@@ -64,9 +64,14 @@ namespace DRANOTRA.Kernel.Calendar.CalService
             }
             catch (Exception ex)
             {
-                // The error is logged but not rethrown, so the service manager reports the service
-                // as running even though nothing is listening.
+                // The error is logged, the host aborted and the error rethrown, so the service
+                // manager sees the start fail instead of a running service with nothing listening.
                 evtLog.WriteEntry(String.Format("Failed to start {0}",ex), EventLogEntryType.Error,4);
+                if (serviceHost != null)
+                {
+                    serviceHost.Abort();
+                }
+                throw;
             }
 		}
 
@@ -137,6 +142,7 @@ namespace DRANOTRA.Kernel.Calendar.CalService
 			// LP_CalendarService
 			// 
 			this.ServiceName = "EVBERO CalendarService";
+			this.CanShutdown = true;
 			((System.ComponentModel.ISupportInitialize)(this.evtLog)).EndInit();
 
 		}

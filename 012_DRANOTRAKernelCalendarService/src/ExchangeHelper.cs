@@ -49,7 +49,7 @@ namespace DRANOTRA.Kernel.Calendar.Service
                 log.Debug(path);
                 string[] lines = File.ReadAllLines(path + "\\exchange.dat");
                 string serviceAccount = lines[0];
-                string encodedpwd = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(lines[1]));
+                string encodedpwd = lines[1];
                 log.DebugFormat("{0}", serviceAccount);
                 log.DebugFormat("selected Exchange version: {0}, Service account: {1}", ConfigurationManager.AppSettings["ExchangeVersion"], serviceAccount);
                 string domain = serviceAccount.Split(new string[] { "\\" }, StringSplitOptions.RemoveEmptyEntries)[0];

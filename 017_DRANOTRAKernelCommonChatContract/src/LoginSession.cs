@@ -54,6 +54,7 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts
             this.ticket = ticket;
             this.userName = userName;
             this.expirationInSeconds = expires;
+            this.LastRequestTime = currentTime;
         }
 
         /// <summary>

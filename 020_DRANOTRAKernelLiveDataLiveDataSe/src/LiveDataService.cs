@@ -32,6 +32,7 @@ namespace DRANOTRA.Kernel.LiveData.LiveDataService
 			this.evtLog.Log = "Application";
 			this.evtLog.Source = "LP LiveDataService";
 			this.ServiceName = "LP LiveDataService";
+			this.CanShutdown = true;
 			((System.ComponentModel.ISupportInitialize)(this.evtLog)).EndInit();
 		}
 
@@ -80,9 +81,9 @@ namespace DRANOTRA.Kernel.LiveData.LiveDataService
 				statsHost.Close();
 			}
 
-			// The three hosts open in order; an exception from one leaves the later ones unopened
-			// while earlier ones keep listening, and the failure is only logged, so the service
-			// still reports as running.
+			// The three hosts open in order; an exception from one leaves the later ones unopened,
+			// so the failure is logged, every host aborted and the error rethrown: the service
+			// manager sees the start fail and no earlier host keeps listening.
 			try
 			{
 				// A missing AuthPort setting yields null, which concatenates as an empty string
@@ -119,6 +120,14 @@ namespace DRANOTRA.Kernel.LiveData.LiveDataService
 			{
 				// The full exception text, including stack trace, is logged under event id 4.
 				evtLog.WriteEntry(String.Format("Failed to start {0}", e), System.Diagnostics.EventLogEntryType.Error, 4);
+				foreach (var host in new[] { serviceHost, userPhotoHost, statsHost })
+				{
+					if (host != null)
+					{
+						host.Abort();
+					}
+				}
+				throw;
 			}
 		}
 

@@ -145,12 +145,20 @@ namespace DRANOTRA.Monitor.ServiceMonitor
 
             foreach (var machine in machineNames)
             {
-                // Only services whose display name starts with "LP" are listed, compared
-                // case-insensitively.
-                var query = ServiceController.GetServices(machine).Where(svc => svc.DisplayName.StartsWith("LP", StringComparison.InvariantCultureIgnoreCase));
-                if (query.Count() > 0)
+                try
                 {
-                    svcControllerInfo.AddRange(query.Select(svc => new ServiceControllerInfo(svc)));
+                    // Only services whose display name starts with "LP" are listed, compared
+                    // case-insensitively.
+                    var query = ServiceController.GetServices(machine).Where(svc => svc.DisplayName.StartsWith("LP", StringComparison.InvariantCultureIgnoreCase));
+                    if (query.Count() > 0)
+                    {
+                        svcControllerInfo.AddRange(query.Select(svc => new ServiceControllerInfo(svc)));
+                    }
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // An unreachable machine is reported and skipped; the others are still listed.
+                    MessageBox.Show("Could not read the services on " + machine + ": " + ex.Message);
                 }
             }
             // ServiceControllerInfo does not override equality, so Distinct only removes repeats
@@ -173,19 +181,31 @@ namespace DRANOTRA.Monitor.ServiceMonitor
 
             if (sci != null)
             {
-                // Which command to run comes from the button's caption, so renaming "Start" or
-                // "Stop" in the XAML breaks this.
-                if ((sender as Button).Content.ToString().Equals("start", StringComparison.InvariantCultureIgnoreCase))
+                try
                 {
-                    sci.Controller.Start();
-                    // Blocks the UI thread with no timeout until the service reaches the target
-                    // state.
-                    sci.Controller.WaitForStatus(ServiceControllerStatus.Running);
+                    // Which command to run comes from the button's caption, so renaming "Start" or
+                    // "Stop" in the XAML breaks this.
+                    if ((sender as Button).Content.ToString().Equals("start", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        sci.Controller.Start();
+                        // Blocks the UI thread for at most 30 seconds until the service reaches
+                        // the target state.
+                        sci.Controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    }
+                    else if ((sender as Button).Content.ToString().Equals("stop", StringComparison.InvariantCultureIgnoreCase))
+                    {
+                        sci.Controller.Stop();
+                        sci.Controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    }
                 }
-                else if ((sender as Button).Content.ToString().Equals("stop", StringComparison.InvariantCultureIgnoreCase))
+                catch (System.ServiceProcess.TimeoutException)
                 {
-                    sci.Controller.Stop();
-                    sci.Controller.WaitForStatus(ServiceControllerStatus.Stopped);
+                    MessageBox.Show("The service " + sci.DisplayName + " did not reach the requested status within 30 seconds");
+                }
+                catch (InvalidOperationException ex)
+                {
+                    // Start or Stop refused by the service control manager.
+                    MessageBox.Show(ex.Message);
                 }
 
                 RefreshServiceStatus();
@@ -211,8 +231,8 @@ namespace DRANOTRA.Monitor.ServiceMonitor
         private void txtLog_LostFocus(object sender, RoutedEventArgs e)
         {
             var txtBox = (sender as AutoCompleteBox);
-            // The binding copies the text on the same lost focus, so an invalid level can still
-            // reach the setter and be written to the config file.
+            // The binding copies the text on the same lost focus; the LogLevel setter refuses an
+            // invalid level, so nothing is written and this check reports it.
             txtBox.Text = txtBox.Text.ToUpper();
             if (!logs.Contains(txtBox.Text))
             {

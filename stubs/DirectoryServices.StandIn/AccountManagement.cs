@@ -9,9 +9,10 @@ namespace System.DirectoryServices.AccountManagement
     public enum ContextType { Domain }
     public enum IdentityType { SamAccountName }
 
-    public class PrincipalContext
+    public class PrincipalContext : IDisposable
     {
         public PrincipalContext(ContextType contextType) { }
+        public void Dispose() { }
     }
 
     public abstract class Principal : IDisposable
@@ -58,16 +59,18 @@ namespace System.DirectoryServices.AccountManagement
         }
     }
 
-    public class PrincipalSearchResult<T> : IEnumerable<T>
+    public class PrincipalSearchResult<T> : IEnumerable<T>, IDisposable
     {
+        public void Dispose() { }
         private readonly List<T> items;
         internal PrincipalSearchResult(IEnumerable<T> items) { this.items = items.ToList(); }
         public IEnumerator<T> GetEnumerator() { return items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public class PrincipalSearcher
+    public class PrincipalSearcher : IDisposable
     {
+        public void Dispose() { }
         private readonly DirectorySearcher searcher = new DirectorySearcher();
         public Principal QueryFilter { get; set; }
         public object GetUnderlyingSearcher() { return searcher; }

@@ -51,6 +51,7 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
         string pathToService = null;
         string logLevel = null;
         string logFile = null;
+        static readonly string[] logLevels = { "DEBUG", "INFO", "WARN", "ERROR", "FATAL" };
 
         #region readonly
         string hostName = string.Empty;
@@ -104,10 +105,12 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
                 }
                 return logLevel;
             }
-            // Writes to the remote config file at once; any load or save failure is thrown back to
-            // the binding.
+            // Writes to the remote config file at once; an unknown level, or any load or save
+            // failure, is thrown back to the binding.
             set
             {
+                if (value == null || !logLevels.Contains(value.ToUpper()))
+                    throw new ArgumentException("Unknown log level: " + value);
                 logLevel = value;
                 SetLogLevelInConfigFile(logLevel);
             }
@@ -164,6 +167,8 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
         /// </summary>
         private void sender_PingCompleted(object sender, PingCompletedEventArgs e)
         {
+            // Each Ping serves one call, so it is released once its reply is in.
+            ((System.Net.NetworkInformation.Ping)sender).Dispose();
             LastReply = DateTime.Now;
             // errorMsg keeps the last error and is not cleared when a later ping succeeds.
             if (e.Error != null)

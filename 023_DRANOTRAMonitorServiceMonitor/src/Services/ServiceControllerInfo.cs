@@ -23,6 +23,7 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
         string logLevel = null;
         string logFile = null;
         string statusInformation = null;
+        static readonly string[] logLevels = { "DEBUG", "INFO", "WARN", "ERROR", "FATAL" };
 
         #endregion
 
@@ -108,6 +109,8 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
             }
             set
             {
+                if (value == null || !logLevels.Contains(value.ToUpper()))
+                    throw new ArgumentException("Unknown log level: " + value);
                 logLevel = value;
                 // Saved immediately to the service's config file; failures propagate to the
                 // caller.
@@ -158,24 +161,21 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
         private string GetPath(string serviceName)
         {
             string path = string.Empty;
+            RegistryKey baseKey = null;
+            RegistryKey subDir = null;
             try
             {
-                RegistryKey subDir = null;
-                // The registry is opened remotely unless MachineName equals the local FQDN,
+                // "." (the controller's local marker) stands for this machine under its FQDN.
+                string machine = controller.MachineName.Equals(".") ? GetFQDN() : controller.MachineName;
+                // The registry is opened remotely unless the machine name equals the local FQDN,
                 // ignoring case; a local machine given by a short name is therefore still opened
                 // through the remote path.
-                if(!MachineName.ToLower().Equals(GetFQDN().ToLower()))
-                    subDir = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, MachineName)
-                                                .OpenSubKey("System")
-                                                .OpenSubKey("CurrentControlSet")
-                                                .OpenSubKey("Services")
-                                                .OpenSubKey(serviceName);
+                if(!machine.ToLower().Equals(GetFQDN().ToLower()))
+                    subDir = (baseKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, machine))
+                                                .OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName);
                 else
                     subDir = Registry.LocalMachine
-                                                .OpenSubKey("System")
-                                                .OpenSubKey("CurrentControlSet")
-                                                .OpenSubKey("Services")
-                                                .OpenSubKey(serviceName);
+                                                .OpenSubKey(@"System\CurrentControlSet\Services\" + serviceName);
 
                 // ImagePath may be quoted and carry arguments; quotes are removed below because
                 // they are invalid path characters, but arguments stay.
@@ -187,12 +187,20 @@ namespace DRANOTRA.Monitor.ServiceMonitor.Services
                         path = path.Replace(invalids[i].ToString(), "");
                     // Turns a local path into an admin-share path, for example C:\Svc\a.exe on
                     // app1 becomes \\app1\C$\Svc\a.exe.
-                    path = @"\\" + MachineName + @"\" + path.Replace(":\\", @"$\");
+                    path = @"\\" + machine + @"\" + path.Replace(":\\", @"$\");
                     this.pathToService = path;
                 }
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                // Registry.LocalMachine itself is shared and stays open.
+                if (subDir != null)
+                    subDir.Close();
+                if (baseKey != null)
+                    baseKey.Close();
             }
             return path;
         }

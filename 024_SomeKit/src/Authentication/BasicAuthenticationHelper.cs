@@ -30,9 +30,8 @@ namespace SomeKit.Authentication
                 throw new ArgumentNullException("Authorization", "Missing information");
             }
 
-            // Each byte becomes one char, so a non-ASCII name encoded as UTF-8 by Encode does not
-            // come back the same.
-            var usernamePassword = new string(bytes.Select(b => (char) b).ToArray());
+            // Read as UTF-8, as Encode writes it, so a non-ASCII name comes back the same.
+            var usernamePassword = Encoding.UTF8.GetString(bytes);
             // The limit of 2 splits only at the first colon, so the password may contain colons
             // but the user name may not.
             var split = usernamePassword.Split(new[] { ':' }, 2);

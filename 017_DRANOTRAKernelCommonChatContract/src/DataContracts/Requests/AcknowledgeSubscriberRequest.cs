@@ -7,6 +7,7 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts.Requests
     [DataContract]
     public class AcknowledgeSubscriberRequest : LyncRequest
     {
+        [DataMember]
         public string SIPUri { get; set; }
 
         /// <summary>
