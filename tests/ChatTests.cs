@@ -192,6 +192,12 @@ namespace Backend.Tests
             return chat.GetContactsInGroup(f.Req(f.John, new GetContactinGroupRequest { GroupId = group })).ContactsFromGroup.FirstOrDefault(c => c.Uri == uri);
         }
 
+        /// <summary>The session's own endpoint on the Lync stand-in, as another client of that user would use it.</summary>
+        static UserEndpoint Lync(InitiateSessionResponse s)
+        {
+            return ((List<UserEndpoint>)typeof(LIPlatform).GetField("endpoints", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LIPlatform.Instance)).Last(e => e.OwnerUri == s.SipURI);
+        }
+
         [Fact]
         public void ContactsAndGroupsAreKeptPerUser()
         {
@@ -208,6 +214,12 @@ namespace Backend.Tests
             var work = ChatFixture.Until(() => Group("Work"), id => id != 0);
             Ok(chat.SetContactToGroup(f.Req(f.John, new SetContactToGroupRequest { SipUri = anna, GroupIds = new[] { work } })));
             Assert.NotNull(ChatFixture.Until(() => InGroup(work, anna), c => c != null));
+            // A phone contact added from another client (a tel: URI, no "@") is shown by its number.
+            var phone = new Microsoft.Rtc.Collaboration.ContactsGroups.ContactAddOptions();
+            phone.GroupIds.Add(work);
+            Lync(f.John).ContactGroupServices.EndAddContact(Lync(f.John).ContactGroupServices.BeginAddContact("tel:+15550106", phone, null, null));
+            Assert.Equal("+15550106", ChatFixture.Until(() => InGroup(work, "tel:+15550106"), c => c != null)?.DisplayName);
+            Ok(chat.DeleteContact(f.Req(f.John, new DeleteContactRequest { Uri = "tel:+15550106" })));
             Ok(chat.UpdateContact(f.Req(f.John, new UpdateContactRequest { Contact = new LIContact { Uri = anna, ContactGroups = new List<int> { friends } }, UpdateAction = UpdateContactType.REMOVE_GROUP })));
             Assert.Null(ChatFixture.Until(() => InGroup(friends, anna), c => c == null));
 
@@ -289,6 +301,22 @@ namespace Backend.Tests
             Ok(chat.EjectParticipant(f.Req(f.John, new EjectParticipantRequest { CallId = call, Uri = anne.SipURI })));
             f.Await(anne, us => ChatFixture.Of(us, u => u.TerminatedCalls).FirstOrDefault(c => c == invite));
             Ok(chat.TerminateSession(f.Req(f.John, new TerminateSessionRequest { CallId = call })));
+
+            // A session started with two invitees is a conference; its first message reaches each of them once.
+            Ok(chat.InitiateImSession(f.Req(f.John, new InitiateImSessionRequest { Uris = new List<string> { f.Anna.SipURI, anne.SipURI }, Message = new IMMessage { Content = "Both of you" } })));
+            Func<InitiateSessionResponse, string> accept = s =>
+            {
+                var id = f.Await(s, us => ChatFixture.Of(us, u => u.IncomingConferenceCalls).Select(k => k.Key).FirstOrDefault(k => k != call));
+                Ok(chat.AcceptIncomingConferenceImCall(f.Req(s, new AcceptImConferenceSessionRequest { CallId = id })));
+                return id;
+            };
+            var both = accept(f.Anna);
+            Assert.Equal(both, accept(anne));
+            Message(anne, both, "Both of you");
+            Message(f.Anna, both, "Both of you");
+            Thread.Sleep(1000);
+            Assert.Equal(1, (int)f.Await(f.Anna, us => (object)ChatFixture.Of(us, u => u.Messages).Count(m => m.Call == both && m.Content == "Both of you")));
+            Ok(chat.TerminateSession(f.Req(f.John, new TerminateSessionRequest { CallId = both })));
             chat.SignOut(anne.Ticket.ID);
         }
 
@@ -331,6 +359,21 @@ namespace Backend.Tests
             var platform = (CollaborationPlatform)typeof(LIPlatform).GetField("platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(LIPlatform.Instance);
             Assert.Contains("sip:john.doe@contoso.local: tel:+15550103 -> tel:+15550102",
                 ChatFixture.Until(() => platform.CallRecords.ToList(), r => r.Count > 0));
+            // A caller using the standard pattern ends the operation in its callback when it completed asynchronously.
+            var click = new LIAVClickToCall(Lync(f.John));
+            var ended = new ManualResetEvent(false);
+            var started = click.BeginEstablishClickToCall("tel:+15550104", "tel:+15550105", r => { if (!r.CompletedSynchronously) { click.EndEstablishClickToCall(r); ended.Set(); } }, null);
+            if (started.CompletedSynchronously) { click.EndEstablishClickToCall(started); ended.Set(); }
+            Assert.True(ended.WaitOne(15000));
+        }
+
+        [Fact]
+        public void StartFailsWhenThePortIsTaken()
+        {
+            // The fixture's chat host holds 9204: a second start cannot listen there and must fail.
+            var second = new DRANOTRA.Kernel.Chat.LPChatService.ChatService();
+            var start = second.GetType().GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.Throws<TargetInvocationException>(() => start.Invoke(second, new object[] { null }));
         }
 
         [Fact]

@@ -325,21 +325,17 @@ namespace DRANOTRA.Kernel.Chat.Impl
                                     // seen for each type is kept across calls.
                                     PhoneNumberTypes = this.PhoneNumbers.Select(kvp => kvp.Key);
 
-                                    // When endpointPhone is null or empty, nothing is added at
-                                    // all.
-                                    if (!String.IsNullOrEmpty(endpointPhone))
+                                    // The comparison with endpointPhone uses the raw element
+                                    // value, before "tel:" is removed, so endpointPhone must be
+                                    // given in that same form to be excluded; when it is null or
+                                    // empty, no number is excluded.
+                                    if (!(PhoneNumberTypes.Contains(p.Attribute("type").Value))
+                                        && (String.IsNullOrEmpty(endpointPhone) || !p.Value.Equals(endpointPhone)))
                                     {
-                                        // The comparison with endpointPhone uses the raw element
-                                        // value, before "tel:" is removed, so endpointPhone must
-                                        // be given in that same form to be excluded.
-                                        if (!(PhoneNumberTypes.Contains(p.Attribute("type").Value))
-                                            && (!p.Value.Equals(endpointPhone)))
-                                        {
-                                            PhoneNumbers.Add(
-                                                new KeyValuePair<string, string>(
-                                                    p.Attribute("type").Value,
-                                                    p.Value.Replace("tel:", ""))); //Removing tel: from the phone number string
-                                        }
+                                        PhoneNumbers.Add(
+                                            new KeyValuePair<string, string>(
+                                                p.Attribute("type").Value,
+                                                p.Value.Replace("tel:", ""))); //Removing tel: from the phone number string
                                     }
                                 }
                             }

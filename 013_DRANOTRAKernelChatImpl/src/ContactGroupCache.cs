@@ -42,12 +42,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 CacheContactPresenceChanged(this, e);
         }
 
-        /// <summary>
-        /// Reads the group map without taking the lock.
-        /// </summary>
         internal List<LIContactGroup> GetGroups()
         {
-            return groups.Values.ToList<LIContactGroup>();
+            lock (@lock)
+                return groups.Values.ToList<LIContactGroup>();
         }
 
         /// <summary>
@@ -104,8 +102,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
                                     int toTagIndex = c.Item.Uri.IndexOf("@");
                                     // Takes the text between the four-character scheme prefix and
                                     // the "@"; "sip:+15550100@host" gives "+15550100". With no "@"
-                                    // the index is -1 and Substring throws, which aborts the rest
-                                    // of this notification.
+                                    // it runs to the end: "tel:+15550100" gives "+15550100".
+                                    if (toTagIndex < 0)
+                                        toTagIndex = c.Item.Uri.Length;
                                     string phoneNumber = c.Item.Uri.Substring(4, toTagIndex - 4);
                                     existing.DisplayName = phoneNumber;
                                     existing.ContactGroups = new List<int>(c.Item.GroupIds);
@@ -175,7 +174,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         }
 
         /// <summary>
-        /// These presence overloads take no lock of their own, and neither does HandleUpdate.
+        /// These presence overloads take no lock of their own; HandleUpdate takes it per notification.
         /// </summary>
         internal void UpdateCache(RemotePresentitiesNotificationEventArgs e)
         {
@@ -196,6 +195,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// </summary>
         private void HandleUpdate (RemotePresentityNotification rpn)
         {
+            lock (@lock)
+            {
                 if (contacts.ContainsKey(new RealTimeAddress(rpn.PresentityUri)))
                 {
                     LIContact contact = contacts[new RealTimeAddress(rpn.PresentityUri)];
@@ -208,6 +209,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
                         contact.Presence = PresenceStateAvailability.Offline;
 
                         int toTagIndex = rpn.PresentityUri.IndexOf("@");
+                        if (toTagIndex < 0)
+                            toTagIndex = rpn.PresentityUri.Length;
                         //remove the scheme prefix
                         string phoneNumber = rpn.PresentityUri.Substring(4, toTagIndex - 4);
                         contact.DisplayName = phoneNumber;
@@ -269,7 +272,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                                     if (contact.PhoneNumbers == null)
                                         contact.PhoneNumbers = new Dictionary<string, string>();
 
-                                    if (!contact.PhoneNumbers.ContainsKey(pn.PhoneType))
+                                    if (!contact.PhoneNumbers.ContainsKey(pn.PhoneType) && pn.Uri != null)
                                         contact.PhoneNumbers.Add(pn.PhoneType, pn.Uri.Replace("tel:", ""));
                                 }
                             }
@@ -286,6 +289,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     // nothing.
                     contacts[new RealTimeAddress(rpn.PresentityUri)] = contact;
                 }
+            }
         }
 
         /// <summary>
@@ -298,84 +302,83 @@ namespace DRANOTRA.Kernel.Chat.Impl
             {
                 if (!contacts.ContainsKey(new RealTimeAddress(uri)))
                     contacts.Add(new RealTimeAddress(uri), new LIContact() { Uri = uri, ContactGroups = new List<int>() });
-            }
-
-            // Read outside the lock; the entry added above is expected to still be there.
-            if (contacts.ContainsKey(new RealTimeAddress(uri)))
-            {
-                LIContact contact = contacts[new RealTimeAddress(uri)];
-                // Throws if the notification has no aggregated presence state.
-                PresenceStateAvailability availability = self.AggregatedPresenceState.GetAvailabilityFromState();
-
-                if (availability != PresenceStateAvailability.Unknown)
-                    contact.Presence = availability;
-
-                if (contact.Presence != PresenceStateAvailability.Unknown)
+                // The entry added above is read and updated under the same lock.
+                if (contacts.ContainsKey(new RealTimeAddress(uri)))
                 {
-                    ContactPresenceChanged(new ContactPresenceChangedEventArgs() { SipURI = uri, Availability = availability });
-                }
+                    LIContact contact = contacts[new RealTimeAddress(uri)];
+                    // A notification without an aggregated presence state reads as Unknown.
+                    PresenceStateAvailability availability = self.AggregatedPresenceState.GetAvailabilityFromState();
 
-                bool customNoteFound = false;
-                if (self.OutOfOfficeNote != null)
-                {
-                    if (!String.IsNullOrEmpty(self.OutOfOfficeNote.Message))
+                    if (availability != PresenceStateAvailability.Unknown)
+                        contact.Presence = availability;
+
+                    if (contact.Presence != PresenceStateAvailability.Unknown)
                     {
-                        contact.NoteValue = self.OutOfOfficeNote.Message;
-                        customNoteFound = true;
+                        ContactPresenceChanged(new ContactPresenceChangedEventArgs() { SipURI = uri, Availability = availability });
                     }
-                }
-                else if (self.PersonalNote != null)
-                {
-                    if (!String.IsNullOrEmpty(self.PersonalNote.Message) && !customNoteFound)
-                    {
-                        contact.NoteValue = self.PersonalNote.Message;
-                    }
-                }
 
-                if (self.ContactCard != null)
-                {
-                    if (!String.IsNullOrEmpty(self.ContactCard.DisplayName))
-                        contact.DisplayName = self.ContactCard.DisplayName;
-                    if (!String.IsNullOrEmpty(self.ContactCard.PhotoUri))
-                        contact.PhotoUri = self.ContactCard.PhotoUri;
-                    if (!String.IsNullOrEmpty(self.ContactCard.PhotoHashValue))
-                        contact.PhotoHashValue = self.ContactCard.PhotoHashValue;
-                    if (!String.IsNullOrEmpty(self.ContactCard.EmailAddress))
-                        contact.EmailAddress = self.ContactCard.EmailAddress;
-                    contact.IsAllowedToShowPhoto = self.ContactCard.IsAllowedToShowPhoto;
-                    if (self.ContactCard.PhoneNumbers != null)
+                    bool customNoteFound = false;
+                    if (self.OutOfOfficeNote != null)
                     {
-                        if (self.ContactCard.PhoneNumbers.Count > 0)
+                        if (!String.IsNullOrEmpty(self.OutOfOfficeNote.Message))
                         {
-                            foreach (PhoneNumber pn in self.ContactCard.PhoneNumbers)
-                            {
-                                if (contact.PhoneNumbers == null)
-                                    contact.PhoneNumbers = new Dictionary<string, string>();
+                            contact.NoteValue = self.OutOfOfficeNote.Message;
+                            customNoteFound = true;
+                        }
+                    }
+                    else if (self.PersonalNote != null)
+                    {
+                        if (!String.IsNullOrEmpty(self.PersonalNote.Message) && !customNoteFound)
+                        {
+                            contact.NoteValue = self.PersonalNote.Message;
+                        }
+                    }
 
-                                // Unlike the remote path, a number already stored for a type is
-                                // replaced when it differs.
-                                if (!contact.PhoneNumbers.ContainsKey(pn.PhoneType))
+                    if (self.ContactCard != null)
+                    {
+                        if (!String.IsNullOrEmpty(self.ContactCard.DisplayName))
+                            contact.DisplayName = self.ContactCard.DisplayName;
+                        if (!String.IsNullOrEmpty(self.ContactCard.PhotoUri))
+                            contact.PhotoUri = self.ContactCard.PhotoUri;
+                        if (!String.IsNullOrEmpty(self.ContactCard.PhotoHashValue))
+                            contact.PhotoHashValue = self.ContactCard.PhotoHashValue;
+                        if (!String.IsNullOrEmpty(self.ContactCard.EmailAddress))
+                            contact.EmailAddress = self.ContactCard.EmailAddress;
+                        contact.IsAllowedToShowPhoto = self.ContactCard.IsAllowedToShowPhoto;
+                        if (self.ContactCard.PhoneNumbers != null)
+                        {
+                            if (self.ContactCard.PhoneNumbers.Count > 0)
+                            {
+                                foreach (PhoneNumber pn in self.ContactCard.PhoneNumbers)
                                 {
-                                    contact.PhoneNumbers.Add(pn.PhoneType, pn.Uri.Replace("tel:", ""));
-                                }
-                                else if (pn.Uri != null)
-                                {
-                                    string number = pn.Uri.Replace("tel:", "");
-                                    if (contact.PhoneNumbers[pn.PhoneType] != number)
-                                        contact.PhoneNumbers[pn.PhoneType] = number;
+                                    if (contact.PhoneNumbers == null)
+                                        contact.PhoneNumbers = new Dictionary<string, string>();
+
+                                    // Unlike the remote path, a number already stored for a type is
+                                    // replaced when it differs.
+                                    if (!contact.PhoneNumbers.ContainsKey(pn.PhoneType) && pn.Uri != null)
+                                    {
+                                        contact.PhoneNumbers.Add(pn.PhoneType, pn.Uri.Replace("tel:", ""));
+                                    }
+                                    else if (pn.Uri != null)
+                                    {
+                                        string number = pn.Uri.Replace("tel:", "");
+                                        if (contact.PhoneNumbers[pn.PhoneType] != number)
+                                            contact.PhoneNumbers[pn.PhoneType] = number;
+                                    }
                                 }
                             }
+                            else
+                                contact.PhoneNumbers = new Dictionary<string, string>();
                         }
-                        else
-                            contact.PhoneNumbers = new Dictionary<string, string>();
-                    }
 
-                    if (!String.IsNullOrEmpty(self.ContactCard.JobTitle))
-                        contact.JobTitle = self.ContactCard.JobTitle;
-                    if (self.ContactCard.IconUri != null)
-                        contact.IconUri = self.ContactCard.IconUri;
+                        if (!String.IsNullOrEmpty(self.ContactCard.JobTitle))
+                            contact.JobTitle = self.ContactCard.JobTitle;
+                        if (self.ContactCard.IconUri != null)
+                            contact.IconUri = self.ContactCard.IconUri;
+                    }
+                    contacts[new RealTimeAddress(uri)] = contact;
                 }
-                contacts[new RealTimeAddress(uri)] = contact;
             }
         }
 
@@ -389,8 +392,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
             {
                 if (!contacts.ContainsKey(new RealTimeAddress(uri)))
                     contacts.Add(new RealTimeAddress(uri), new LIContact() { Uri = uri });
+                return contacts[new RealTimeAddress(uri)];
             }
-            return contacts[new RealTimeAddress(uri)];
         }
 
         internal void UpdateCache(LIContact contact)
@@ -401,18 +404,17 @@ namespace DRANOTRA.Kernel.Chat.Impl
             }
         }
 
-        /// <summary>
-        /// Reads the map without the lock.
-        /// </summary>
         internal bool HasContact(string uri)
         {
-            return contacts.ContainsKey(new RealTimeAddress(uri));
+            lock (@lock)
+                return contacts.ContainsKey(new RealTimeAddress(uri));
         }
 
         internal List<int> GetContactGroups(string uri)
         {
            // Throws KeyNotFoundException for a URI that is not cached.
-           return contacts[new RealTimeAddress(uri)].ContactGroups;
+           lock (@lock)
+               return contacts[new RealTimeAddress(uri)].ContactGroups;
         }
 
         internal void UpdateVoiceSettings(bool isEvEnabled, string ownerUri)

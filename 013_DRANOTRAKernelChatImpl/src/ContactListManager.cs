@@ -66,9 +66,19 @@ namespace DRANOTRA.Kernel.Chat.Impl
             var gs = this.userEndpoint.ContactGroupServices;
             try
             {
-                // Only errors raised while starting the subscription are caught here; errors from
-                // EndSubscribe surface on the callback thread.
-                gs.BeginSubscribe(result => gs.EndSubscribe(result), null);
+                // Errors raised while starting the subscription are caught here; errors from
+                // EndSubscribe are logged on the callback thread.
+                gs.BeginSubscribe(result =>
+                {
+                    try
+                    {
+                        gs.EndSubscribe(result);
+                    }
+                    catch (Exception e)
+                    {
+                        log.Error("Failed to subscribe to ContactGroupServices", e);
+                    }
+                }, null);
             }
             catch (Exception e)
             {

@@ -65,7 +65,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                         {
                             if (contact.PhoneNumbers == null)
                                 contact.PhoneNumbers = new System.Collections.Generic.Dictionary<string, string>();
-                            if (!contact.PhoneNumbers.ContainsKey(phoneNumber.PhoneType))
+                            if (!contact.PhoneNumbers.ContainsKey(phoneNumber.PhoneType) && phoneNumber.Uri != null)
                                 contact.PhoneNumbers.Add(phoneNumber.PhoneType, phoneNumber.Uri.Replace("tel:", ""));
                             else
                             {

@@ -70,7 +70,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 catch (Exception e)
                 {
                     CleanUp();
-                    this.SetAsCompleted(e, true);
+                    this.SetAsCompleted(e, false);
                 }
             }
 
@@ -88,13 +88,13 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
                     call.EndTransfer(result);
 
-                    this.SetAsCompleted(null, true);
+                    this.SetAsCompleted(null, false);
 
                 }
                 catch (Exception e)
                 {
                     CleanUp();
-                    this.SetAsCompleted(e, true);
+                    this.SetAsCompleted(e, false);
                 }
             }
 

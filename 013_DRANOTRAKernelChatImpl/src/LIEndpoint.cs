@@ -116,7 +116,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         private void GetCallForwardingSettings()
         {
             cf.IsVMEnabled = Endpoint.UmEnabled;
-            cf.IsEVEnabled = Endpoint.TelephonyMode.Equals("\nuc", StringComparison.InvariantCultureIgnoreCase);
+            cf.IsEVEnabled = Endpoint.TelephonyMode.Equals("uc", StringComparison.InvariantCultureIgnoreCase);
             cf.SetDD(Endpoint.DefaultDomain);
         }
         private void RegisterManager()
@@ -223,8 +223,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// <summary>
         /// Fetches provisioning data only when enterprise voice is on, and parses it on the
         /// callback thread. Until the callback completes, click-to-call normalization runs without
-        /// these rules. The try only covers starting the request; an exception from
-        /// EndGetProvisioningData inside the callback is not caught here.
+        /// these rules. A failure to start the request is ignored; one from EndGetProvisioningData
+        /// is logged on the callback thread.
         /// </summary>
         private void GetNormalizationRules()
         {
@@ -234,7 +234,14 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 {
                     Endpoint.BeginGetProvisioningData((AsyncCallback)delegate(IAsyncResult result)
                     {
-                        normHelper.ParseLocationProfileInfo(Endpoint.EndGetProvisioningData(result));
+                        try
+                        {
+                            normHelper.ParseLocationProfileInfo(Endpoint.EndGetProvisioningData(result));
+                        }
+                        catch (Exception e)
+                        {
+                            log.Error("Failed to get provisioning data", e);
+                        }
                     }, null);
                 }
                 catch { }
@@ -250,7 +257,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
         {
             log.DebugFormat("Conference invite received, toast :{0}",e.ToastMessage != null ? e.ToastMessage.Message : string.Empty);
             var inv = e.Invitation;
-            imMessages.Add(inv.Conversation.Id, new LIIncomingInstantMessage(Endpoint, inv) as LIInstantMessage);
+            lock(imMessages)
+            {
+                imMessages.Add(inv.Conversation.Id, new LIIncomingInstantMessage(Endpoint, inv) as LIInstantMessage);
+            }
             if (e.ToastMessage != null)
             {
             }
@@ -268,7 +278,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
         private void ReceiveIncomingCall(object sender, CallReceivedEventArgs<InstantMessagingCall> e)
         {
             log.DebugFormat("IM invite received, toast :{0}", e.ToastMessage != null ? e.ToastMessage.Message : string.Empty);
-            imMessages.Add(e.Call.Conversation.Id, new LIIncomingInstantMessage(Endpoint, e.Call) as LIInstantMessage);
+            lock(imMessages)
+            {
+                imMessages.Add(e.Call.Conversation.Id, new LIIncomingInstantMessage(Endpoint, e.Call) as LIInstantMessage);
+            }
             if (e.ToastMessage != null)
             {
             }
@@ -578,7 +591,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                                 // prefix stripped. For example, "tel:+15550100" is stored as
                                 // "+15550100". A later number of the same type replaces it only
                                 // when its URI is non-null and differs.
-                                if (!remotePresentity.PhoneNumbers.ContainsKey(pn.PhoneType))
+                                if (!remotePresentity.PhoneNumbers.ContainsKey(pn.PhoneType) && pn.Uri != null)
                                     remotePresentity.PhoneNumbers.Add(pn.PhoneType, pn.Uri.Replace("tel:", ""));
                                 else
                                 {
@@ -1142,8 +1155,11 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 try
                 {
                     liOut.EndInitiate(result);
-                    if (!imMessages.ContainsKey(liOut.CallId))
-                        imMessages.Add(liOut.CallId, liOut);
+                    lock(imMessages)
+                    {
+                        if (!imMessages.ContainsKey(liOut.CallId))
+                            imMessages.Add(liOut.CallId, liOut);
+                    }
                     handler.AddAcceptedCall(liOut.CallId);
                 }
                 catch (Exception x)
@@ -1167,7 +1183,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     {
                         log.Error(string.Format("{0} failed to initate IM session with {1}",
                             Endpoint.OwnerUri,
-                            initiateImSessionRequest.Message.SipURI),x);
+                            string.Join(", ", initiateImSessionRequest.Uris)),x);
                     }
                 }
             };

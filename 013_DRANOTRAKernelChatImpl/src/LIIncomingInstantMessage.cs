@@ -135,16 +135,16 @@ namespace DRANOTRA.Kernel.Chat.Impl
                         }
                         catch (Exception ex)
                         {
-                            // Call may still be the null passed in on this path, so reading CallId
-                            // here can throw inside the handler.
-                            log.Error(String.Format("Failed to Accept Conference call {0}",Call.CallId),ex); 
+                            // Call is still the null passed in on this path, so the invitation names
+                            // the conference.
+                            log.Error(String.Format("Failed to Accept Conference call {0}",invite.ConferenceUri),ex); 
                             base.SetAsCompleted(ex, true);
                         }
                     }, null);
                 }
                 catch (Exception ex)
                 {
-                    log.Error(String.Format("Failed to Accept Conference call {0}", Call.CallId), ex); 
+                    log.Error(String.Format("Failed to Accept Conference call {0}", invite.ConferenceUri), ex); 
                     base.SetAsCompleted(ex, true);
                 }
             }

@@ -646,6 +646,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
 		{
 			private Conversation conv;
 			private List<string> uris;
+			private int pendingDeliveries;
+			private Exception deliveryFailure;
 			public InviteParticipantsAsyncResult(Conversation conversation,
 				List<string> uris,
 				AsyncCallback callback, object state)
@@ -673,11 +675,13 @@ namespace DRANOTRA.Kernel.Chat.Impl
 					else if (conv.State == ConversationState.Established)
 					{
 						ConferenceInvitation invitation = new ConferenceInvitation(conv);
+						// The last invitation to end completes this result in EndDeliver; an empty
+						// list completes it at once.
+						pendingDeliveries = uris.Count;
+						if (uris.Count == 0)
+							base.SetAsCompleted(null, true);
 						foreach (var item in uris)
 						{
-							// Each invitation completes this same result in EndDeliver, so with
-							// several URIs SetAsCompleted is called more than once. An empty list
-							// never completes the result.
 							invitation.BeginDeliver(item,
 								new ConferenceInvitationDeliverOptions() { ToastMessage = new ToastMessage("LI conference Invite") },
 								new AsyncCallback(EndDeliver), invitation);
@@ -700,14 +704,16 @@ namespace DRANOTRA.Kernel.Chat.Impl
 				{
 					ConferenceInvitation invitation = result.AsyncState as ConferenceInvitation;
 					invitation.EndDeliver(result);
-					base.SetAsCompleted(null, true);
 				}
 				catch (Exception ex)
 				{
 					log.Error(string.Format("Failed to send invite {0}",
 						(result.AsyncState as ConferenceInvitation).ConferenceUri), ex);
-					base.SetAsCompleted(ex, true);
+					deliveryFailure = ex;
 				}
+				// Completed once, by the last delivery to end, with a failure if any delivery failed.
+				if (System.Threading.Interlocked.Decrement(ref pendingDeliveries) == 0)
+					base.SetAsCompleted(deliveryFailure, true);
 			}
 
 
@@ -747,6 +753,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 				{
 					conv.EndEscalateToConference(result);
 					ConferenceInvitation invitation = new ConferenceInvitation(conv);
+					pendingDeliveries = uris.Count;
+					if (uris.Count == 0)
+						base.SetAsCompleted(null, true);
 					foreach (var item in result.AsyncState as List<string>)
 					{
 						invitation.BeginDeliver(item,
@@ -787,8 +796,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
 			{
 				try
 				{
-					// Outside the Established state nothing is done and the result never
-					// completes. The same holds for promote, lock and unlock.
+					// Outside the Established state the result completes with an error. The
+					// same holds for promote, lock and unlock.
 					if (conversation.State == ConversationState.Established)
 					{
 						ConversationParticipant participant =
@@ -808,6 +817,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 								}
 							}, null);
 					}
+					else
+						throw new InvalidOperationException(
+							string.Format("Can't eject a participant while the conversation is in the {0} state.", conversation.State));
 				}
 				catch (Exception ex)
 				{
@@ -853,6 +865,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 								}
 							}, null);
 					}
+					else
+						throw new InvalidOperationException(
+							string.Format("Can't promote a participant while the conversation is in the {0} state.", conversation.State));
 				}
 				catch (Exception ex)
 				{
@@ -893,6 +908,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 								}
 							}, null);
 					}
+					else
+						throw new InvalidOperationException(
+							string.Format("Can't lock the conference while the conversation is in the {0} state.", conversation.State));
 				}
 				catch (Exception ex)
 				{
@@ -933,6 +951,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
 								}
 							}, null);
 					}
+					else
+						throw new InvalidOperationException(
+							string.Format("Can't unlock the conference while the conversation is in the {0} state.", conversation.State));
 				}
 				catch (Exception ex)
 				{

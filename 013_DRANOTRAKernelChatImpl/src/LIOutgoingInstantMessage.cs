@@ -105,6 +105,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
             private List<String> uris;
             private String initialMessage;
             private LIOutgoingInstantMessage outgoing;
+            private int pendingDeliveries;
+            private bool delivered;
+            private Exception deliveryFailure;
 
             public InitiateImSessionAsyncResult(LIOutgoingInstantMessage outGoingMessage,Call call, List<String> uris, String initialMsg, AsyncCallback callback, object state)
                 : base(callback, state)
@@ -200,10 +203,11 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     // One invitation object carries the deliveries to every uri, and it is passed
                     // as the async state so EndDeliver can retrieve it.
                     ConferenceInvitation deliverInvite = new ConferenceInvitation(this.call.Conversation);
+                    pendingDeliveries = this.uris.Count;
                     foreach (String uri in this.uris)
                     {
-                        // Each delivery completes on its own, so EndDeliver runs once per uri and
-                        // each run sends the initial message again.
+                        // Each delivery completes on its own; EndDeliver sends the initial message
+                        // once, after the last of them.
                         deliverInvite.BeginDeliver(uri, inviteOptions, EndDeliver, deliverInvite);
                     }
                 }
@@ -213,8 +217,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 }
             }
             /// <summary>
-            /// Each delivery completion either sends the message or completes the result with an
-            /// error; with several uris, more than one completion can reach SetAsCompleted.
+            /// The last delivery to end sends the message when any invitee joined, or else completes
+            /// the result with the error.
             /// </summary>
             void EndDeliver(IAsyncResult result)
             {
@@ -222,14 +226,19 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 {
                     ConferenceInvitation invite = result.AsyncState as ConferenceInvitation;
                     invite.EndDeliver(result);
-                    this.outgoing.BeginSendMessage(this.initialMessage, SendMessageCompleted, null);
-
+                    delivered = true;
                 }
                 catch (Exception ex)
                 {
                     log.Error("Failed to send conference invites", ex);
-                    base.SetAsCompleted(ex, true);
+                    deliveryFailure = ex;
                 }
+                if (System.Threading.Interlocked.Decrement(ref pendingDeliveries) != 0)
+                    return;
+                if (delivered)
+                    this.outgoing.BeginSendMessage(this.initialMessage, SendMessageCompleted, null);
+                else
+                    base.SetAsCompleted(deliveryFailure, true);
             }
             private void SendMessageCompleted(IAsyncResult result)
             {

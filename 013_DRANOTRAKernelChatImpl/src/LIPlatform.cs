@@ -108,10 +108,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     platform = new CollaborationPlatform(settings);
                     platform.InstantMessagingSettings = instant;
                     log.InfoFormat("Starting platform");
-                    // Startup finishes asynchronously, so IsRunning becomes true before it
-                    // completes and stays true if EndPlatformStartUp logs a failure.
+                    // Startup finishes asynchronously; EndPlatformStartUp sets IsRunning once it
+                    // has succeeded.
                     platform.BeginStartup(EndPlatformStartUp, platform);
-                    IsRunning = true;
                 }
                 catch (Exception exc)
                 {
@@ -130,6 +129,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             try
             {
                 state.EndStartup(result);
+                IsRunning = true;
                 log.Info("Platform created");
             }
             catch (ProvisioningFailureException exc)

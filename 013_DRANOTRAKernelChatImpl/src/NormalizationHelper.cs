@@ -11,8 +11,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
         private Dictionary<string, string> rules = new Dictionary<string,string>();
 
         /// <summary>
-        /// Rules accumulate across calls. A repeated pattern makes Dictionary.Add throw
-        /// ArgumentException, even for the same data passed twice.
+        /// Rules accumulate across calls; a repeated pattern keeps the translation read first,
+        /// as the first matching rule is the one applied.
         /// </summary>
         public void ParseLocationProfileInfo(ProvisioningData data)
         {
@@ -23,7 +23,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
             {
                 foreach (NormalizationRule locationProfileConfigurationNormalizationRule in data.LocationProfileConfiguration.NormalizationRules)
                 {
-                    rules.Add(locationProfileConfigurationNormalizationRule.Pattern, locationProfileConfigurationNormalizationRule.Translation);
+                    if (!rules.ContainsKey(locationProfileConfigurationNormalizationRule.Pattern))
+                        rules.Add(locationProfileConfigurationNormalizationRule.Pattern, locationProfileConfigurationNormalizationRule.Translation);
                 }
             }
         }

@@ -48,6 +48,7 @@ namespace DRANOTRA.Kernel.Chat.LPChatService
             // ChatService
             // 
             this.ServiceName = "EVBERO ChatService";
+            this.CanShutdown = true;
             ((System.ComponentModel.ISupportInitialize)(this.evtLog)).EndInit();
         }
 
@@ -85,9 +86,14 @@ namespace DRANOTRA.Kernel.Chat.LPChatService
             }
             catch (Exception ex)
             {
-                // Any failure is only logged, so the service still reports as started; event id 4
-                // marks start failures.
+                // A failure is logged (event id 4 marks start failures), the host aborted and the
+                // error rethrown, so the service manager sees the start fail.
                 evtLog.WriteEntry(String.Format("Failed to start {0}", ex), System.Diagnostics.EventLogEntryType.Error, 4);
+                if (serviceHost != null)
+                {
+                    serviceHost.Abort();
+                }
+                throw;
             }
         }
 

@@ -97,17 +97,25 @@ namespace DRANOTRA.Kernel.Chat.Service
                         // if the session is null then we will skip it: Possible disconnects
                         if (session != null)
                         {
-                            var notifications = session.EndpointWrapper.GetInvites();
-                            if (notifications.Notifications.Count() > 0)
+                            // A session that fails is logged and skipped, so the timer is still restarted below.
+                            try
                             {
-                                Count++;
-                                foreach (var n in notifications.Notifications)
+                                var notifications = session.EndpointWrapper.GetInvites();
+                                if (notifications.Notifications.Count() > 0)
                                 {
-                                    if (n.Invite == InviteType.IMSessionInvite || n.Invite == InviteType.IMConferenceInvite)
-                                        SendNotification(ticket, n);
-                                    else
-                                        SendTaggedInfo(ticket, n.Sender, n.PresenceStringState);
+                                    Count++;
+                                    foreach (var n in notifications.Notifications)
+                                    {
+                                        if (n.Invite == InviteType.IMSessionInvite || n.Invite == InviteType.IMConferenceInvite)
+                                            SendNotification(ticket, n);
+                                        else
+                                            SendTaggedInfo(ticket, n.Sender, n.PresenceStringState);
+                                    }
                                 }
+                            }
+                            catch (Exception ex)
+                            {
+                                log.Error("Failed to check notifications for " + ticket, ex);
                             }
                         }
                     }
@@ -521,9 +529,9 @@ namespace DRANOTRA.Kernel.Chat.Service
         #region IChatService member
         public void SignOut(string ticketID)
         {
-            if (loginSessions.ContainsKey(ticketID))
+            lock (@lock)
             {
-                lock (@lock)
+                if (loginSessions.ContainsKey(ticketID))
                 {
                     var currentSession = loginSessions[ticketID];
                     currentSession.TerminateEndpoint();
@@ -596,7 +604,7 @@ namespace DRANOTRA.Kernel.Chat.Service
                         response.SipURI = ticketToUri[currentSession.Ticket.ID];
                     }
                 }
-                response.RequestOkay = RequestResult.OkaySuccess;
+                if (response.RequestOkay != RequestResult.OkayFail) response.RequestOkay = RequestResult.OkaySuccess;
             }
             catch (Exception e)
             {
