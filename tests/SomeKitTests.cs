@@ -42,6 +42,7 @@ namespace Backend.Tests
                     context.Response.StatusCode = status;
                     context.Response.ContentType = "application/json";
                     context.Response.ContentLength64 = bytes.Length;
+                    context.Response.KeepAlive = false; // the next test's listener is a new one: no reuse of this connection
                     context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                     context.Response.Close();
                     return body;

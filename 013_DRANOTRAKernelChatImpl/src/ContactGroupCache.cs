@@ -195,6 +195,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// </summary>
         private void HandleUpdate (RemotePresentityNotification rpn)
         {
+            ContactPresenceChangedEventArgs changed = null;
             lock (@lock)
             {
                 if (contacts.ContainsKey(new RealTimeAddress(rpn.PresentityUri)))
@@ -226,7 +227,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                         // not change, and it carries the new raw state, which can be Unknown.
                         if (contact.Presence != PresenceStateAvailability.Unknown)
                         {
-                            ContactPresenceChanged(new ContactPresenceChangedEventArgs() { SipURI = rpn.PresentityUri, Availability = rpn.AggregatedPresenceState.GetAvailabilityFromState() });
+                            changed = new ContactPresenceChangedEventArgs() { SipURI = rpn.PresentityUri, Availability = rpn.AggregatedPresenceState.GetAvailabilityFromState() };
                         }
                     }
 
@@ -290,6 +291,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     contacts[new RealTimeAddress(rpn.PresentityUri)] = contact;
                 }
             }
+            // Raised after the lock is released, so a handler that takes its own locks cannot
+            // deadlock with a thread that holds one of them and reads this cache.
+            if (changed != null)
+                ContactPresenceChanged(changed);
         }
 
         /// <summary>
@@ -298,6 +303,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// </summary>
         internal void UpdateCache(LocalPresentityNotificationEventArgs self, string uri)
         {
+            ContactPresenceChangedEventArgs changed = null;
             lock (@lock)
             {
                 if (!contacts.ContainsKey(new RealTimeAddress(uri)))
@@ -314,7 +320,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
                     if (contact.Presence != PresenceStateAvailability.Unknown)
                     {
-                        ContactPresenceChanged(new ContactPresenceChangedEventArgs() { SipURI = uri, Availability = availability });
+                        changed = new ContactPresenceChangedEventArgs() { SipURI = uri, Availability = availability };
                     }
 
                     bool customNoteFound = false;
@@ -380,6 +386,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     contacts[new RealTimeAddress(uri)] = contact;
                 }
             }
+            // Raised after the lock is released, as for remote presence.
+            if (changed != null)
+                ContactPresenceChanged(changed);
         }
 
         /// <summary>
