@@ -23,7 +23,7 @@ service livedata 020_DRANOTRAKernelLiveDataLiveDataSe DRANOTRA.Kernel.LiveData.L
 service adauth 004_DRANOTRAKernelADAuthenticationAD DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.exe
 
 # AD search (001): /search 8102
-service adsearch 001_DRANOTRAKernelADSearchADSearchSe DRANOTRA.Kernel.AD.Search.ADSearchService.exe
+service adsearch DRANOTRA.Kernel.AD.Search.ADSearchService DRANOTRA.Kernel.AD.Search.ADSearchService.exe
 
 # Calendar (011): /calendar 8103
 service calendar 011_DRANOTRAKernelCalendarCalService DRANOTRA.Kernel.Calendar.CalService.exe
