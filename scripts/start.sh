@@ -20,7 +20,7 @@ mariadb < 019_DRANOTRAKernelLiveDataDAL/LiveData.sql
 service livedata 020_DRANOTRAKernelLiveDataLiveDataSe DRANOTRA.Kernel.LiveData.LiveDataService.exe
 
 # AD authentication (004): /authentication 8101
-service adauth 004_DRANOTRAKernelADAuthenticationAD DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.exe
+service adauth DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.exe
 
 # AD search (001): /search 8102
 service adsearch DRANOTRA.Kernel.AD.Search.ADSearchService DRANOTRA.Kernel.AD.Search.ADSearchService.exe
