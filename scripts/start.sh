@@ -32,7 +32,7 @@ service calendar 011_DRANOTRAKernelCalendarCalService DRANOTRA.Kernel.Calendar.C
 service chat 014_DRANOTRAKernelChatLPChatService DRANOTRA.Kernel.Chat.LPChatService.exe
 
 # MPN host (006): /mpn/Service.svc 8108
-service mpn 006_DRANOTRAFrontEndMPNService DRANOTRA.FrontEnd.MPN.Service.exe
+service mpn DRANOTRA.FrontEnd.MPN.Service DRANOTRA.FrontEnd.MPN.Service.exe
 
 # Push receiver (stubs/): prints what it is sent
 mono $(bin stubs/PushReceiver)/PushReceiver.exe http://localhost:8109/ > $RUN/pushreceiver.log 2>&1 &
