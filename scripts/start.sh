@@ -45,7 +45,7 @@ service photocopier 009_DRANOTRAKernelADPhotosPhotoServi DRANOTRA.Kernel.AD.Phot
 # The site (Global.asax, Web.config, log4net.config, bin/) is assembled from the build output;
 # fastcgi-mono-server4 serves it on 127.0.0.1:8090 and nginx (own pid/log/temp paths in run/) passes
 # 8080 to it. The first request compiles Global.asax (some seconds).
-F=$(bin 007_DRANOTRAFrontEndService); rm -rf $RUN/frontend; mkdir -p $RUN/frontend/bin
+F=$(bin DRANOTRA.FrontEnd.Service); rm -rf $RUN/frontend; mkdir -p $RUN/frontend/bin
 cp $F/*.dll $RUN/frontend/bin/; cp $F/Global.asax $F/Web.config $F/log4net.config $RUN/frontend/
 nohup fastcgi-mono-server4 /applications=/:$RUN/frontend /socket=tcp:127.0.0.1:8090 > $RUN/fastcgi.log 2>&1 &
 echo $! > $RUN/frontend.pid

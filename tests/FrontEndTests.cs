@@ -69,7 +69,7 @@ namespace Backend.Tests
                 "AuthenticationPort", "9221", "AuthTimeoutInMinutes", "20", "LiveDataAuthServer", "localhost", "LiveDataAuthPort", "9225",
                 "LiveDataStatsServer", "localhost", "LiveDataStatsPort", "9227", "FrontEndServer", "localhost", "FrontEndPort", "9228");
 
-            var output = Path.Combine(Root, "007_DRANOTRAFrontEndService", "bin", Configuration, "net48");
+            var output = Path.Combine(Root, "DRANOTRA.FrontEnd.Service", "bin", Configuration, "net48");
             var site = Directory.CreateDirectory(Path.Combine(Run, "frontend", "bin")).Parent.FullName;
             foreach (var dll in Directory.GetFiles(output, "*.dll"))
                 File.Copy(dll, Path.Combine(site, "bin", Path.GetFileName(dll)));
