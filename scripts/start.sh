@@ -39,7 +39,7 @@ mono $(bin stubs/PushReceiver)/PushReceiver.exe http://localhost:8109/ > $RUN/pu
 echo $! > $RUN/pushreceiver.pid
 
 # Photo copier (009)
-service photocopier 009_DRANOTRAKernelADPhotosPhotoServi DRANOTRA.Kernel.AD.Photos.PhotoService.exe
+service photocopier DRANOTRA.Kernel.AD.Photos.PhotoService DRANOTRA.Kernel.AD.Photos.PhotoService.exe
 
 # Front end (007): http://localhost:8080/
 # The site (Global.asax, Web.config, log4net.config, bin/) is assembled from the build output;
