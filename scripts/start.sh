@@ -26,7 +26,7 @@ service adauth DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService DRANOTR
 service adsearch DRANOTRA.Kernel.AD.Search.ADSearchService DRANOTRA.Kernel.AD.Search.ADSearchService.exe
 
 # Calendar (011): /calendar 8103
-service calendar 011_DRANOTRAKernelCalendarCalService DRANOTRA.Kernel.Calendar.CalService.exe
+service calendar DRANOTRA.Kernel.Calendar.CalService DRANOTRA.Kernel.Calendar.CalService.exe
 
 # Chat (014): /chat 8104
 service chat 014_DRANOTRAKernelChatLPChatService DRANOTRA.Kernel.Chat.LPChatService.exe
