@@ -29,7 +29,7 @@ service adsearch DRANOTRA.Kernel.AD.Search.ADSearchService DRANOTRA.Kernel.AD.Se
 service calendar DRANOTRA.Kernel.Calendar.CalService DRANOTRA.Kernel.Calendar.CalService.exe
 
 # Chat (014): /chat 8104
-service chat 014_DRANOTRAKernelChatLPChatService DRANOTRA.Kernel.Chat.LPChatService.exe
+service chat DRANOTRA.Kernel.Chat.LPChatService DRANOTRA.Kernel.Chat.LPChatService.exe
 
 # MPN host (006): /mpn/Service.svc 8108
 service mpn DRANOTRA.FrontEnd.MPN.Service DRANOTRA.FrontEnd.MPN.Service.exe
