@@ -14,7 +14,7 @@ if ! mariadb-admin ping >/dev/null 2>&1; then
   echo $! > $RUN/mariadb.pid
 fi
 for i in $(seq 30); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
-mariadb < 019_DRANOTRAKernelLiveDataDAL/LiveData.sql
+mariadb < DRANOTRA.Kernel.LiveData.DAL/LiveData.sql
 
 # LiveData (020): /livedataauth 8105, /livedatapicture 8106, /stats 8107
 service livedata 020_DRANOTRAKernelLiveDataLiveDataSe DRANOTRA.Kernel.LiveData.LiveDataService.exe

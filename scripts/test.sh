@@ -7,7 +7,7 @@ dotnet build Backend.sln || exit 1
 install -d -o mysql -g mysql /run/mysqld
 mariadb-admin ping >/dev/null 2>&1 || (mariadbd --user=mysql --bind-address=127.0.0.1 >/dev/null 2>&1 &)
 for i in $(seq 30); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
-mariadb < 019_DRANOTRAKernelLiveDataDAL/LiveData.sql || exit 1
+mariadb < DRANOTRA.Kernel.LiveData.DAL/LiveData.sql || exit 1
 dotnet test tests/Backend.Tests.csproj --no-build 2>&1 | tee run-tests.log
 status=${PIPESTATUS[0]}
 awk '/^(Passed|Failed)! +- Failed:/{gsub(",","");f+=$4;p+=$6} END{printf "%d passed, %d failed\n",p,f}' run-tests.log
