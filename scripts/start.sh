@@ -17,7 +17,7 @@ for i in $(seq 30); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; don
 mariadb < DRANOTRA.Kernel.LiveData.DAL/LiveData.sql
 
 # LiveData (020): /livedataauth 8105, /livedatapicture 8106, /stats 8107
-service livedata 020_DRANOTRAKernelLiveDataLiveDataSe DRANOTRA.Kernel.LiveData.LiveDataService.exe
+service livedata DRANOTRA.Kernel.LiveData.LiveDataService DRANOTRA.Kernel.LiveData.LiveDataService.exe
 
 # AD authentication (004): /authentication 8101
 service adauth DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService DRANOTRA.Kernel.AD.Authentication.ADAuthenticationService.exe

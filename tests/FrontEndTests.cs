@@ -55,7 +55,7 @@ namespace Backend.Tests
                 "UseAutoDiscover", "false", "EWSUrl", new Uri(Path.Combine(Run, "mailboxes")).AbsoluteUri);
             // LiveData runs in its own process, as the README runs it: Mono's net.tcp client leaves a
             // completed transaction on its pool threads, which LINQ to SQL in the same process trips on.
-            var liveData = Path.Combine(Root, "020_DRANOTRAKernelLiveDataLiveDataSe", "bin", Configuration, "net48");
+            var liveData = Path.Combine(Root, "DRANOTRA.Kernel.LiveData.LiveDataService", "bin", Configuration, "net48");
             var liveDataCopy = Directory.CreateDirectory(Path.Combine(Run, "livedata")).FullName;
             foreach (var file in Directory.GetFiles(liveData))
                 File.Copy(file, Path.Combine(liveDataCopy, Path.GetFileName(file)));
