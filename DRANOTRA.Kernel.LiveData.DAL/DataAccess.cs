@@ -249,9 +249,9 @@ namespace DRANOTRA.Kernel.LiveData.DAL
         /// </summary>
         public static byte[] GetLargeUserImage(DBDataContext ctx, string sipUri)
         {
-            var largePicture = ctx.UserPhotos.Where(photo => photo.SipUri == sipUri);
-            if (!largePicture.Any()) return null;
-            var picture = largePicture.First().LargePicture;
+            var photos = ctx.UserPhotos.Where(photo => photo.SipUri == sipUri);
+            if (!photos.Any()) return null;
+            var picture = photos.First().LargePicture;
             return picture != null ? picture.ToArray() : null;
         }
 
