@@ -83,16 +83,15 @@ namespace DRANOTRA.Kernel.AD.Search.Service
                     (searcher.GetUnderlyingSearcher() as DirectorySearcher).CacheResults = false;
                     using (var results = searcher.FindAll())
                     {
-                        PrincipalSearchResult<Principal> principalSearchResult = results;
                         // Each principal is disposed once its contact is made.
-                        IEnumerable<LIContact> user = principalSearchResult.Select(user1 => { using (user1) return new LIContact()
+                        IEnumerable<LIContact> foundContacts = results.Select(principal => { using (principal) return new LIContact()
                                                                                     {
-                                                                                        DisplayName = user1.DisplayName, 
-                                                                                        Uri = user1.GetSipUri()
+                                                                                        DisplayName = principal.DisplayName, 
+                                                                                        Uri = principal.GetSipUri()
                                                                                     }; });
                         // Users without a chat address are excluded, so the result holds only contacts
                         // that can be reached.
-                        contacts = user.Where(con => !string.IsNullOrEmpty(con.Uri)).ToList();
+                        contacts = foundContacts.Where(con => !string.IsNullOrEmpty(con.Uri)).ToList();
                     }
                 }
             }
