@@ -75,17 +75,17 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                               
 
                                 //Create a new bmp to draw onto of the correct size
-                                Image aboveThis = new Bitmap(50, 50);
+                                Image image50 = new Bitmap(50, 50);
 
                                 // The image is drawn at 0,0 with the full target size, so a
                                 // non-square photo is stretched rather than cropped, e.g. 96x120
                                 // becomes 100x100.
-                                Image aboveThis100 = new Bitmap(100, 100);
+                                Image image100 = new Bitmap(100, 100);
                                 
                                 //Copy the image into a usable bitmap
                                 if (actual.Width > 50 || actual.Height > 50)
                                 {
-                                    using (Graphics dest = Graphics.FromImage(aboveThis))
+                                    using (Graphics dest = Graphics.FromImage(image50))
                                     {
                                         dest.SmoothingMode = SmoothingMode.HighQuality;
                                         dest.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -104,7 +104,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                                         urlCount++;
                                         InsertIntoDatabase(
                                             dEntry.Properties["msRTCSIP-PrimaryUserAddress"][0].ToString(),
-                                            aboveThis);
+                                            image50);
                                     }
                                 }
                                 else
@@ -127,7 +127,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                                 // photo may have the same size for both copies.
                                 if (actual.Width > 100 || actual.Height > 100)
                                 {
-                                    using (Graphics dest = Graphics.FromImage(aboveThis100))
+                                    using (Graphics dest = Graphics.FromImage(image100))
                                     {
                                         dest.SmoothingMode = SmoothingMode.HighQuality;
                                         dest.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -139,7 +139,7 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                                     if (dEntry.Properties["msRTCSIP-PrimaryUserAddress"].Count > 0)
                                         InsertLargeImageIntoDatabase(
                                             dEntry.Properties["msRTCSIP-PrimaryUserAddress"][0].ToString(),
-                                            aboveThis100);
+                                            image100);
                                 }
                                 else
                                 {
@@ -150,8 +150,8 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                                     temp.Dispose();
                                 }
                                 actual.Dispose();
-                                aboveThis.Dispose();
-                                aboveThis100.Dispose();
+                                image50.Dispose();
+                                image100.Dispose();
                                 #endregion
                             }
                         }
@@ -173,23 +173,23 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
          /// </summary>
          private static void CheckNoPic()
         {
-            IPictureService channelFactory = null;
-            ChannelFactory<IPictureService> channel = null;
+            IPictureService proxy = null;
+            ChannelFactory<IPictureService> factory = null;
             bool create = false;
             try
             {
-                string connetionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" + 
+                string connectionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" + 
                         ConfigurationManager.AppSettings["PicturePort"] + "/livedatapicture";
 
 
                 // The empty SPN identity lets the net.tcp Windows authentication negotiate without
                 // a specific service principal name.
-                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
-                                                                                              new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))
+                factory = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                                                                                              new EndpointAddress(new Uri(connectionStr), new SpnEndpointIdentity(string.Empty))
                     );
-                channelFactory = channel.CreateChannel();
+                proxy = factory.CreateChannel();
 
-                byte[] img = channelFactory.GetUserPhoto("sip:nopic@domain.com");
+                byte[] img = proxy.GetUserPhoto("sip:nopic@domain.com");
 
                 if (img == null)//no pic
                 {
@@ -205,10 +205,10 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             {
                 // The factory is closed with its channel; when the channel faulted (Close would
                 // throw) or was never made, the factory is aborted instead.
-                if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                                channel.Close();
-                else if (channel != null)
-                                channel.Abort();
+                if (proxy != null && ((ICommunicationObject)proxy).State != CommunicationState.Faulted)
+                                factory.Close();
+                else if (factory != null)
+                                factory.Abort();
             }
 
             // CreatePic is called after the lookup channel is closed, so two channels are never
@@ -276,8 +276,8 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         /// </summary>
         private static void InsertIntoDatabase(string userSip, Image img)
         {
-            IPictureService channelFactory = null;
-            ChannelFactory<IPictureService> channel = null;
+            IPictureService proxy = null;
+            ChannelFactory<IPictureService> factory = null;
 
             try
             {
@@ -286,16 +286,16 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
 
                 byte[] result = tmpStream.ToArray();
                 tmpStream.Dispose();
-                string connetionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" +
+                string connectionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" +
                         ConfigurationManager.AppSettings["PicturePort"] + "/livedatapicture";
 
 
-                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
-                                                                                              new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))  
+                factory = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                                                                                              new EndpointAddress(new Uri(connectionStr), new SpnEndpointIdentity(string.Empty))  
                     );
-                channelFactory = channel.CreateChannel();
+                proxy = factory.CreateChannel();
 
-                channelFactory.SetUserPhoto(userSip, result);
+                proxy.SetUserPhoto(userSip, result);
             }
             catch (Exception e)
             {
@@ -306,10 +306,10 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             }
             finally
             {
-                 if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                                channel.Close();
-                 else if (channel != null)
-                                channel.Abort();
+                 if (proxy != null && ((ICommunicationObject)proxy).State != CommunicationState.Faulted)
+                                factory.Close();
+                 else if (factory != null)
+                                factory.Abort();
             }
 
         }
@@ -318,8 +318,8 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
         /// </summary>
         private static void InsertLargeImageIntoDatabase(string userSip, Image img)
         {
-            IPictureService channelFactory = null;
-            ChannelFactory<IPictureService> channel = null;
+            IPictureService proxy = null;
+            ChannelFactory<IPictureService> factory = null;
 
             try
             {
@@ -329,16 +329,16 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
                 byte[] result = tmpStream.ToArray();
                 tmpStream.Dispose();
 
-                string connetionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" +
+                string connectionStr = "net.tcp://" + ConfigurationManager.AppSettings["PictureServer"] + ":" +
                         ConfigurationManager.AppSettings["PicturePort"] + "/livedatapicture";
 
 
-                channel = new ChannelFactory<IPictureService>(new NetTcpBinding(),
-                                                                                              new EndpointAddress(new Uri(connetionStr), new SpnEndpointIdentity(string.Empty))
+                factory = new ChannelFactory<IPictureService>(new NetTcpBinding(),
+                                                                                              new EndpointAddress(new Uri(connectionStr), new SpnEndpointIdentity(string.Empty))
                     );
-                channelFactory = channel.CreateChannel();
+                proxy = factory.CreateChannel();
 
-                channelFactory.SetLargeUserPhoto(userSip, result);
+                proxy.SetLargeUserPhoto(userSip, result);
             }
             catch (Exception e)
             {
@@ -347,10 +347,10 @@ namespace DRANOTRA.Kernel.AD.Photos.PhotoService
             }
             finally
             {
-                if (channelFactory != null && ((ICommunicationObject)channelFactory).State != CommunicationState.Faulted)
-                    channel.Close();
-                else if (channel != null)
-                    channel.Abort();
+                if (proxy != null && ((ICommunicationObject)proxy).State != CommunicationState.Faulted)
+                    factory.Close();
+                else if (factory != null)
+                    factory.Abort();
             }
         }
 
