@@ -91,12 +91,12 @@ namespace DRANOTRA.Kernel.Calendar.Service
             log.DebugFormat("Get calendar for {0}", userToGet);
             CalendarView calView = new CalendarView(DateTime.Now, DateTime.Now.AddDays(daysAhead));
 
-            IEnumerable<LiAppointment> LCE;
+            IEnumerable<LiAppointment> calendarEntries;
             try
             {
                 FindItemsResults<Microsoft.Exchange.WebServices.Data.Appointment> appointments =
                     service.FindAppointments(WellKnownFolderName.Calendar, calView);
-                LCE = appointments.Select(a => new LiAppointment
+                calendarEntries = appointments.Select(a => new LiAppointment
                 {
                     Subject = a.Subject,
                     Start = a.Start.ToUniversalTime(),
@@ -110,14 +110,14 @@ namespace DRANOTRA.Kernel.Calendar.Service
             }
             catch (ServiceResponseException)
             {
-                LCE = new LiAppointment[] { };
+                calendarEntries = new LiAppointment[] { };
             }
             catch (Exception ex)
             {
                 log.Error(string.Format("Error in getting calendar from {0}", userToGet), ex);
-                LCE = new LiAppointment[] { };
+                calendarEntries = new LiAppointment[] { };
             }
-            return LCE;
+            return calendarEntries;
         }
 
         /// <summary>
