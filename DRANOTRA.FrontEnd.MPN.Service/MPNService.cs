@@ -36,13 +36,13 @@ namespace DRANOTRA.FrontEnd.MPN.Service
         {
             // The text type is sent as UTF-8 bytes, so the receiving app must decode it as UTF-8.
             byte[] notificationPayload = new UTF8Encoding().GetBytes(type); 
-            RawPushNotificationMessage arawPushNotificationMessage = new RawPushNotificationMessage()
+            RawPushNotificationMessage rawPushNotificationMessage = new RawPushNotificationMessage()
                                                             {
                                                                 RawData = notificationPayload
                                                             };
 
             // The send is asynchronous; this method returns before the result is known.
-            arawPushNotificationMessage.SendAsync(new Uri(channelUri, UriKind.Absolute), sent=>
+            rawPushNotificationMessage.SendAsync(new Uri(channelUri, UriKind.Absolute), sent=>
                                        {
                                            MessageSendResult msSent = sent;
                                        }, error =>
