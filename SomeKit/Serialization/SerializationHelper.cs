@@ -68,9 +68,7 @@ namespace SomeKit.Serialization
                 // The reader is not disposed, because disposing it would close the stream; the
                 // using block disposes the stream itself.
                 StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8);
-                var res = reader.ReadToEnd();
-
-                return res;
+                return reader.ReadToEnd();
             }
         }
 
