@@ -62,17 +62,17 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.DataContracts
         /// <param name="sourceNetwork">
         /// The source network.
         /// </param>
-        /// <param name="isAckowledged">
-        /// if set to <c>true</c> [is ackowledged].
+        /// <param name="isAcknowledged">
+        /// if set to <c>true</c> [is acknowledged].
         /// </param>
-        public SubscriberDetails(string uri, string displayName, string sourceNetwork, bool isAckowledged)
+        public SubscriberDetails(string uri, string displayName, string sourceNetwork, bool isAcknowledged)
         {
             // This type has no parameterless constructor, so code that builds it must supply all
             // four values.
             this.SIPUri = uri;
             this.DisplayName = displayName;
             this.SourceNetwork = sourceNetwork;
-            this.IsAcknowledged = isAckowledged;
+            this.IsAcknowledged = isAcknowledged;
         }
 
         #endregion

@@ -106,7 +106,7 @@ namespace DRANOTRA.Kernel.Common.Chat.Contracts.Interfaces
         /// <summary>
         /// Moves a contact into the groups named by GroupIds.
         /// </summary>
-        void SetContactToGroup(SetContactToGroupRequest addContactToGroupRequest);
+        void SetContactToGroup(SetContactToGroupRequest setContactToGroupRequest);
         LIContact GetSelfPresence();
         /// <summary>
         /// Each CF method applies one forwarding mode from the same request type. Which request
