@@ -466,7 +466,7 @@ namespace DRANOTRA.Kernel.Chat.Service
                 response.Validate(request.TicketID, loginSessions, out session);
 
                 // Only if valid, the request can be executed
-                if (session == null || response.RequestOkay == RequestResult.OkayFail || response.RequestOkay == RequestResult.SuccessWithData) return response;
+                if (session == null || response.RequestOkay == RequestResult.OkayFail || response.RequestOkay == RequestResult.EXPIRED) return response;
             }
 
             try
@@ -495,10 +495,9 @@ namespace DRANOTRA.Kernel.Chat.Service
             {
                 lock (@lock)
                 {
-                    var selectedList = list;
-                    if (selectedList.Count() > 0)
+                    if (list.Count() > 0)
                     {
-                        foreach (KeyValuePair<string, string> kvp in selectedList)
+                        foreach (KeyValuePair<string, string> kvp in list)
                         {
                             SendRawNotification(kvp.Key, "imupdate");
                         }
@@ -641,7 +640,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(ticketId, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
 
@@ -673,7 +672,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(ticketId, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -701,7 +700,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(ticketId, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -739,7 +738,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(ticketId, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -765,7 +764,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -796,7 +795,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -943,7 +942,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -972,7 +971,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -997,7 +996,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1022,7 +1021,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1047,7 +1046,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1072,7 +1071,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1097,7 +1096,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1122,7 +1121,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
@@ -1148,7 +1147,7 @@ namespace DRANOTRA.Kernel.Chat.Service
             lock (@lock)
             {
                 res.Validate(request.TicketID, loginSessions, out session);
-                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.SuccessWithData)
+                if (session == null || res.RequestOkay == RequestResult.OkayFail || res.RequestOkay == RequestResult.EXPIRED)
                     return res;
             }
             try
