@@ -34,27 +34,27 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService chat = null;
             ChannelFactory<IChatService> cfChat = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
-            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cfLiveData = null;
             DRANOTRA.Kernel.Common.AD.Contracts.IAuthenticationService adAuth = null;
             ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var adWatch = Stopwatch.StartNew();
             try
             {
 
-                string password;
-                string email;
+                string domain;
                 string userName;
-                string returnUri;
-                string deviceId;
+                string password;
+                string deviceUniqueId;
+                string deviceVersion;
                 DeviceType deviceType;
 
-                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName, out deviceType,
-                                            out returnUri,out deviceId);
+                AuthenticationHelper.Decode(WebOperationContext.Current, out domain, out userName, out password, out deviceType,
+                                            out deviceUniqueId,out deviceVersion);
 
                 var caps = new Capability
                 {
                     DeviceCapabilities = Capabilities.SupportedDevices,
-                    ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                    ServerCapabilities = Capabilities.SupportedServiceCapabilities
                 };
 
                 // Unsupported devices are rejected before any backend call, so no directory or
@@ -75,7 +75,7 @@ namespace DRANOTRA.FrontEnd.Service
                                                                            new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                     adAuth = cf.CreateChannel();
 
-                    var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+                    var success = adAuth.AuthenticateAgainstAD(userName, domain, password);
 
                     if (!success)
                     {
@@ -84,7 +84,7 @@ namespace DRANOTRA.FrontEnd.Service
                         adWatch.Stop();
                         adWatch = null;
                         throw new WebFaultException<string>(
-                            string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                            string.Format("{0} is not authorized against Active Directory. Please check your credentials", userName),
                             HttpStatusCode.Unauthorized);
                     }
                 }
@@ -99,7 +99,7 @@ namespace DRANOTRA.FrontEnd.Service
                     if (adWatch != null)
                     {
                         adWatch.Stop();
-                        log.DebugFormat("Authentication against AD for {0} took {1}", email, adWatch.Elapsed.ToString());
+                        log.DebugFormat("Authentication against AD for {0} took {1}", userName, adWatch.Elapsed.ToString());
                     }
                 }
                 var chatWatch = Stopwatch.StartNew();
@@ -116,8 +116,8 @@ namespace DRANOTRA.FrontEnd.Service
                 var req = new InitiateSessionAsRequest
                 {
                     RequestID = Guid.NewGuid().ToString(),
-                    UserName = email,
-                    TicketIdInformation = password + returnUri,
+                    UserName = userName,
+                    TicketIdInformation = domain + deviceUniqueId,
                     DeviceType = deviceType.ToString(),
                     Availability =  availability
                 };
@@ -130,30 +130,30 @@ namespace DRANOTRA.FrontEnd.Service
                     throw new WebFaultException<string>(sessionResponse.FailReason, HttpStatusCode.BadRequest);
 
                 chatWatch.Stop();
-                log.DebugFormat("Signin {0} as {1} took {2}", email, state, chatWatch.Elapsed.ToString());
+                log.DebugFormat("Signin {0} as {1} took {2}", userName, state, chatWatch.Elapsed.ToString());
 
                 var watch = Stopwatch.StartNew();
 
                 try
                 {
-                    var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
+                    var liveDataEp = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(new NetTcpBinding(),
-                                                                           new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
-                    liveDataAuth = cf2.CreateChannel();
+                    cfLiveData = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(new NetTcpBinding(),
+                                                                           new EndpointAddress(new Uri(liveDataEp), new SpnEndpointIdentity(string.Empty)));
+                    liveDataAuth = cfLiveData.CreateChannel();
 
                     // This runs only after the chat session exists. If it throws, the session
                     // stays open on the chat server and the caller gets no ticket.
-                    liveDataAuth.SignInUser(sessionResponse.SipURI, returnUri, deviceType, sessionResponse.Ticket.ID, null, deviceId);
+                    liveDataAuth.SignInUser(sessionResponse.SipURI, deviceUniqueId, deviceType, sessionResponse.Ticket.ID, null, deviceVersion);
                     watch.Stop();
                     log.DebugFormat("Added {0} to LiveData DB took {1}", sessionResponse.Ticket.ID, watch.Elapsed.ToString());
                 }
                 finally
                 {
                     if (liveDataAuth != null && ((ICommunicationObject)liveDataAuth).State != CommunicationState.Faulted)
-                        cf2.Close();
-                    else if (cf2 != null)
-                        cf2.Abort();
+                        cfLiveData.Close();
+                    else if (cfLiveData != null)
+                        cfLiveData.Abort();
                 }
                 return sessionResponse.Ticket.ID;
             }
@@ -174,7 +174,7 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService chat = null;
             ChannelFactory<IChatService> cfChat = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
-            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cfLiveData = null;
             Exception exception = null;
             var watch = Stopwatch.StartNew();
             string ticket = string.Empty;
@@ -193,20 +193,20 @@ namespace DRANOTRA.FrontEnd.Service
 
                 try
                 {
-                    var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
+                    var liveDataEp = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
+                    cfLiveData = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
                         new NetTcpBinding(),
-                        new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
-                    liveDataAuth = cf2.CreateChannel();
+                        new EndpointAddress(new Uri(liveDataEp), new SpnEndpointIdentity(string.Empty)));
+                    liveDataAuth = cfLiveData.CreateChannel();
                     liveDataAuth.SignOutUser(ticketId);
                 }
                 finally
                 {
                     if (liveDataAuth != null && ((ICommunicationObject) liveDataAuth).State != CommunicationState.Faulted)
-                        cf2.Close();
-                    else if (cf2 != null)
-                        cf2.Abort();
+                        cfLiveData.Close();
+                    else if (cfLiveData != null)
+                        cfLiveData.Abort();
                 }
             }
             catch (Exception e)

@@ -78,17 +78,17 @@ namespace DRANOTRA.FrontEnd.Service
                     }
                 }
             }
-            Stopwatch sw2 = null;
+            Stopwatch calendarWatch = null;
             try
             {
-                sw2 = Stopwatch.StartNew();
+                calendarWatch = Stopwatch.StartNew();
                 // Calendar server
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["CalendarServer"] + "/calendar";
                 channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 calendarServiceProxy = channelFactory.CreateChannel();
                 IEnumerable<LiAppointment> appointments = calendarServiceProxy.GetCalendar(query.UserEmail, query.DaysAhead);
-                var apps = appointments.Select((app) => { 
-                    var responseApp = new Appointment() { 
+                return appointments.Select((app) => { 
+                    return new Appointment() { 
                         Subject = app.Subject, 
                         Start = app.Start, 
                         End = app.End, 
@@ -96,9 +96,7 @@ namespace DRANOTRA.FrontEnd.Service
                         Location = app.Location, 
                         IsAllDayevent = app.IsAllDayevent, 
                         IsRecurring = app.IsRecurring };
-                    return responseApp;
                 });
-                return apps;
             }
             finally
             {
@@ -110,8 +108,8 @@ namespace DRANOTRA.FrontEnd.Service
                 {
                     channelFactory.Abort();
                 }
-                sw2.Stop();
-                log.DebugFormat("Calendar query for {0} took {1}", query.UserEmail, sw2.Elapsed.ToString());
+                calendarWatch.Stop();
+                log.DebugFormat("Calendar query for {0} took {1}", query.UserEmail, calendarWatch.Elapsed.ToString());
             }
         }
 
@@ -122,7 +120,7 @@ namespace DRANOTRA.FrontEnd.Service
                 Capability = new Capability()
                 {
                     DeviceCapabilities = Capabilities.SupportedDevices,
-                    ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                    ServerCapabilities = Capabilities.SupportedServiceCapabilities
                 },
                 DevicePolicy = new DevicePolicy() { AllowDeviceCredentialsPersistence = Capabilities.AllowDeviceCredentialsPersistence }
             };
@@ -185,16 +183,15 @@ namespace DRANOTRA.FrontEnd.Service
             {
                 throw exception as WebFaultException<string> ?? new WebFaultException<string>(exception.Message, HttpStatusCode.BadRequest);
             }
-            Stopwatch sw2 = null;
+            Stopwatch calendarWatch = null;
             try
             {
-                sw2 = Stopwatch.StartNew();
+                calendarWatch = Stopwatch.StartNew();
                 // Calendar server
                 var endpoint = "net.tcp://" + ConfigurationManager.AppSettings["CalendarServer"] + "/calendar";
                 channelFactory = new ChannelFactory<ICalendarService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpoint), new SpnEndpointIdentity(string.Empty)));
                 calendarServiceProxy = channelFactory.CreateChannel();
-                IEnumerable<DateTime> suggestedTimes = calendarServiceProxy.GetSuggestedMeetingTimesWithinDays(query.DaysAhead, query.OwnEmail, query.UserEmail);
-                return suggestedTimes;
+                return calendarServiceProxy.GetSuggestedMeetingTimesWithinDays(query.DaysAhead, query.OwnEmail, query.UserEmail);
             }
             finally
             {
@@ -207,8 +204,8 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
                 }
 
-                sw2.Stop();
-                log.DebugFormat("Get Meeting times for {0} took {1}", query.UserEmail, sw2.Elapsed.ToString());
+                calendarWatch.Stop();
+                log.DebugFormat("Get Meeting times for {0} took {1}", query.UserEmail, calendarWatch.Elapsed.ToString());
             }
         }
         #endregion

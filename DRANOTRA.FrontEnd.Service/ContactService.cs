@@ -72,14 +72,14 @@ namespace DRANOTRA.FrontEnd.Service
             var stopwatch = Stopwatch.StartNew();
             // This starts empty so the log line in finally still works if the call fails before
             // the ticket is masked.
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 // The Authorization header value is passed to the back end unchanged as the
                 // ticket. It is null when the header is absent.
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 // A fresh factory and channel are built on every call, using default NetTcpBinding
@@ -110,7 +110,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Get Groups for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Get Groups for {0} took {1}", maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -122,12 +122,12 @@ namespace DRANOTRA.FrontEnd.Service
             ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -180,7 +180,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Get Contacts in group {0} for {1} took {2}", groupId, sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Get Contacts in group {0} for {1} took {2}", groupId, maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -192,12 +192,12 @@ namespace DRANOTRA.FrontEnd.Service
             ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -224,7 +224,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Add group {0} for {1} took {2}", groupName, sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Add group {0} for {1} took {2}", groupName, maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -236,12 +236,12 @@ namespace DRANOTRA.FrontEnd.Service
             ChannelFactory<IChatService> channelFactory = null;
 
             var stopwatch = Stopwatch.StartNew();
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -266,7 +266,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Delete group {0} for {1} took {2}", groupId, sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Delete group {0} for {1} took {2}", groupId, maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -277,12 +277,12 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService proxy = null;
             ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
                 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -307,7 +307,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Update group {0} for {1} took {2}", group.Id, sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Update group {0} for {1} took {2}", group.Id, maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -318,12 +318,12 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService proxy = null;
             ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
-            string sipUri= string.Empty;
+            string maskedTicket= string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
@@ -352,7 +352,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Add Contact to group for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Add Contact to group for {0} took {1}", maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -363,12 +363,12 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService proxy = null;
             ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
-            string sipUri= string.Empty;
+            string maskedTicket= string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -397,7 +397,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Remove Contact from group for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Remove Contact from group for {0} took {1}", maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -408,12 +408,12 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService proxy = null;
             ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
-            string sipUri= string.Empty;
+            string maskedTicket= string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -440,7 +440,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Update Contact for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Update Contact for {0} took {1}", maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 
@@ -451,12 +451,12 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService proxy = null;
             ChannelFactory<IChatService> channelFactory = null;
             var stopwatch = Stopwatch.StartNew();
-            string sipUri = string.Empty;
+            string maskedTicket = string.Empty;
 
             try
             {
                 var TicketId = WebOperationContext.Current.IncomingRequest.Headers[HttpRequestHeader.Authorization];
-                sipUri = MaskTicket(TicketId);
+                maskedTicket = MaskTicket(TicketId);
                 var endpointSvc = @"net.tcp://" + ConfigurationManager.AppSettings["ChatServer"] + @"/chat";
 
                 channelFactory = new ChannelFactory<IChatService>(new NetTcpBinding(), new EndpointAddress(new Uri(endpointSvc), new SpnEndpointIdentity(string.Empty)));
@@ -481,7 +481,7 @@ namespace DRANOTRA.FrontEnd.Service
                     channelFactory.Abort();
 
                 stopwatch.Stop();
-                log.DebugFormat("Delete Contact for {0} took {1}", sipUri, stopwatch.Elapsed.ToString());
+                log.DebugFormat("Delete Contact for {0} took {1}", maskedTicket, stopwatch.Elapsed.ToString());
             }
         }
 

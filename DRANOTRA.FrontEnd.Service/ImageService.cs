@@ -48,8 +48,7 @@ namespace DRANOTRA.FrontEnd.Service
                 // A null result means no photo; the fixed "nopic" address fetches the placeholder.
                 // If that is also null, MemoryStream throws and the caller gets a 400.
                 if (data == null) data = pictureClient.GetUserPhoto("sip:nopic@domain.com");
-                var finalStream = new MemoryStream(data);
-                return finalStream;
+                return new MemoryStream(data);
             }
             catch (Exception e)
             {
@@ -90,8 +89,7 @@ namespace DRANOTRA.FrontEnd.Service
                 WebOperationContext.Current.OutgoingResponse.ContentType = "image/jpeg";
                 var data = pictureClient.GetLargeUserPhoto(imageName.DecodeFromBase64());
                 if (data == null) data = pictureClient.GetLargeUserPhoto("sip:nopic@domain.com");
-                var finalStream = new MemoryStream(data);
-                return finalStream;
+                return new MemoryStream(data);
             }
             catch (Exception e)
             {

@@ -28,7 +28,7 @@ namespace DRANOTRA.FrontEnd.Service
             IChatService access = null;
             ChannelFactory<IChatService> cf = null;
             DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService liveDataAuth = null;
-            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cf2 = null;
+            ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService> cfLiveData = null;
             var watch = Stopwatch.StartNew();
             try
             {
@@ -54,12 +54,12 @@ namespace DRANOTRA.FrontEnd.Service
 
                 try
                 {
-                    var ep2 = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
+                    var liveDataEp = "net.tcp://" + ConfigurationManager.AppSettings["LiveDataAuthServer"] + "/livedataauth";
 
-                    cf2 = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
+                    cfLiveData = new ChannelFactory<DRANOTRA.Kernel.Common.LiveData.Contracts.ServiceContracts.IAuthenticationService>(
                         new NetTcpBinding(),
-                        new EndpointAddress(new Uri(ep2), new SpnEndpointIdentity(string.Empty)));
-                    liveDataAuth = cf2.CreateChannel();
+                        new EndpointAddress(new Uri(liveDataEp), new SpnEndpointIdentity(string.Empty)));
+                    liveDataAuth = cfLiveData.CreateChannel();
 
                     // If this throws, the chat server already holds the channel, so the two stores
                     // can disagree.
@@ -68,9 +68,9 @@ namespace DRANOTRA.FrontEnd.Service
                 finally
                 {
                     if (liveDataAuth != null && ((ICommunicationObject)liveDataAuth).State != CommunicationState.Faulted)
-                        cf2.Close();
-                    else if (cf2 != null)
-                        cf2.Abort();
+                        cfLiveData.Close();
+                    else if (cfLiveData != null)
+                        cfLiveData.Abort();
                     // The timing is logged only once the LiveData step has run or failed. A
                     // chat-side failure leaves no log entry.
                     watch.Stop();

@@ -29,7 +29,7 @@ namespace DRANOTRA.FrontEnd.Service
                            Capability =  new Capability
                                              {
                                                  DeviceCapabilities = Capabilities.SupportedDevices,
-                                                 ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                                                 ServerCapabilities = Capabilities.SupportedServiceCapabilities
                                              },
                            DevicePolicy =  new DevicePolicy
                                                {
@@ -46,13 +46,13 @@ namespace DRANOTRA.FrontEnd.Service
             AdContracts.IAuthenticationService adAuth = null;
             ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var watch = Stopwatch.StartNew();
-            var email = string.Empty;
+            var userName = string.Empty;
             try
             {
+                string domain;
                 string password;
-                string userName;
 
-                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName);
+                AuthenticationHelper.Decode(WebOperationContext.Current, out domain, out userName, out password);
 
                 // authenticate against AD
 
@@ -63,7 +63,7 @@ namespace DRANOTRA.FrontEnd.Service
                                                                        new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                 adAuth = cf.CreateChannel();
 
-                var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+                var success = adAuth.AuthenticateAgainstAD(userName, domain, password);
 
                 if (!success)
                 {
@@ -71,7 +71,7 @@ namespace DRANOTRA.FrontEnd.Service
                     watch.Stop();
                     watch = null;
                     throw new WebFaultException<string>(
-                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", userName),
                         HttpStatusCode.Unauthorized);
                 }
             }
@@ -86,7 +86,7 @@ namespace DRANOTRA.FrontEnd.Service
                 if (watch != null)
                 {
                     watch.Stop();
-                    log.DebugFormat("Authentication against AD for {0} took {1}", email, watch.Elapsed.ToString());
+                    log.DebugFormat("Authentication against AD for {0} took {1}", userName, watch.Elapsed.ToString());
                 }
             }
 
@@ -99,13 +99,13 @@ namespace DRANOTRA.FrontEnd.Service
             AdContracts.IAuthenticationService adAuth = null;
             ChannelFactory<AdContracts.IAuthenticationService> cf = null;
             var watch = Stopwatch.StartNew();
-            string email = string.Empty;
+            string userName = string.Empty;
             try
             {
+                string domain;
                 string password;
-                string userName;
 
-                AuthenticationHelper.Decode(WebOperationContext.Current, out password, out email, out userName);
+                AuthenticationHelper.Decode(WebOperationContext.Current, out domain, out userName, out password);
 
                 // authenticate against AD
 
@@ -116,7 +116,7 @@ namespace DRANOTRA.FrontEnd.Service
                                                                        new EndpointAddress(new Uri(ep), new SpnEndpointIdentity(string.Empty)));
                 adAuth = cf.CreateChannel();
 
-                var success = adAuth.AuthenticateAgainstAD(email, password, userName);
+                var success = adAuth.AuthenticateAgainstAD(userName, domain, password);
 
                 if (!success)
                 {
@@ -124,7 +124,7 @@ namespace DRANOTRA.FrontEnd.Service
                     watch.Stop();
                     watch = null;
                     throw new WebFaultException<string>(
-                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", email),
+                        string.Format("{0} is not authorized against Active Directory. Please check your credentials", userName),
                         HttpStatusCode.Unauthorized);
                 }
 
@@ -133,7 +133,7 @@ namespace DRANOTRA.FrontEnd.Service
                     Capability = new Capability
                     {
                         DeviceCapabilities = Capabilities.SupportedDevices,
-                        ServerCapabilities = Capabilities.SupportedServiceCapabilitties
+                        ServerCapabilities = Capabilities.SupportedServiceCapabilities
                     },
                     DevicePolicy = new DevicePolicy
                     {
@@ -150,7 +150,7 @@ namespace DRANOTRA.FrontEnd.Service
                 if (watch != null)
                 {
                     watch.Stop();
-                    log.DebugFormat("Authentication against AD for {0} took {1}", email, watch.Elapsed.ToString());
+                    log.DebugFormat("Authentication against AD for {0} took {1}", userName, watch.Elapsed.ToString());
                 }
             }
         }

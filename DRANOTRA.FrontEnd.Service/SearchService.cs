@@ -70,11 +70,9 @@ namespace DRANOTRA.FrontEnd.Service
 
             // An empty directory result returns an empty array with no chat call, so a presence
             // query is never sent with no URIs.
-            var result = response.Contacts.Count() == 0
+            return response.Contacts.Count() == 0
                        ? new Contact[] { }
                        : GetPresenceOnContactFromQuery(ticketId, response.Contacts.Select(u => u.Uri).ToList());
-
-            return result;
         }
 
         /// <summary>

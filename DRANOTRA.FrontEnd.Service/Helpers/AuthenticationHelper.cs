@@ -23,8 +23,8 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
                 throw new ArgumentException("Invalid credentials", "credentials");
             }
 
-            string encodedCredentials = new string(decoded.Select((b) => (char)b).ToArray());
-            string[] splittedCredentials = encodedCredentials.Split(new[] { ':' });
+            string decodedCredentials = new string(decoded.Select((b) => (char)b).ToArray());
+            string[] splittedCredentials = decodedCredentials.Split(new[] { ':' });
 
             return splittedCredentials;
         }
@@ -66,16 +66,16 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
                 throw new ArgumentException("Invalid credentials", "credentials");
 
             // The password may hold colons: it ends before the last device type name ahead of the device id.
-            var type = Math.Max(3, Array.FindLastIndex(decodedCredentials, decodedCredentials.Length - 2, p => Enum.IsDefined(typeof(DeviceType), p)));
+            var deviceTypeIndex = Math.Max(3, Array.FindLastIndex(decodedCredentials, decodedCredentials.Length - 2, p => Enum.IsDefined(typeof(DeviceType), p)));
 
             domain = decodedCredentials[0];
             userName = decodedCredentials[1];
-            password = string.Join(":", decodedCredentials, 2, type - 2);
-            deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), decodedCredentials[type]);
-            deviceUniqueId = decodedCredentials[type + 1];
+            password = string.Join(":", decodedCredentials, 2, deviceTypeIndex - 2);
+            deviceType = (DeviceType)Enum.Parse(typeof(DeviceType), decodedCredentials[deviceTypeIndex]);
+            deviceUniqueId = decodedCredentials[deviceTypeIndex + 1];
 
-            if (decodedCredentials.Length == type + 3)
-                deviceVersion = decodedCredentials[type + 2];
+            if (decodedCredentials.Length == deviceTypeIndex + 3)
+                deviceVersion = decodedCredentials[deviceTypeIndex + 2];
             else
                 deviceVersion = "old version";
         }

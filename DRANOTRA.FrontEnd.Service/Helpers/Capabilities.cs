@@ -24,7 +24,7 @@ namespace DRANOTRA.FrontEnd.Service.Helpers
             return deviceTypeStrings.Select(dt => (DeviceType)Enum.Parse(typeof(DeviceType), dt)).ToArray();
         }
 
-        public static readonly ServiceCapability[] SupportedServiceCapabilitties = ReadCapabilitiesFromConfig();
+        public static readonly ServiceCapability[] SupportedServiceCapabilities = ReadCapabilitiesFromConfig();
 
         private static ServiceCapability[] ReadCapabilitiesFromConfig()
         {
