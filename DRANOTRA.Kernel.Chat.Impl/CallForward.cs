@@ -203,8 +203,8 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// <summary>
         /// This methods reads the Wait times of the routing setting
         /// </summary>
-        /// <param name="elemenents">IEnumerable of routing setting</param>
-        private void SetWaitTime(IEnumerable<XElement> elemenents)
+        /// <param name="elements">IEnumerable of routing setting</param>
+        private void SetWaitTime(IEnumerable<XElement> elements)
         {
             // Any missing attribute or non-numeric seconds value is swallowed here. The wait times
             // parsed before the failure are kept, and the rest keep their previous values, which
@@ -212,7 +212,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             try
             {
                 //Set Wait times         
-                IEnumerable<XElement> waitEmts = elemenents.Elements()
+                IEnumerable<XElement> waitEmts = elements.Elements()
                     .Where(p =>
                         (p.Name.LocalName.Equals("wait", StringComparison.InvariantCultureIgnoreCase)));
 
@@ -387,7 +387,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// <summary>
         /// This method sets the user's default domain for building sip or tel URI
         /// </summary>
-        internal void SetDD(string defDomain)
+        internal void SetDefaultDomain(string defDomain)
         {
             // defaultDomain is used only by the number-or-contact builders below. Until this
             // method is called it is String.Empty.
@@ -427,7 +427,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         }
 
         /// <summary>
-        /// The target is passed together with defaultDomain, so SetDD should be called before this
+        /// The target is passed together with defaultDomain, so SetDefaultDomain should be called before this
         /// method and before GetSimRingNumber.
         /// </summary>
         public PresenceCategory[] GetForwardToNumberOrContact(string numberOrContactToForwardTo, bool duringWork)

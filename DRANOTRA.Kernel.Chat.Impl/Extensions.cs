@@ -98,19 +98,19 @@ namespace DRANOTRA.Kernel.Chat.Impl
             bool isTagged = false;
             if (!string.IsNullOrEmpty(c.Item.ContactExtension))
             {
-                XmlDocument x = new XmlDocument();
+                XmlDocument doc = new XmlDocument();
                 try
                 {
                     // Wrapping in a root element lets several top-level fragments parse as one
                     // document.
-                    x.LoadXml("<root>" + c.Item.ContactExtension + "</root>");
-                    XmlElement element = x.DocumentElement;
-                    XmlNodeList jobTitleNode = element.ChildNodes; // this may have multiple ChildNodes
-                    if (jobTitleNode != null)
+                    doc.LoadXml("<root>" + c.Item.ContactExtension + "</root>");
+                    XmlElement element = doc.DocumentElement;
+                    XmlNodeList childNodes = element.ChildNodes; // this may have multiple ChildNodes
+                    if (childNodes != null)
                     {
-                        if (jobTitleNode.Count > 0)
+                        if (childNodes.Count > 0)
                         {
-                            XmlNode node = jobTitleNode[0];
+                            XmlNode node = childNodes[0];
                             if (node.Attributes["tag"] != null)
                             {
                                 if (!string.IsNullOrEmpty(node.Attributes["tag"].Value))

@@ -19,7 +19,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
     public delegate void InstantMessageCallTerminatedHandler(object sender, InstantMessageCallTerminatedEventArgs e);
 
-    public delegate void RemoteComposingstateHandler(object sender, RemoteCompsingStateEventArgs e);
+    public delegate void RemoteComposingStateHandler(object sender, RemoteComposingStateEventArgs e);
 
 
 

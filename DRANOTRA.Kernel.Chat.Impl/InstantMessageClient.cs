@@ -82,7 +82,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
     /// <summary>
     /// Handle incoming chat session call remote composing state
     /// </summary>
-    public class RemoteCompsingStateEventArgs
+    public class RemoteComposingStateEventArgs
     {
         string callId;
         /// <summary>

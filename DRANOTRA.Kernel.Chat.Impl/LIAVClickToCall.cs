@@ -21,11 +21,11 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// </summary>
         private class EstablishAVCallbackAsyncResult : AsyncResultNoResult
         {
-            public EstablishAVCallbackAsyncResult(LocalEndpoint endpoint, AudioVideoCall call, String cbNUmber, String destination, 
+            public EstablishAVCallbackAsyncResult(LocalEndpoint endpoint, AudioVideoCall call, String cbNumber, String destination, 
                                                 AsyncCallback callback, object state)
                 : base(callback, state)
             {
-                callbackNumber = cbNUmber;
+                callbackNumber = cbNumber;
                 this.destination = destination;
                 avCall = call;
                 this.endpoint = endpoint;
@@ -41,7 +41,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     establishOptions.MaximumEstablishTime = new TimeSpan(0, 3, 0);
                     // If BeginEstablish throws, the failure is delivered through the async result,
                     // never by throwing to the caller of BeginEstablishClickToCall.
-                    avCall.BeginEstablish(callbackNumber, establishOptions, new AsyncCallback(EndestablishToCallbackNumber), avCall); ;
+                    avCall.BeginEstablish(callbackNumber, establishOptions, new AsyncCallback(EndEstablishToCallbackNumber), avCall); ;
 
                 }
                 catch (Exception e)
@@ -55,7 +55,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
 
 
-            private void EndestablishToCallbackNumber(IAsyncResult result)
+            private void EndEstablishToCallbackNumber(IAsyncResult result)
             {
                 try
                 {

@@ -117,7 +117,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
         {
             cf.IsVMEnabled = Endpoint.UmEnabled;
             cf.IsEVEnabled = Endpoint.TelephonyMode.Equals("uc", StringComparison.InvariantCultureIgnoreCase);
-            cf.SetDD(Endpoint.DefaultDomain);
+            cf.SetDefaultDomain(Endpoint.DefaultDomain);
         }
         private void RegisterManager()
         {
@@ -456,13 +456,10 @@ namespace DRANOTRA.Kernel.Chat.Impl
         {
             if (uris.Count == 0)
                 return new List<LIContact>();
-            List<LIContact> ret;
             try
             {
-                ret = new List<LIContact>();
                 var categories = new string[] { "contactCard", "state", "note", "services" };
-                ret = this.HandlePresenceResults(Endpoint.PresenceServices.EndPresenceQuery(Endpoint.PresenceServices.BeginPresenceQuery(uris, categories, null, null, null)));
-                return ret;
+                return this.HandlePresenceResults(Endpoint.PresenceServices.EndPresenceQuery(Endpoint.PresenceServices.BeginPresenceQuery(uris, categories, null, null, null)));
             }
             catch
             {
@@ -620,8 +617,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 }
                 contactList[remoteNotification.PresentityUri] = remotePresentity;
             }
-            List<LIContact> ret = contactList.Select(contact => contact.Value).ToList();
-            return ret;
+            return contactList.Select(contact => contact.Value).ToList();
         }
         /// <summary>
         /// Gets the presence of a set of application provided URIs from the underlying presence infrastructure.
@@ -651,9 +647,9 @@ namespace DRANOTRA.Kernel.Chat.Impl
             List<RemotePresentitySubscriptionTarget> subscriptionTargets = new List<RemotePresentitySubscriptionTarget>();
             foreach (string uri in subscribeToPresenceRequest.Uris)
             {
-                RemotePresentitySubscriptionTarget fred;
-                fred = new RemotePresentitySubscriptionTarget(uri);
-                subscriptionTargets.Add(fred);
+                RemotePresentitySubscriptionTarget target;
+                target = new RemotePresentitySubscriptionTarget(uri);
+                subscriptionTargets.Add(target);
             }
         }
 
@@ -1113,7 +1109,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 message = "Hi";
             var liOut = new LIOutgoingInstantMessage(Endpoint);
             liOut.IncomingInstantMessage += new IncomingInstantMessageHandler(IncomingInstantMessageReceived);
-            liOut.RemoteComposingstateChanged += new RemoteComposingstateHandler(RemoteComposingStateChanged);
+            liOut.RemoteComposingStateChanged += new RemoteComposingStateHandler(RemoteComposingStateChanged);
             liOut.InstantMessageCallTerminated += new InstantMessageCallTerminatedHandler(InstantMessageCallTerminated);
             string toUri;
             // Exactly one URI uses the single-target overload; any other count, including zero,
@@ -1127,8 +1123,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             {
                 liOut.BeginInitiate(initiateImSessionRequest.Uris, message, OnInitiateCompleted(liOut, initiateImSessionRequest), liOut);
             }
-            InitiateImSessionResponse response = new InitiateImSessionResponse(initiateImSessionRequest, RequestResult.INITIATING);
-            return response;
+            return new InitiateImSessionResponse(initiateImSessionRequest, RequestResult.INITIATING);
 
         }
         /// <summary>
@@ -1220,7 +1215,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 Content = e.MessageBody
             });
         }
-        void RemoteComposingStateChanged(object sender, RemoteCompsingStateEventArgs e)
+        void RemoteComposingStateChanged(object sender, RemoteComposingStateEventArgs e)
         {
             RemoteComposing rc = new RemoteComposing(e.CallId, e.RemoteParticipant, e.ComposingState);
             handler.AddRemoteComposing(rc);
@@ -1334,7 +1329,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     try
                     {
                         im.IncomingInstantMessage += new IncomingInstantMessageHandler(IncomingInstantMessageReceived);
-                        im.RemoteComposingstateChanged += new RemoteComposingstateHandler(RemoteComposingStateChanged);
+                        im.RemoteComposingStateChanged += new RemoteComposingStateHandler(RemoteComposingStateChanged);
                         im.InstantMessageCallTerminated += InstantMessageCallTerminated;
                         im.BeginAccept(CreateCompletedRequestHandler(acceptImSessionRequest, im.EndAccept), null);
                     }
@@ -1365,7 +1360,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                     {
                         im.BeginAcceptConference(CreateCompletedRequestHandler(acceptImSessionRequest, im.EndAcceptConference), null);
                         im.IncomingInstantMessage += new IncomingInstantMessageHandler(IncomingInstantMessageReceived);
-                        im.RemoteComposingstateChanged += new RemoteComposingstateHandler(RemoteComposingStateChanged);
+                        im.RemoteComposingStateChanged += new RemoteComposingStateHandler(RemoteComposingStateChanged);
                         im.InstantMessageCallTerminated += InstantMessageCallTerminated;
                     }
                     catch (System.InvalidOperationException x)
@@ -1464,27 +1459,27 @@ namespace DRANOTRA.Kernel.Chat.Impl
                         break;
                     case ContainerMemberType.OUTLOOK:
                         if (update.Operation == ContainerMemberOperation.ADD)
-                            containerUpdateOperation.AddSourceNetwork((SourceNetwork)8);
+                            containerUpdateOperation.AddSourceNetwork(SourceNetwork.Outlook);
                         else
-                            containerUpdateOperation.DeleteSourceNetwork((SourceNetwork)8);
+                            containerUpdateOperation.DeleteSourceNetwork(SourceNetwork.Outlook);
                         break;
                     case ContainerMemberType.REMOTEFEDERATED:
                         if (update.Operation == ContainerMemberOperation.ADD)
-                            containerUpdateOperation.AddSourceNetwork((SourceNetwork)2);
+                            containerUpdateOperation.AddSourceNetwork(SourceNetwork.RemoteFederated);
                         else
-                            containerUpdateOperation.DeleteSourceNetwork((SourceNetwork)2);
+                            containerUpdateOperation.DeleteSourceNetwork(SourceNetwork.RemoteFederated);
                         break;  
                     case ContainerMemberType.FEDERATED:
                         if (update.Operation == ContainerMemberOperation.ADD)
-                            containerUpdateOperation.AddSourceNetwork((SourceNetwork)1);
+                            containerUpdateOperation.AddSourceNetwork(SourceNetwork.Federated);
                         else
-                            containerUpdateOperation.DeleteSourceNetwork((SourceNetwork)1);
+                            containerUpdateOperation.DeleteSourceNetwork(SourceNetwork.Federated);
                         break;
                     case ContainerMemberType.INTERNAL:
                         if (update.Operation == ContainerMemberOperation.ADD)
-                            containerUpdateOperation.AddSourceNetwork((SourceNetwork)4);
+                            containerUpdateOperation.AddSourceNetwork(SourceNetwork.SameEnterprise);
                         else
-                            containerUpdateOperation.DeleteSourceNetwork((SourceNetwork)4);
+                            containerUpdateOperation.DeleteSourceNetwork(SourceNetwork.SameEnterprise);
                         break;
                     default:
                         break;

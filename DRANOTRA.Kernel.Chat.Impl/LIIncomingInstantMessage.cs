@@ -31,7 +31,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             
             // Termination is subscribed at construction for a direct call, while the conference
             // form only subscribes in EndAcceptConference, once its call exists.
-            SubScribeToCallTerminated();
+            SubscribeToCallTerminated();
             conversation = this.call.Conversation;
         }
 
@@ -80,7 +80,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             // so the constructor's call argument is null too.
             if (invitation.State == ConferenceInvitationState.ExternalPending)
             {
-                AcceptConferenceInviteAsynResult result = new AcceptConferenceInviteAsynResult(invitation,call,callback, state);
+                AcceptConferenceInviteAsyncResult result = new AcceptConferenceInviteAsyncResult(invitation,call,callback, state);
                 result.Process();
                 // The conference flags are set as soon as the accept starts, before it is known
                 // whether it succeeds.
@@ -95,20 +95,20 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
         public void EndAcceptConference(IAsyncResult result)
         {
-            AcceptConferenceInviteAsynResult asyncResult = result as AcceptConferenceInviteAsynResult;
+            AcceptConferenceInviteAsyncResult asyncResult = result as AcceptConferenceInviteAsyncResult;
             asyncResult.EndInvoke();
             // The call created during the join replaces the field, so subscriptions below attach
             // to the conference IM call.
-            call  = (result as AcceptConferenceInviteAsynResult).Call;
+            call  = asyncResult.Call;
             this.SubscribeToIncomingMessages();
-            this.SubScribeToCallTerminated();
+            this.SubscribeToCallTerminated();
         }
 
-        private class AcceptConferenceInviteAsynResult : AsyncResultNoResult
+        private class AcceptConferenceInviteAsyncResult : AsyncResultNoResult
         {
             ConferenceInvitation invite;
             public InstantMessagingCall Call;
-            public AcceptConferenceInviteAsynResult(ConferenceInvitation invitation, InstantMessagingCall c , AsyncCallback callback, object state)
+            public AcceptConferenceInviteAsyncResult(ConferenceInvitation invitation, InstantMessagingCall c , AsyncCallback callback, object state)
                 : base(callback, state)
             {
                     invite = invitation;

@@ -37,7 +37,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
 		protected LIInstantMessage() { }
 		public event IncomingInstantMessageHandler IncomingInstantMessage;
 		public event InstantMessageCallTerminatedHandler InstantMessageCallTerminated;
-		public event RemoteComposingstateHandler RemoteComposingstateChanged;
+		public event RemoteComposingStateHandler RemoteComposingStateChanged;
 
 		public string CallId
 		{
@@ -330,19 +330,19 @@ namespace DRANOTRA.Kernel.Chat.Impl
 
 		private void Flow_RemoteComposingStateChanged(object sender, ComposingStateChangedEventArgs e)
 		{
-			if (RemoteComposingstateChanged != null)
+			if (RemoteComposingStateChanged != null)
 			{
-				RemoteCompsingStateEventArgs args = new RemoteCompsingStateEventArgs()
+				RemoteComposingStateEventArgs args = new RemoteComposingStateEventArgs()
 				{
 					CallId = call.Conversation.Id,
 					RemoteParticipant = convParticipants.Where(con => con.Uri == e.Participant.Uri).First().DisplayName,
 					ComposingState = e.ComposingState.ToString()
 				};
-				RemoteComposingstateChanged(this, args);
+				RemoteComposingStateChanged(this, args);
 			}
 		}
 
-		public void SubScribeToCallTerminated()
+		public void SubscribeToCallTerminated()
 		{
 			call.StateChanged += new EventHandler<CallStateChangedEventArgs>(call_StateChanged);
 		}
@@ -666,11 +666,11 @@ namespace DRANOTRA.Kernel.Chat.Impl
 					// delivers invitations. Established delivers them directly.
 					if (conv.State == ConversationState.Active)
 					{
-						ConferenceJoinOptions confPatam = new ConferenceJoinOptions();
-						confPatam.JoinMode = JoinMode.Default;
+						ConferenceJoinOptions confOptions = new ConferenceJoinOptions();
+						confOptions.JoinMode = JoinMode.Default;
 						// The URI list travels as async state and comes back in
 						// EscalateToConferenceCompleted.
-						conv.ConferenceSession.BeginJoin(confPatam, new AsyncCallback(JoinCompleted), uris);
+						conv.ConferenceSession.BeginJoin(confOptions, new AsyncCallback(JoinCompleted), uris);
 					}
 					else if (conv.State == ConversationState.Established)
 					{

@@ -27,11 +27,11 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// <summary>
         /// The message that is sent as soon as the call is established.
         /// </summary>
-        private String inititialMessage;
+        private String initialMessage;
         public String InitialMessage
         {
-            get { return inititialMessage; }
-            set { this.inititialMessage = value; }
+            get { return initialMessage; }
+            set { this.initialMessage = value; }
         }
 
         /// <summary>
@@ -51,32 +51,32 @@ namespace DRANOTRA.Kernel.Chat.Impl
         /// Initiates a call
         /// </summary>
         /// <param name="uri">the remote uri to call</param>
-        /// <param name="initialMesage">the initial message to send</param>
+        /// <param name="initialMessage">the initial message to send</param>
         /// <param name="callback"></param>
         /// <param name="state"></param>
         /// <returns></returns>
-        public IAsyncResult BeginInitiate(string uri, string initialMesage, AsyncCallback callback, object state)
+        public IAsyncResult BeginInitiate(string uri, string initialMessage, AsyncCallback callback, object state)
         {
             List<String> uris = new List<string>();
             uris.Add(uri);
             // A single uri goes down the one-to-one path, because Process only builds a conference
             // when more than one uri is given.
-            return BeginInitiate(uris, initialMesage, callback, state); 
+            return BeginInitiate(uris, initialMessage, callback, state); 
         }
 
         /// <summary>
         /// Initiates a conference
         /// </summary>
         /// <param name="uris"></param>
-        /// <param name="initialMesage"></param>
+        /// <param name="initialMessage"></param>
         /// <param name="callback"></param>
         /// <param name="state"></param>
         /// <returns></returns>
-        public IAsyncResult BeginInitiate(List<String> uris, string initialMesage, AsyncCallback callback, object state)
+        public IAsyncResult BeginInitiate(List<String> uris, string initialMessage, AsyncCallback callback, object state)
         {
             // Process is started before the result is returned, so the callback can run before the
             // caller holds the IAsyncResult.
-            InitiateImSessionAsyncResult result = new InitiateImSessionAsyncResult(this,call, uris, initialMesage, callback, state);
+            InitiateImSessionAsyncResult result = new InitiateImSessionAsyncResult(this,call, uris, initialMessage, callback, state);
             result.Process();
             return result;
         }
@@ -94,7 +94,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
             // subscriptions.
             String uri = asyncResult.EndInvoke();
             this.SubscribeToIncomingMessages();
-            this.SubScribeToCallTerminated();
+            this.SubscribeToCallTerminated();
             return uri;
         }
 

@@ -91,8 +91,7 @@ namespace DRANOTRA.Kernel.Chat.Impl
                 log.InfoFormat("Retrieved Certificate");
                 homeServer = homeserver;
                 log.InfoFormat("Home Server {0}", homeServer);
-                // The format is chosen by numeric value and not by a named member; keep the cast
-                // if the enum is left untouched.
+                // The format is chosen by numeric value and not by a named member.
                 var mode = (InstantMessagingFormat)1;
 
                 var instant = new InstantMessagingFlowTemplate(mode);

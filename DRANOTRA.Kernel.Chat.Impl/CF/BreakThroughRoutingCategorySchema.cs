@@ -19,7 +19,7 @@ namespace DRANOTRA.Kernel.Chat.Impl.CF
         {
             try
             {
-                routingtype categoryScheduleOvveride = this.categoryObject as routingtype;
+                routingtype routing = this.categoryObject as routingtype;
                 preambletype preambleObj = new preambletype();
                 listtype delegatesList = new listtype() { name = "breakthrough"  };
                 List<targettype> delegateTargetList = new List<targettype>();
@@ -35,7 +35,7 @@ namespace DRANOTRA.Kernel.Chat.Impl.CF
                 delegatesList.target = delegateTargetList.ToArray();
 
                 preambleObj.Items = new object[] { delegatesList };
-                categoryScheduleOvveride.preamble = preambleObj;
+                routing.preamble = preambleObj;
             }
             catch
             {

@@ -20,7 +20,7 @@ namespace DRANOTRA.Kernel.Chat.Impl.CF
         {
             try
             {
-                routingtype categoryScheduleOvveride = this.categoryObject as routingtype;
+                routingtype routing = this.categoryObject as routingtype;
                 preambletype preambleObj = new preambletype();
                 // The flag value is one space-separated string, so work-hours mode becomes
                 // "simultaneous_ring work_hours" rather than a second array element.
@@ -37,7 +37,7 @@ namespace DRANOTRA.Kernel.Chat.Impl.CF
 
                 // Every item goes into a single preamble together with the list.
                 preambleObj.Items = new object[] { flagsObj, total, user, team1, team2, numberToSimRingList };
-                categoryScheduleOvveride.preamble = preambleObj;
+                routing.preamble = preambleObj;
             }
             catch
             {
